@@ -1,0 +1,26 @@
+namespace BetterCoop.Core
+{
+    /// <summary>
+    /// The constructor takes six floats in the order the properties are declared, so swapping two
+    /// arguments still compiles but gives a different layout.
+    /// </summary>
+    internal readonly struct StampLayout
+    {
+        public StampLayout(float width, float height, float ringX, float ring, float letters, float word)
+        {
+            Width = width;
+            Height = height;
+            RingX = ringX;
+            Ring = ring;
+            Letters = letters;
+            Word = word;
+        }
+
+        public float Width { get; }
+        public float Height { get; }
+        public float RingX { get; }
+        public float Ring { get; }
+        public float Letters { get; }
+        public float Word { get; }
+    }
+}
