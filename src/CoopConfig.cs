@@ -34,7 +34,7 @@ internal static class CoopConfig
         AllowOddPlayerCount = config.Bind("Party", "Allow Odd Player Count", defaultValue: false,
             Strings.English("config.allowOddPlayerCount"));
         // Descriptions come from the English string table.
-        RolePreference = config.Bind("Pair", "Role Preference", Core.RolePreference.No,
+        RolePreference = config.Bind("Pair", "Role Preference", Core.RolePreference.Random,
             Strings.English("config.rolePreference"));
         FollowRolePreferences = config.Bind("Pair", "Honour Role Preferences", defaultValue: true,
             Strings.English("config.followRolePreferences"));

@@ -3,6 +3,14 @@ using System.Collections.Generic;
 using System.Linq;
 
 namespace BetterCoop.Core;
+internal enum MeritBadgeKind
+{
+    SteadyBack,
+    ComfyPassenger,
+    RescueRanger,
+    BestBuddies,
+}
+
 
 /// <summary>Accumulates the physical stats racers produce just by moving.</summary>
 internal sealed class CarryRecord
@@ -97,9 +105,9 @@ internal sealed class CarryRecord
             var winner = scouts.OrderByDescending(score).FirstOrDefault();
             if (winner != null && score(winner) >= least) badges.Add(new MeritBadge(kind, new[] { winner.Id }, score(winner)));
         }
-        Best(MeritBadgeKind.MostCarried, s => s.Carried, 1);
-        Best(MeritBadgeKind.MostRidden, s => s.Ridden, 1);
-        Best(MeritBadgeKind.Rescuer, s => s.Rescuing, 1);
+        Best(MeritBadgeKind.SteadyBack, s => s.Carried, 1);
+        Best(MeritBadgeKind.ComfyPassenger, s => s.Ridden, 1);
+        Best(MeritBadgeKind.RescueRanger, s => s.Rescuing, 1);
         // Both directions of a pairing are summed under one ordered key. With no stretches, the
         // default tuple has 0 seconds, so no badge is given.
         var pair = stretches.GroupBy(s => string.CompareOrdinal(s.Carrier, s.Rider) < 0 ? (s.Carrier, s.Rider) : (s.Rider, s.Carrier))

@@ -2,6 +2,15 @@ using System;
 
 namespace BetterCoop.Core
 {
+    /// <summary>The style and lifetime of one notice slip.</summary>
+    internal enum NoticeKind
+    {
+        Telegram,
+        Memo,
+        Tag,
+        Caution,
+    }
+
     /// <summary>
     /// How long a notice stays, longer the more there is to read in it, capped, and how many are shown
     /// before the oldest make room.

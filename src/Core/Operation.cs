@@ -5,6 +5,36 @@ using System.Linq;
 namespace BetterCoop.Core
 {
     /// <summary>
+    /// One room-wide run-rule switch. The order is the order of the bits in Net/RunRules.cs.
+    /// </summary>
+    internal enum RunRule
+    {
+        AllowOddPlayerCount,
+        CarryWeight,
+        CampfireShuffle,
+        TimedShuffle,
+        HandOverPlace,
+        HandOverItems,
+        RiderPicksFromBackpack,
+        FollowRolePreferences,
+        AllowSwapRequests,
+        LatePairing,
+        RescueCarry,
+    }
+
+    /// <summary>The kind of a pending pair change; None is "nothing waiting".</summary>
+    internal enum OperationKind : byte
+    {
+        None,
+        CampfireShuffle,
+        TimedShuffle,
+        OrderedShuffle,
+        RoleSwap,
+        LatePairing,
+        PairAssignment,
+    }
+
+    /// <summary>
     /// A pending change to the pairing — a shuffle, role swap, late pairing or pair assignment —
     /// that lands when its countdown runs out.
     /// </summary>

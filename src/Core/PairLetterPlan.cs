@@ -3,6 +3,16 @@ using System.Linq;
 
 namespace BetterCoop.Core
 {
+    /// <summary>What a pending change means for this client; Changes is the generic wording.</summary>
+    internal enum PairChangeForMe
+    {
+        Changes,
+        Gains,
+        Loses,
+        Swaps,
+        Mixed,
+    }
+
     /// <summary>
     /// What a pairing change means for this client: who the partner will be, whether they carry,
     /// and how that differs from now.

@@ -3,6 +3,14 @@ using System.Linq;
 
 namespace BetterCoop.Core
 {
+    /// <summary>The role a player asks for; Random is no wish.</summary>
+    internal enum RolePreference : byte
+    {
+        Random,
+        Carrier,
+        Rider,
+    }
+
     internal sealed class Pair
     {
         public Pair(int carrier, int rider)

@@ -1,5 +1,12 @@
 namespace BetterCoop.Core
 {
+    internal enum RescueStanding
+    {
+        Unpaired,
+        Carrier,
+        Rider,
+    }
+
     /// <summary>
     /// The pairs a rescue was held with: the rescuer's and the rescued one's.
     /// </summary>

@@ -2,6 +2,14 @@ using System;
 using System.Linq;
 
 namespace BetterCoop.Core {
+    /// <summary>How a run ended. Underway never travels.</summary>
+    internal enum RunEnding : byte {
+        Underway,
+        Summit,
+        Lost,
+        Returned,
+    }
+
     // The run's measured shape as one value a player can read: how the hike ended, how long it
     // took, and the rescues. Built as the run ends and then frozen; until it is frozen, whoever
     // is supposed to show it builds one on the spot from the field kept as it goes.

@@ -2,6 +2,13 @@ using System;
 
 namespace BetterCoop.Core
 {
+    internal enum SlotKind
+    {
+        Carrier,
+        Rider,
+        Unpaired,
+    }
+
     /// <summary>A position on the pairing form: a carrier or rider seat in a row, or a place among the unpaired.</summary>
     internal readonly struct Slot : IEquatable<Slot>
     {

@@ -1,5 +1,19 @@
 namespace BetterCoop.Core
 {
+    /// <summary>The look of an inked stamp or seal; Bandeau is the rectangular rubber stamp.</summary>
+    internal enum StampShape
+    {
+        Bandeau,
+        DateRing,
+        DoubleRing,
+        Duplex,
+        MuteOval,
+        Target,
+        Star,
+        Inspection,
+        Notary,
+    }
+
     /// <summary>
     /// The constructor takes six floats in the order the properties are declared, so swapping two
     /// arguments still compiles but gives a different layout.

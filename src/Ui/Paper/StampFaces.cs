@@ -41,7 +41,7 @@ internal sealed class RubberFace : StampFace {
         // The outline and the word share the same slant, so they lean together.
         faceRect.localRotation = Quaternion.Euler(0f, 0f, Slant);
 
-        Impression(faceRect, (s, inked) => FormDrawing.Seal(StampShape.Rubber, s.x, s.y, Ink, inked, 3));
+        Impression(faceRect, (s, inked) => FormDrawing.Seal(StampShape.Bandeau, s.x, s.y, Ink, inked, 3));
 
         var wordRect = PaperList.NewRect("Word", holder);
         text = PaperText.Make(wordRect.gameObject, template, 24f, TextAlignmentOptions.Center);
