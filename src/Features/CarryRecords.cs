@@ -146,9 +146,9 @@ namespace BetterCoop.Features
                 }
 
                 samples.Add(new PairSample(IdOf(pair.Carrier), NameOf(pair.Carrier), IdOf(pair.Rider), NameOf(pair.Rider),
-                    Alive: !carrier.data.dead,
-                    MapHeight: carrier.HipPos().y * MetresPerUnit,
-                    RiderUnwell: carrier.data.passedOut || carrier.data.fullyPassedOut));
+                    alive: !carrier.data.dead,
+                    height: carrier.HipPos().y * MetresPerUnit,
+                    passedOut: carrier.data.passedOut || carrier.data.fullyPassedOut));
             }
 
             Segment segment = MapHandler.CurrentSegmentNumber;

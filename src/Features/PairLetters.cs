@@ -90,7 +90,7 @@ internal static class PairLetters
                 NameOf,
                 me);
 
-            NoticeBoard.Chime(annunciator: false);
+            NoticeBoard.Chime(bad: false);
         }
 
         // A called-off Operation shows the roster's current Pair, which is the one that stays.
@@ -99,7 +99,7 @@ internal static class PairLetters
             Pair abandoned = PairRoster.Pairs.FirstOrDefault(p => p.Contains(me));
             letter.Show(
                 abandoned?.PartnerOf(me), abandoned is null ? null : abandoned.Carrier == me,
-                editable: true,
+                known: true,
                 Strings.LetterCalledOff, Strings.LetterStays);
 
             // The close timer is scheduled only once, although this runs on every call.
@@ -120,9 +120,9 @@ internal static class PairLetters
             int? actor = now?.PartnerOf(me);
             bool? carrying = now is null ? null : now.Carrier == me;
             PairChangeForMe served = PairLetterPlan.ChangeFor(
-                before.actor, before.carrying, actor, carrying, includeMove: true);
+                before.actor, before.carrying, actor, carrying, known: true);
 
-            letter.Show(actor, carrying, editable: true, Strings.LetterArrived, Strings.LetterDoneFor(served));
+            letter.Show(actor, carrying, known: true, Strings.LetterArrived, Strings.LetterDoneFor(served));
             if (!closing)
             {
                 closing = true;
@@ -133,15 +133,16 @@ internal static class PairLetters
         }
 
         (int? actor, bool? carrying) result = preview ?? (null, null);
-        // A shuffle shows a paper that cannot be edited and never reports a move.
+        // A shuffle's outcome is not known before it lands.
         bool carry = !op.IsShuffle;
+        bool known = carry && (result.actor is not null || preview is not null);
         // At zero or below, the heading reads as arrived instead of a count.
         string number = secondsLeft > 0 ? secondsLeft.ToString() : Strings.LetterArrived;
         PairChangeForMe change = PairLetterPlan.ChangeFor(
             before.actor, before.carrying, result.actor, result.carrying,
-            includeMove: carry && (result.actor is not null || preview is not null));
+            known: known);
         string below = secondsLeft > 0 ? Strings.LetterSoon(change, secondsLeft) : Strings.LetterDoneFor(change);
-        letter.Show(result.actor, result.carrying, carry, number, below);
+        letter.Show(result.actor, result.carrying, known, number, below);
         return true;
     }
 
@@ -168,12 +169,12 @@ internal static class PairLetters
                 Portraits,
                 NameOf,
                 me);
-            NoticeBoard.Chime(annunciator: false);
+            NoticeBoard.Chime(bad: false);
             letter.CloseAfter(AfterForming);
         }
 
         letter.Show(
-            pair.PartnerOf(me), pair.Carrier == me, editable: true,
+            pair.PartnerOf(me), pair.Carrier == me, known: true,
             Strings.LetterArrived, Strings.LetterDone);
         return true;
     }

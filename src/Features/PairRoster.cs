@@ -7,6 +7,14 @@ using BetterCoop.Net;
 
 namespace BetterCoop.Features;
 
+// A character's role in the current pairing; None is 0, so a default reads as unpaired.
+internal enum PairRole
+{
+    None,
+    Carrier,
+    Rider,
+}
+
 // Who is paired with whom on the Island, read from the pairing the room
 // publishes.
 internal static class PairRoster

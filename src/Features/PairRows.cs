@@ -1,5 +1,6 @@
 using System;
 using BetterCoop.Core;
+using BetterCoop.Ui;
 using BetterCoop.Ui.Paper;
 using UnityEngine;
 using Object = UnityEngine.Object;

@@ -228,8 +228,8 @@ internal static class PairShuffle
 
     // Whether the host could call something off right now.
     internal static bool CanCallOff => PhotonNetwork.IsMasterClient && PairRoster.Formed
-        && Operation.CallOff(Current, hasSchedule: SecondsToTimedShuffle().HasValue,
-            serverNow: PhotonNetwork.Time) is not null;
+        && Operation.CallOff(Current, timedComing: SecondsToTimedShuffle().HasValue,
+            now: PhotonNetwork.Time) is not null;
 
     // Whether `pairs` could be made the run's arrangement.
     internal static bool CanArrange(IReadOnlyList<Pair> pairs)
@@ -244,8 +244,8 @@ internal static class PairShuffle
     {
         if (!PhotonNetwork.IsMasterClient || !PairRoster.Formed) return false;
 
-        var operation = Operation.CallOff(Current, hasSchedule: SecondsToTimedShuffle().HasValue,
-            serverNow: PhotonNetwork.Time);
+        var operation = Operation.CallOff(Current, timedComing: SecondsToTimedShuffle().HasValue,
+            now: PhotonNetwork.Time);
         if (operation is null) return false;
 
         Queue.Clear();
@@ -531,7 +531,7 @@ internal static class PairShuffle
 
         // A late pairing always moves bodies, whether or not the Run Rule for handing over places
         // is on.
-        plan = new HandoverPlan(op.Id, movesBodies: true, entries);
+        plan = new HandoverPlan(op.Id, movesPlaces: true, entries);
         return new PairingResult(pairs, unpaired, waiving);
     }
 
@@ -549,7 +549,7 @@ internal static class PairShuffle
         // When no pair was turned round, a plan is still returned, empty and without moving
         // bodies, so Execute still writes the new pairing.
         plan = turned.Count == 0
-            ? new HandoverPlan(op.Id, movesBodies: false, [])
+            ? new HandoverPlan(op.Id, movesPlaces: false, [])
             : PlanHandover(op.Id, turned.Select(t => t.Before).ToList(), turned.Select(t => t.After).ToList());
         return after;
     }

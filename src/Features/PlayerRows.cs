@@ -51,16 +51,14 @@ internal static class PlayerRows
 
         // The role preference, marked as ignored while the run does not follow preferences.
         Func<bool> wishesHeard = () => room.Rule(RunRule.FollowRolePreferences);
-        // The choice stays editable while preferences are ignored; only the help text and banner
-        // change.
+        // The choice stays editable while preferences are ignored; only the help text changes.
         list.Choice(
             () => Strings.MenuRolePreference,
             () => room.Preference,
             value => room.Preference = value,
             () => Preferences,
             Strings.RoleName,
-            () => wishesHeard() ? Strings.AboutRolePreference : Strings.AboutRolePreferenceIgnored,
-            banner: () => wishesHeard() ? null : Strings.AboutRolePreferenceIgnored);
+            () => wishesHeard() ? Strings.AboutRolePreference : Strings.AboutRolePreferenceIgnored);
 
         // The time to the next shuffle, once formed and while one is running or timed.
         list.Field(

@@ -52,7 +52,7 @@ internal static class RecordRows
                             [present(s.Id) ? s.Name : Strings.Left(s.Name),
                              Strings.Duration(s.Carried), Strings.Duration(s.Ridden),
                              Strings.Metres(s.Climbed), Strings.Duration(s.Rescuing)],
-                            overdrawn: !present(s.Id)))
+                            faint: !present(s.Id)))
                         .ToList();
                 }
 

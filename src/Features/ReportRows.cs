@@ -22,7 +22,7 @@ internal static class ReportRows
         list.Stamp(() => Strings.MenuReadReport, () => Strings.StampRead, open, null, () => Strings.AboutRunReport,
 
             // A muted violet oval.
-            label: () => room.Report is { } report
+            value: () => room.Report is { } report
                 ? Strings.Then(Strings.EndingName(report.Ending), Strings.Duration(report.Seconds))
                 : Strings.Then(Strings.EndingName(RunEnding.Underway), Strings.Duration(room.RunSeconds)),
             face: new SealFace(StampShape.MuteOval, FormDrawing.StampViolet, null, null, 9));
