@@ -132,7 +132,7 @@ internal static class Seats
     private static int pairable;
     private static HashSet<int> seated = new();
 
-    public static bool Has(Player player)
+    public static bool Has(Photon.Realtime.Player player)
     {
         Refresh();
         return !player.IsInactive && RoomProtocol.Speaks(player) && seated.Contains(player.ActorNumber);

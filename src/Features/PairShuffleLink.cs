@@ -15,7 +15,7 @@ namespace BetterCoop.Features
             catch (System.Exception fault) { Guard.Report("PairShuffle.OnJoinedRoom", fault); }
         }
 
-        public override void OnPlayerPropertiesUpdate(Player targetPlayer, ExitGames.Client.Photon.Hashtable changedProps)
+        public override void OnPlayerPropertiesUpdate(Photon.Realtime.Player targetPlayer, ExitGames.Client.Photon.Hashtable changedProps)
         {
             try { RoleSwap.OnRequestChanged(targetPlayer, changedProps); }
             catch (System.Exception fault) { Guard.Report("RoleSwap.OnRequestChanged", fault); }

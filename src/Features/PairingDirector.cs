@@ -51,7 +51,7 @@ internal sealed class PairingDirector : MonoBehaviourPunCallbacks
             PairRoster.Reload();
             Api.RaisePairsChanged();
             FormerPairs.Forget();
-            foreach (Player player in PhotonNetwork.PlayerList)
+            foreach (Photon.Realtime.Player player in PhotonNetwork.PlayerList)
             {
                 Net.KnownPlayers.Remember(player);
             }
@@ -78,7 +78,7 @@ internal sealed class PairingDirector : MonoBehaviourPunCallbacks
         }
     }
 
-    public override void OnPlayerEnteredRoom(Player newPlayer)
+    public override void OnPlayerEnteredRoom(Photon.Realtime.Player newPlayer)
     {
         try
         {
@@ -148,7 +148,7 @@ internal sealed class PairingDirector : MonoBehaviourPunCallbacks
         Api.RaisePairsChanged();
     }
 
-    public override void OnMasterClientSwitched(Player newMasterClient)
+    public override void OnMasterClientSwitched(Photon.Realtime.Player newMasterClient)
     {
         try
         {
@@ -162,7 +162,7 @@ internal sealed class PairingDirector : MonoBehaviourPunCallbacks
         }
     }
 
-    public override void OnPlayerLeftRoom(Player otherPlayer)
+    public override void OnPlayerLeftRoom(Photon.Realtime.Player otherPlayer)
     {
         try
         {
@@ -174,7 +174,7 @@ internal sealed class PairingDirector : MonoBehaviourPunCallbacks
         }
     }
 
-    static void PlayerLeft(Player otherPlayer)
+    static void PlayerLeft(Photon.Realtime.Player otherPlayer)
     {
         // The leaver is recorded before dissolving, because DissolveAbsent looks up members' user
         // ids through KnownPlayers.
@@ -201,7 +201,7 @@ internal sealed class PairingDirector : MonoBehaviourPunCallbacks
     /// </param>
     static void DissolveAbsent(PairingResult current, int leavingActor = -1)
     {
-        Dictionary<int, Player> inRoom = PhotonNetwork.CurrentRoom.Players;
+        Dictionary<int, Photon.Realtime.Player> inRoom = PhotonNetwork.CurrentRoom.Players;
         // When nothing needs dropping there is nothing to write.
         if (!PairingRules.TryDissolveAbsent(current,
                 actor => actor != leavingActor && inRoom.ContainsKey(actor),
@@ -330,8 +330,8 @@ internal sealed class PairingDirector : MonoBehaviourPunCallbacks
         windowOpenedAt ??= Time.unscaledTime;
 
         // Inactive Players are neither waited for nor listed.
-        Player[] players = PhotonNetwork.PlayerList.Where(p => !p.IsInactive).ToArray();
-        List<Player> spawned = players.Where(p => PairRoster.TryGetCharacter(p.ActorNumber, out _)).ToList();
+        Photon.Realtime.Player[] players = PhotonNetwork.PlayerList.Where(p => !p.IsInactive).ToArray();
+        List<Photon.Realtime.Player> spawned = players.Where(p => PairRoster.TryGetCharacter(p.ActorNumber, out _)).ToList();
         // For example, a window opened at 100s gives up waiting at 130s.
         bool gaveUpWaiting = Time.unscaledTime - windowOpenedAt.Value >= SpawnWaitSeconds;
         if (spawned.Count < players.Length && !gaveUpWaiting)
@@ -343,7 +343,7 @@ internal sealed class PairingDirector : MonoBehaviourPunCallbacks
         formedOnThisIsland = true;
     }
 
-    static void FormPairs(Player[] players, List<Player> spawned)
+    static void FormPairs(Photon.Realtime.Player[] players, List<Photon.Realtime.Player> spawned)
     {
         // A Player who has not spawned is left out of this pass and listed as unpaired.
         List<PairCandidate> candidates = spawned

@@ -39,7 +39,7 @@ internal static class RoleSwap
             Character you = Character.localCharacter;
             return you != null
                    && PairRoster.TryGetPartner(you, out Character partner)
-                   && partner.photonView?.Owner is Player theirs
+                   && partner.photonView?.Owner is Photon.Realtime.Player theirs
                    && Asks(theirs, PairRoster.ActorOf(you), PhotonNetwork.Time);
         }
     }
@@ -163,8 +163,8 @@ internal static class RoleSwap
         double now = PhotonNetwork.Time;
         foreach (Core.Pair pair in PairRoster.Pairs)
         {
-            Player first = PhotonNetwork.CurrentRoom.GetPlayer(pair.Carrier);
-            Player second = PhotonNetwork.CurrentRoom.GetPlayer(pair.Rider);
+            Photon.Realtime.Player first = PhotonNetwork.CurrentRoom.GetPlayer(pair.Carrier);
+            Photon.Realtime.Player second = PhotonNetwork.CurrentRoom.GetPlayer(pair.Rider);
             // Both sides must agree: the Carrier's request names the Rider and the Rider's names
             // the Carrier.
             if (first == null || second == null || !Asks(first, pair.Rider, now) || !Asks(second, pair.Carrier, now))
@@ -188,12 +188,12 @@ internal static class RoleSwap
 
     // Whether a player's own properties ask to swap with this partner (a valid value from them,
     // not expired).
-    private static bool Asks(Player player, int partner, double now)
+    private static bool Asks(Photon.Realtime.Player player, int partner, double now)
     {
         return ReadRequest(player) is (int who, double at) && who == partner && ServerClock.IsRecent(now, at, RequestSeconds);
     }
 
-    private static (int partner, double at)? ReadRequest(Player player)
+    private static (int partner, double at)? ReadRequest(Photon.Realtime.Player player)
     {
         // Any other type, length or an invalid time counts as no request.
         if (player.CustomProperties.TryGetValue("BetterCoop.SwapRequest", out object value)
@@ -206,7 +206,7 @@ internal static class RoleSwap
 
     // A player's request changed: our own clears the mirrored request; the partner's tells us when
     // they offer a swap or withdraw their offer.
-    internal static void OnRequestChanged(Player player, Hashtable changed)
+    internal static void OnRequestChanged(Photon.Realtime.Player player, Hashtable changed)
     {
         if (!changed.ContainsKey("BetterCoop.SwapRequest"))
         {

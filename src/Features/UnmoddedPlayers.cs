@@ -52,7 +52,7 @@ sealed class UnmoddedPlayers : MonoBehaviourPunCallbacks
     /// <summary>
     /// Keeps both collections free of players who have gone.
     /// </summary>
-    public override void OnPlayerLeftRoom(Player otherPlayer)
+    public override void OnPlayerLeftRoom(Photon.Realtime.Player otherPlayer)
     {
         firstSeen.Remove(otherPlayer.ActorNumber);
         told.Remove(otherPlayer.ActorNumber);
@@ -106,7 +106,7 @@ sealed class UnmoddedPlayers : MonoBehaviourPunCallbacks
             }
         }
 
-        foreach (Player player in PhotonNetwork.PlayerListOthers)
+        foreach (Photon.Realtime.Player player in PhotonNetwork.PlayerListOthers)
         {
             int actor = player.ActorNumber;
             // A player without a character is not judged, and their clock restarts once they have

@@ -16,7 +16,7 @@ internal static class KnownPlayers {
     private static readonly Dictionary<int, string> Names = new Dictionary<int, string>();
 
     /// <summary>Keeps a player's announced identity and name.</summary>
-    public static void Remember(Player player) {
+    public static void Remember(Photon.Realtime.Player player) {
         if (player == null) {
             return;
         }
@@ -28,7 +28,7 @@ internal static class KnownPlayers {
         KeepName(player);
     }
 
-    private static void KeepName(Player player) {
+    private static void KeepName(Photon.Realtime.Player player) {
         string name = WireLimits.Name(player.NickName, string.Empty);
         // An empty name is never kept, so NameOf falls back for that player.
         if (name.Length > 0 && (Names.Count < MaxKept || Names.ContainsKey(player.ActorNumber))) {
@@ -37,10 +37,10 @@ internal static class KnownPlayers {
     }
 
     /// <summary>The id this player is known by.</summary>
-    public static string IdOf(Player player) => DevHooks.ScoutId(player);
+    public static string IdOf(Photon.Realtime.Player player) => DevHooks.ScoutId(player);
 
     /// <summary>This player's name as they announced it, falling back to their nickname.</summary>
-    public static string NameOf(Player player, int actor) {
+    public static string NameOf(Photon.Realtime.Player player, int actor) {
         if (player != null) {
             // Each lookup refreshes the kept name from the player's current nickname.
             KeepName(player);

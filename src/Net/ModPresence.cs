@@ -22,21 +22,21 @@ internal sealed class ModPresence : MonoBehaviourPunCallbacks {
     private static float nextSettingCheck;
 
     /// <summary>The mod version a player published, if it is a string of at most 32 characters.</summary>
-    public static string VersionOf(Player player) =>
+    public static string VersionOf(Photon.Realtime.Player player) =>
         player.CustomProperties.TryGetValue("BetterCoop.Version", out object value) &&
         value is string version && version.Length <= 32
             ? WireLimits.Name(version, string.Empty)
             : null;
 
     /// <summary>A player's published role preference; Random when nothing was published.</summary>
-    public static RolePreference RoleOf(Player player) =>
+    public static RolePreference RoleOf(Photon.Realtime.Player player) =>
         player.CustomProperties.TryGetValue("BetterCoop.Role", out object value) && value is byte role &&
         System.Enum.IsDefined(typeof(RolePreference), role)
             ? (RolePreference)role
             : RolePreference.Random;
 
     /// <summary>Whether a player published that they climb with the toggle input.</summary>
-    public static bool ClimbTogglesOf(Player player) {
+    public static bool ClimbTogglesOf(Photon.Realtime.Player player) {
         // Missing or not a bool reads as false.
         bool enabled = player.CustomProperties.TryGetValue("BetterCoop.ClimbToggle", out object value)
             && value is bool toggle && toggle;
@@ -47,7 +47,7 @@ internal sealed class ModPresence : MonoBehaviourPunCallbacks {
     /// The preference this mod pairs by, for one player: what they published, or Random
     /// when the run does not follow role preferences.
     /// </summary>
-    public static RolePreference PairingRoleOf(Player player) =>
+    public static RolePreference PairingRoleOf(Photon.Realtime.Player player) =>
         RunRules.FollowRolePreferences ? RoleOf(player) : RolePreference.Random;
 
     private void Start() {

@@ -13,12 +13,12 @@ internal static class RoomProtocol {
     public const int Current = 4;
 
     /// <summary>The protocol version a player is publishing on their own properties.</summary>
-    public static int? Of(Player player) => player.CustomProperties.TryGetValue("BetterCoop.Protocol", out var v) && v is int x ? x : (int?)null;
+    public static int? Of(Photon.Realtime.Player player) => player.CustomProperties.TryGetValue("BetterCoop.Protocol", out var v) && v is int x ? x : (int?)null;
 
     /// <summary>
     /// Whether this player publishes the current protocol.
     /// </summary>
-    public static bool Speaks(Player player) => Of(player) == Current;
+    public static bool Speaks(Photon.Realtime.Player player) => Of(player) == Current;
 
     /// <summary>
     /// The protocol version the room advertises, if any.

@@ -78,7 +78,7 @@ internal sealed class RoomWrites : MonoBehaviourPunCallbacks
         Run("RoomWrites.OnJoinedRoom", TrustIfLeading);
 
     /// <summary>Forgets our record when we lost the lead, and trusts the room's values when we hold it.</summary>
-    public override void OnMasterClientSwitched(Player newMasterClient) =>
+    public override void OnMasterClientSwitched(Photon.Realtime.Player newMasterClient) =>
         Run("RoomWrites.OnMasterClientSwitched", () =>
         {
             // A player who lost the lead drops its record; a later lead starts again from the

@@ -11,7 +11,7 @@ namespace BetterCoop.Net;
 internal static class RpcSender
 {
     /// <summary>The player the RPC being executed arrived from, or null when there is none.</summary>
-    internal static Player Current { get; private set; }
+    internal static Photon.Realtime.Player Current { get; private set; }
 
     private static MethodBase Target() =>
         AccessTools.Method(typeof(PhotonNetwork), "ExecuteRpc");
@@ -34,7 +34,7 @@ internal static class RpcSender
     /// Harmony binds sender by ExecuteRpc's parameter name; the outer sender is kept so a nested
     /// RPC hands it back.
     /// </summary>
-    private static void Prefix(Player sender, out Player __state)
+    private static void Prefix(Photon.Realtime.Player sender, out Photon.Realtime.Player __state)
     {
         __state = Current;
         Current = sender;
@@ -43,5 +43,5 @@ internal static class RpcSender
     /// <summary>
     /// A finalizer also runs when the RPC throws, so Current is restored either way.
     /// </summary>
-    private static void Finalizer(Player __state) => Current = __state;
+    private static void Finalizer(Photon.Realtime.Player __state) => Current = __state;
 }

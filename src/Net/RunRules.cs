@@ -266,7 +266,7 @@ internal sealed class RunRules : MonoBehaviourPunCallbacks
     }
 
     /// <summary>When the Troop Leader left, the new Troop Leader keeps the switches they trust in play as their own word.</summary>
-    public override void OnMasterClientSwitched(Player newMasterClient)
+    public override void OnMasterClientSwitched(Photon.Realtime.Player newMasterClient)
     {
         try
         {
