@@ -22,6 +22,7 @@ internal static class ForeignWrites {
         "BetterCoop.Protocol",
         "BetterCoop.Role",
         "BetterCoop.SwapRequest",
+        "BetterCoop.ClimbToggle",
     };
 
     private static double nextNote;
