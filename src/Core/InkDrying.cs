@@ -84,7 +84,7 @@ namespace BetterCoop.Core
             return Lerp(top, bottom, fy);
         }
 
-        private static float Hash(int x, int y, int seed)
+        internal static float Hash(int x, int y, int seed)
         {
             // The multiplications are meant to wrap. The low 24 bits convert to float exactly,
             // giving a value in [0,1].
