@@ -76,11 +76,11 @@ public class TextTableTests
         // Keys are the dotted lower-case literals, including those picked by ?: or a switch.
         var keys = Regex.Matches(code, @"""([a-z]+(?:\.[a-zA-Z]+)+)""").Select(m => m.Groups[1].Value).Distinct().ToList();
         Assert.True(keys.Count > 200);
-        Assert.Empty(keys.Where(key => table.Get(key, "en") == key));
+        Assert.DoesNotContain(keys, key => table.Get(key, "en") == key);
 
         // Every placeholder in the text is a name the code passes.
         var names = Regex.Matches(code, @"\(""(\w+)"",").Select(m => m.Groups[1].Value).ToHashSet();
-        Assert.Empty(keys.SelectMany(key => Regex.Matches(table.Get(key, "en"), @"\{(\w+)\}"))
-            .Select(m => m.Groups[1].Value).Where(name => !names.Contains(name)));
+        Assert.DoesNotContain(keys.SelectMany(key => Regex.Matches(table.Get(key, "en"), @"\{(\w+)\}"))
+            .Select(m => m.Groups[1].Value), name => !names.Contains(name));
     }
 }
