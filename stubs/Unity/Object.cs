@@ -403,6 +403,7 @@ namespace UnityEngine
             var rect = new RectTransform();
             rect.go = go;
             rect.TakeOver(this);
+            RectTransform.Changed(rect);
             go.components[0] = rect;
             destroyed = true;
             Scene.Live.Remove(this);
@@ -536,7 +537,11 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine is null) throw new ArgumentNullException(nameof(routine));
-            if (!isActiveAndEnabled) throw new InvalidOperationException($"Coroutine couldn't be started because the game object '{gameObject.name}' is inactive!");
+            if (destroyed || !gameObject.activeInHierarchy)
+            {
+                StandIn.Report(new InvalidOperationException($"Coroutine couldn't be started because the game object '{gameObject.name}' is inactive!"));
+                return null;
+            }
             var co = new Coroutine(this, routine);
             Scene.Coroutines.Add(co);
             co.Resume();
