@@ -132,6 +132,19 @@ namespace UnityEngine
             }
         }
 
+        public delegate void WillRenderCanvases();
+
+        /// <summary>Raised each frame after LateUpdate, where Unity lays out and draws its canvases (see StandIn.Step).</summary>
+        public static event WillRenderCanvases willRenderCanvases;
+
+        public static void ForceUpdateCanvases() => willRenderCanvases?.Invoke();
+
+        internal static void Render()
+        {
+            try { willRenderCanvases?.Invoke(); }
+            catch (System.Exception e) { StandIn.Report(e); }
+        }
+
         public static Material GetDefaultCanvasMaterial() => defaultMaterial == null ? defaultMaterial = new Material(Shader.Find("UI/Default")) { name = "Default UI Material" } : defaultMaterial;
 
         internal override void Woken() => Fit();

@@ -23,7 +23,8 @@ namespace UnityEngine
             Console.Error.WriteLine(e);
         }
 
-        /// <summary>Runs one frame of the given length: Start, Update, coroutines, LateUpdate, end of frame, then the deferred destroys.</summary>
+        /// <summary>Runs one frame of the given length: Start, Update, coroutines, LateUpdate, the deferred destroys,
+        /// Canvas.willRenderCanvases (where Unity renders), the end-of-frame coroutines, then what they destroyed.</summary>
         public static void Step(float seconds)
         {
             Time.Advance(seconds);
@@ -39,6 +40,7 @@ namespace UnityEngine
             Scene.Resume(Coroutine.Wait.Frame);
             Run("LateUpdate");
             Scene.DestroyDoomed();
+            Canvas.Render();
             Scene.Resume(Coroutine.Wait.EndOfFrame);
             Scene.DestroyDoomed();
         }
