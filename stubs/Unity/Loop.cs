@@ -212,8 +212,10 @@ namespace UnityEngine
                 if (!more)
                 {
                     stack.Pop();
-                    if (stack.Count == 0) Stop();
-                    continue;
+                    if (stack.Count > 0) continue;
+                    Stop();
+                    foreach (var waiting in Scene.Coroutines.Where(c => c.inner == this).ToList()) waiting.Resume();
+                    return;
                 }
                 inner = null;
                 until = 0;
