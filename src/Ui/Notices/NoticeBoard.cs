@@ -370,6 +370,16 @@ internal sealed class NoticeSlip : MonoBehaviour
 }
 
 /// <summary>
+/// How a slip's words are printed in.
+/// </summary>
+internal enum NoticePrinting
+{
+    Plain,
+    Teleprinter,
+    Ditto,
+}
+
+/// <summary>
 /// How each kind of notice looks: its paper, its inks, its decoration and how its
 /// words are printed.
 /// </summary>

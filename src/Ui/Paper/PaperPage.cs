@@ -484,7 +484,7 @@ internal abstract class PaperPage : UIPage, IHaveParentPage, INavigationPage
         panel.sizeDelta = new Vector2(PanelWidth, 0);
         panel.anchoredPosition = Vector2.zero;
         group = panel.gameObject.AddComponent<CanvasGroup>();
-        RectTransform sheet = PaperSheet.Add(panel, "Paper", (size, rough) =>
+        var sheet = PaperSheet.Add(panel, "Paper", (size, rough) =>
         {
             Vector2 inside = PaperSheet.Inside(size);
             return PaperDrawing.Svg(inside.x, inside.y, TitleHeight, FooterHeight, 7,

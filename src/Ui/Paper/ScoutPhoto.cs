@@ -1,5 +1,4 @@
 using BetterCoop.Core;
-using BetterCoop.Ui.Controls;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -34,7 +33,7 @@ namespace BetterCoop.Ui.Paper
             corner.localRotation = Quaternion.Euler(0, 0, Tilt(actor));
             // The print is drawn on the area itself, under its children. The picture is inset 5
             // all round, leaving a border.
-            VectorView.Add(corner, space => FormDrawing.Print(space.x, space.y));
+            VectorView.Add(corner, space => FormDrawing.Print(space.x, space.y), Color.clear);
 
             var picture = PaperList.NewRect("Picture", corner);
             picture.anchorMin = Vector2.zero;
@@ -48,7 +47,7 @@ namespace BetterCoop.Ui.Paper
             edge.anchorMin = Vector2.zero;
             edge.anchorMax = Vector2.one;
             edge.offsetMax = edge.offsetMin = Vector2.zero;
-            VectorView.Add(edge, space => FormDrawing.PhotoEdge(space.x, space.y));
+            VectorView.Add(edge, space => FormDrawing.PhotoEdge(space.x, space.y), Color.clear);
 
             if (mount == Mount.Clip)
             {
@@ -60,7 +59,7 @@ namespace BetterCoop.Ui.Paper
                 // clockwise on top of the photograph's tilt.
                 grip.anchoredPosition = new Vector2(24, -4);
                 grip.localRotation = Quaternion.Euler(0, 0, -7);
-                VectorView.Add(grip, space => FormDrawing.PaperClip(space.x, space.y));
+                VectorView.Add(grip, space => FormDrawing.PaperClip(space.x, space.y), Color.clear);
             }
 
             // The caption below the frame.
@@ -106,7 +105,7 @@ namespace BetterCoop.Ui.Paper
             corner.pivot = new Vector2(0.5f, 1 - overlap / (PhotoHeight + 2 * overlap));
             corner.anchoredPosition = Vector2.zero;
             corner.localRotation = Quaternion.Euler(0, 0, Tilt(actor));
-            VectorView.Add(corner, space => FormDrawing.PhotoCorners(space.x, space.y));
+            VectorView.Add(corner, space => FormDrawing.PhotoCorners(space.x, space.y), Color.clear);
         }
 
         /// The small turn a photograph lies at, up to 1.8 degrees either way;
