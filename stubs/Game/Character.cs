@@ -76,6 +76,12 @@ public class Character : MonoBehaviourPun
         RecalculateLookDirections();
     }
 
+    // The owner may be set after the body was added; by its first frame it is known.
+    private void Start()
+    {
+        if (IsLocal) localCharacter = this;
+    }
+
     private T Part<T>() where T : Component
     {
         var part = GetComponent<T>();
@@ -88,10 +94,12 @@ public class Character : MonoBehaviourPun
         if (localCharacter == this) localCharacter = null;
     }
 
-    // The local body reads its input, turns and walks each frame.
+    // A carried body rides on its carrier's back; the local body reads its input, turns and walks.
     private void Update()
     {
         data.fullyConscious = !data.dead && !data.passedOut && !data.fullyPassedOut;
+        if (data.isCarried && data.carrier != null)
+            transform.position = data.carrier.Center + Vector3.up * 0.2f - data.carrier.data.lookDirection * 0.3f;
         if (!IsLocal) return;
         input.Sample(CanDoInput());
         refs.items.DoSwitching();
@@ -280,7 +288,7 @@ public class CharacterCarrying : MonoBehaviour
 {
     public Character character;
 
-    /// <summary>The owner lets go of a body that woke up or of one it can no longer hold, and notices a carrier gone.</summary>
+    /// <summary>The owner lets go of a body that woke up or that it can no longer hold, and notices a carrier gone.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
@@ -288,7 +296,7 @@ public class CharacterCarrying : MonoBehaviour
         var data = character.data;
         if (data.isCarried && (data.carrier == null || data.carrier.data.dead)) CarrierGone();
         var carried = data.carriedPlayer;
-        if (carried != null && (data.dead || data.passedOut || carried.data.fullyConscious || character.input.dropWasPressed))
+        if (carried != null && (data.dead || data.passedOut || carried.data.fullyConscious))
             Drop(carried);
     }
 

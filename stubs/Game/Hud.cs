@@ -79,6 +79,7 @@ public class GUIManager : MonoBehaviour
             itemPromptSecondary = Child<TextMeshProUGUI>("ItemPromptSecondary");
             itemPromptScroll = Child<TextMeshProUGUI>("ItemPromptScroll");
         }
+        if (GetComponentInChildren<UI_UseItemProgress>(true) == null) Child<UI_UseItemProgress>("UseItemProgress");
         if (backpackWheel == null)
         {
             backpackWheel = Child<BackpackWheel>("BackpackWheel");
