@@ -4,10 +4,12 @@
 using System.Collections.Generic;
 using System.Linq;
 using ExitGames.Client.Photon;
-using Photon.Realtime;
 
 namespace Photon.Pun
 {
+    // Imported inside the namespace, so that Player is Photon's and not the game's global Player.
+    using Photon.Realtime;
+
     public static class StandIn
     {
         /// <summary>One thing sent to the other players: the event as they receive it, and to whom.</summary>

@@ -7,11 +7,13 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using ExitGames.Client.Photon;
-using Photon.Realtime;
 using UnityEngine;
 
 namespace Photon.Pun
 {
+    // Imported inside the namespace, so that Player is Photon's and not the game's global Player.
+    using Photon.Realtime;
+
     public enum RpcTarget
     {
         All,
