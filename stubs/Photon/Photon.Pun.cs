@@ -164,17 +164,26 @@ namespace Photon.Pun
                     continue;
                 found = true;
                 if (arguments.Length > parameters.Length) arguments[^1] = info;
-                try
-                {
-                    method.Invoke(behaviour, arguments);
-                }
-                catch (TargetInvocationException exception) when (exception.InnerException != null)
-                {
-                    ExceptionDispatchInfo.Capture(exception.InnerException).Throw();
-                }
+                Invoke(method, behaviour, arguments);
             }
             if (!found)
                 Console.WriteLine($"[Photon] No [PunRPC] {methodName} taking {parameters.Length} values on view {viewId}.");
+        }
+
+        /// <summary>
+        /// Runs the method, rethrowing what it throws as itself. Kept apart from ExecuteRpc, which
+        /// Harmony patches: its emitter does not take a try/catch block in the patched method.
+        /// </summary>
+        private static void Invoke(MethodInfo method, MonoBehaviour behaviour, object[] arguments)
+        {
+            try
+            {
+                method.Invoke(behaviour, arguments);
+            }
+            catch (TargetInvocationException exception)
+            {
+                ExceptionDispatchInfo.Capture(exception.InnerException ?? exception).Throw();
+            }
         }
 
         /// <summary>The arguments for the first [PunRPC] method of that name whose parameters fit, else null.</summary>
