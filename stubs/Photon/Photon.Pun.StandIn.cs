@@ -1,6 +1,7 @@
 // Stand-in-only API for the Photon stand-in (not part of PUN): what the host and the tests use to
 // join a room, play the other players' part and read what this client sent. The other players'
 // doings are built as the server's events and fed through LoadBalancingClient.OnEvent.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using ExitGames.Client.Photon;
@@ -23,16 +24,18 @@ namespace Photon.Pun
 
         /// <summary>
         /// Joins a room holding the players added so far (the lowest of them the master client)
-        /// or, with none, a new room this client leads. Then OnJoinedRoom runs.
+        /// or, with none, a new room this client leads. Then OnJoinedRoom runs. Without a user
+        /// id the local player gets a new one, as Photon hands out.
         /// </summary>
-        public static Room JoinRoom(string roomName = "StandIn", Hashtable roomProperties = null)
+        public static Room JoinRoom(string nickName = null, string userId = null, Hashtable roomProperties = null)
         {
             if (PhotonNetwork.InRoom) return PhotonNetwork.CurrentRoom;
             Room room = waiting ?? new Room();
             waiting = null;
-            room.Name = roomName;
             if (roomProperties != null) Room.Merge(room.CustomProperties, roomProperties);
             Player local = Client.LocalPlayer;
+            if (nickName != null) local.NickName = nickName;
+            local.UserId = userId ?? local.UserId ?? Guid.NewGuid().ToString();
             local.ActorNumber = NextActor(room);
             room.MasterClientId = room.Players.Count > 0 ? room.Players.Keys.Min() : local.ActorNumber;
             room.Players[local.ActorNumber] = local;
@@ -50,12 +53,23 @@ namespace Photon.Pun
             Client.Call<MonoBehaviourPunCallbacks>(target => target.OnLeftRoom());
         }
 
+        /// <summary>Leaves any room and forgets the players waiting, what was sent and the local player's properties.</summary>
+        public static void Reset()
+        {
+            Client.CurrentRoom = null;
+            Client.LocalPlayer.ActorNumber = -1;
+            Client.LocalPlayer.CustomProperties.Clear();
+            waiting = null;
+            Sent.Clear();
+        }
+
         /// <summary>
-        /// Another player joins (event 255) with the next actor number. Outside a room the player
-        /// waits in the room that JoinRoom joins.
+        /// Another player joins (event 255) with the next actor number and, without one given, a
+        /// new user id. Outside a room the player waits in the room that JoinRoom joins.
         /// </summary>
         public static Player AddPlayer(string nickName = null, string userId = null, Hashtable properties = null)
         {
+            userId ??= Guid.NewGuid().ToString();
             if (!PhotonNetwork.InRoom)
             {
                 waiting ??= new Room();
@@ -67,7 +81,7 @@ namespace Photon.Pun
             int actor = NextActor(PhotonNetwork.CurrentRoom);
             Hashtable joining = properties?.Copy() ?? new Hashtable();
             if (nickName != null) joining[WellKnownKeys.PlayerName] = nickName;
-            if (userId != null) joining[WellKnownKeys.UserId] = userId;
+            joining[WellKnownKeys.UserId] = userId;
             var join = new EventData { Code = EventCode.Join, Sender = actor };
             join[ParameterCode.PlayerProperties] = joining;
             Client.OnEvent(join);

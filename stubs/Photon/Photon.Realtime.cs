@@ -88,7 +88,6 @@ namespace Photon.Realtime
 
     public class RoomInfo
     {
-        public string Name { get; internal set; }
         public Hashtable CustomProperties { get; } = new Hashtable();
     }
 
