@@ -82,8 +82,6 @@ namespace Photon.Realtime
             Room.Merge(CustomProperties, propertiesToSet);
             return true;
         }
-
-        public override string ToString() => $"#{ActorNumber:00} '{NickName}'";
     }
 
     public class RoomInfo
