@@ -118,7 +118,11 @@ namespace Photon.Pun
         internal static void Rpc(PhotonView view, string methodName, object[] parameters, RaiseEventOptions others,
             bool toSelf)
         {
-            if (!InRoom) return;
+            if (!InRoom)
+            {
+                Console.WriteLine($"[Photon] RPC {methodName} not sent: not in a room.");
+                return;
+            }
             Hashtable rpcData = RpcData(view.ViewID, methodName, parameters);
             int self = LocalPlayer.ActorNumber;
             if (others != null)
