@@ -120,7 +120,11 @@ namespace Photon.Pun
         internal static void Rpc(PhotonView view, string methodName, object[] parameters, RaiseEventOptions others,
             bool toSelf)
         {
-            if (!InRoom) return;
+            if (!InRoom)
+            {
+                Console.WriteLine($"[Photon] RPC {methodName} not sent: not in a room.");
+                return;
+            }
             Hashtable rpcData = RpcData(view.ViewID, methodName, parameters);
             int self = LocalPlayer.ActorNumber;
             if (others != null)
@@ -166,17 +170,26 @@ namespace Photon.Pun
                     continue;
                 found = true;
                 if (arguments.Length > parameters.Length) arguments[^1] = info;
-                try
-                {
-                    method.Invoke(behaviour, arguments);
-                }
-                catch (TargetInvocationException exception) when (exception.InnerException != null)
-                {
-                    ExceptionDispatchInfo.Capture(exception.InnerException).Throw();
-                }
+                Invoke(method, behaviour, arguments);
             }
             if (!found)
                 Console.WriteLine($"[Photon] No [PunRPC] {methodName} taking {parameters.Length} values on view {viewId}.");
+        }
+
+        /// <summary>
+        /// Runs the method, rethrowing what it throws as itself. Kept apart from ExecuteRpc, which
+        /// Harmony patches: its emitter does not take a try/catch block in the patched method.
+        /// </summary>
+        private static void Invoke(MethodInfo method, MonoBehaviour behaviour, object[] arguments)
+        {
+            try
+            {
+                method.Invoke(behaviour, arguments);
+            }
+            catch (TargetInvocationException exception)
+            {
+                ExceptionDispatchInfo.Capture(exception.InnerException ?? exception).Throw();
+            }
         }
 
         /// <summary>The arguments for the first [PunRPC] method of that name whose parameters fit, else null.</summary>

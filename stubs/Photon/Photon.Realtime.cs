@@ -82,13 +82,10 @@ namespace Photon.Realtime
             Room.Merge(CustomProperties, propertiesToSet);
             return true;
         }
-
-        public override string ToString() => $"#{ActorNumber:00} '{NickName}'";
     }
 
     public class RoomInfo
     {
-        public string Name { get; internal set; }
         public Hashtable CustomProperties { get; } = new Hashtable();
     }
 
