@@ -44,7 +44,7 @@ public class TextTableTests
             Assert.Equal("Ann carries Bo.", TextTable.Fill(table.Get("notice.pairFormed", "en"),
                 ("rider", "Bo"), ("carrier", "Ann")));
             Assert.Equal("Minutes between timed shuffles, from 1 to 60. Used when you are the Troop Leader.",
-                TextTable.Fill(table.Get("config.timedShuffleInterval", "en"), ("min", 1), ("max", 60)));
+                BetterCoop.Ui.Strings.English("config.timedShuffleInterval", ("min", 1), ("max", 60)));
             // A filled value is not filled again, and a placeholder without a value stays.
             Assert.Equal("1.5 {rider} {y}", TextTable.Fill("{x} {name} {y}", ("x", 1.5), ("name", "{rider}"), ("rider", "Bo")));
             // postmark.date is a date pattern, applied in the invariant culture.
