@@ -123,6 +123,10 @@ public class PlayerConnectionLog : MonoBehaviour
     private void Awake()
     {
         if (text == null) text = gameObject.AddComponent<TextMeshProUGUI>();
+        // As the game's log comes: its text in the game's font, and the two chimes.
+        if (text.font == null) text.font = ScriptableObject.CreateInstance<TMP_FontAsset>();
+        if (sfxJoin == null) sfxJoin = ScriptableObject.CreateInstance<SFX_Instance>();
+        if (sfxLeave == null) sfxLeave = ScriptableObject.CreateInstance<SFX_Instance>();
     }
 
     public void AddMessage(string message)

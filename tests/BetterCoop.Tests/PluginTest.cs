@@ -45,6 +45,11 @@ public abstract class PluginTest : IDisposable
         GameHandler.IsOnIsland = false;
         MapHandler.CurrentSegmentNumber = Segment.Beach;
         Character.localCharacter = null;
+        AccessTools.Field(typeof(Ui.Notices.NoticeBoard), "font").SetValue(null, null);
+        ((System.Collections.IDictionary)AccessTools.Field(typeof(Core.NoticeGate), "last").GetValue(AccessTools.Field(typeof(Ui.CoopNotice), "Gate").GetValue(null))!).Clear();
+        ((System.Collections.IDictionary)AccessTools.Field(typeof(Core.SourceGate), "gates").GetValue(AccessTools.Field(typeof(Ui.CoopNotice), "FromPlayers").GetValue(null))!).Clear();
+        AccessTools.Field(typeof(Features.PairLetters), "followedId").SetValue(null, 0);
+        GameHandler.GetService<PersistentPlayerDataService>().PersistentPlayerDatas.Clear();
         Console.SetOut(console);
         Directory.Delete(ConfigFolder, true);
     }
