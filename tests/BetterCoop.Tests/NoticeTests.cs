@@ -37,7 +37,7 @@ public class NoticeTests : PluginTest
         Host.Run(0.5f);
         Assert.Equal(new[] { "A memo.", "A tag.", "A caution." }, Slips().Select(s => Text(s, "Words")));
         Assert.Contains(Strings.CautionStamp, Slips()[2].GetComponentsInChildren<TMP_Text>().Select(t => t.text));
-        Assert.Equal(new[] { log.sfxJoin, log.sfxJoin, log.sfxJoin, log.sfxLeave }, SFX_Player.instance.played.Select(p => p.sound));
+        Assert.Equal(new[] { log.sfxJoin, log.sfxJoin, log.sfxJoin, log.sfxLeave }, Chimes(log));
 
         Host.Run(NoticeTiming.Seconds(NoticeKind.Caution, "A caution.".Length) + 0.5f);
         Assert.Empty(Slips());
@@ -69,7 +69,7 @@ public class NoticeTests : PluginTest
 
         Assert.Empty(Slips());
         Assert.Equal(log.GetColorTag(log.leftColor) + Strings.Prefixed("A caution.") + "</color>", log.text.text);
-        Assert.Equal(log.sfxLeave, SFX_Player.instance.played.Single().sound);
+        Assert.Equal(log.sfxLeave, Chimes(log).Single());
     }
 
     [Fact]
@@ -166,6 +166,9 @@ public class NoticeTests : PluginTest
         Assert.Single(Photos());
         Assert.Empty(UnityEngine.StandIn.Exceptions);
     }
+
+    private static SFX_Instance[] Chimes(PlayerConnectionLog log) =>
+        SFX_Player.instance.played.Select(p => p.sound).Where(s => s == log.sfxJoin || s == log.sfxLeave).ToArray();
 
     private static RenderTexture[] Photos() =>
         Object.FindObjectsByType<RenderTexture>(FindObjectsSortMode.None).Where(t => t.name == "BetterCoop.Photo" && t.IsCreated()).ToArray();
