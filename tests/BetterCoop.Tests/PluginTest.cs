@@ -45,6 +45,8 @@ public abstract class PluginTest : IDisposable
         GameHandler.IsOnIsland = false;
         MapHandler.CurrentSegmentNumber = Segment.Beach;
         Character.localCharacter = null;
+        foreach (var field in new[] { typeof(Net.ModPresence), typeof(Net.RunRules), typeof(Net.RoomWrites), typeof(Net.ForeignWrites) }
+            .SelectMany(t => t.GetFields(AccessTools.all & ~System.Reflection.BindingFlags.Instance)).Where(f => !f.IsInitOnly && !f.IsLiteral)) field.SetValue(null, null);
         Console.SetOut(console);
         Directory.Delete(ConfigFolder, true);
     }
