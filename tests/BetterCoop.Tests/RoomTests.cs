@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Text.RegularExpressions;
 using BetterCoop.Core;
 using BetterCoop.Net;
@@ -117,15 +116,15 @@ public class RoomTests : PluginTest
         Assert.True(RunRules.AllowOddPlayerCount);
         Assert.False(RunRules.CampfireShuffle);
 
+        string told = Strings.RulesChanged(string.Join(", ", Strings.RuleTurnedOff(Strings.RuleAllowOddPlayerCount),
+            Strings.RuleTurnedOn(Strings.RuleName(RunRule.CarryWeight)),
+            Strings.RuleSetTo(Strings.RuleTimedShuffleInterval, Strings.Minutes(3))));
+
         Photon.Pun.StandIn.ReceiveProperties(1, 0, new Hashtable { ["BetterCoop.Rules"] = carryWeight | 3 << 16 });
         Host.Run(1f);
-        Assert.DoesNotContain("Rules changed", Log, System.StringComparison.OrdinalIgnoreCase);
+        Assert.Equal(0, Notices(told));
         Host.Run(2f);
-
-        string changes = string.Join(", ", Strings.RuleTurnedOff(Strings.RuleAllowOddPlayerCount),
-            Strings.RuleTurnedOn(Strings.RuleName(RunRule.CarryWeight)),
-            Strings.RuleSetTo(Strings.RuleTimedShuffleInterval, Strings.Minutes(3)));
-        Assert.Equal(1, Notices(Strings.RulesChanged(changes)));
+        Assert.Equal(1, Notices(told));
         Assert.True(RunRules.CarryWeight);
         Assert.False(CoopConfig.CarryWeight.Value);
     }
