@@ -50,6 +50,8 @@ public abstract class PluginTest : IDisposable
         ((System.Collections.IDictionary)AccessTools.Field(typeof(Core.SourceGate), "gates").GetValue(AccessTools.Field(typeof(Ui.CoopNotice), "FromPlayers").GetValue(null))!).Clear();
         AccessTools.Field(typeof(Features.PairLetters), "followedId").SetValue(null, 0);
         GameHandler.GetService<PersistentPlayerDataService>().PersistentPlayerDatas.Clear();
+        foreach (var field in new[] { typeof(Net.ModPresence), typeof(Net.RunRules), typeof(Net.RoomWrites), typeof(Net.ForeignWrites) }
+            .SelectMany(t => t.GetFields(AccessTools.all & ~System.Reflection.BindingFlags.Instance)).Where(f => !f.IsInitOnly && !f.IsLiteral)) field.SetValue(null, null);
         Console.SetOut(console);
         Directory.Delete(ConfigFolder, true);
     }
