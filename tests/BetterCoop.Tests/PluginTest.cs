@@ -45,6 +45,8 @@ public abstract class PluginTest : IDisposable
         GameHandler.IsOnIsland = false;
         MapHandler.CurrentSegmentNumber = Segment.Beach;
         Character.localCharacter = null;
+        Traverse.Create(typeof(BetterCoop.Ui.CoopNotice)).Field("Gate").Field("last").Method("Clear").GetValue();
+        Traverse.Create(typeof(BetterCoop.Features.CarryRecords)).Field("sharedPairs").SetValue(string.Empty);
         Console.SetOut(console);
         Directory.Delete(ConfigFolder, true);
     }
