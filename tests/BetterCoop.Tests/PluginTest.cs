@@ -52,6 +52,7 @@ public abstract class PluginTest : IDisposable
         GameHandler.GetService<PersistentPlayerDataService>().PersistentPlayerDatas.Clear();
         foreach (var field in new[] { typeof(Net.ModPresence), typeof(Net.RunRules), typeof(Net.RoomWrites), typeof(Net.ForeignWrites) }
             .SelectMany(t => t.GetFields(AccessTools.all & ~System.Reflection.BindingFlags.Instance)).Where(f => !f.IsInitOnly && !f.IsLiteral)) field.SetValue(null, null);
+        AccessTools.Field(typeof(Features.CarryRecords), "sharedPairs").SetValue(null, string.Empty);
         Console.SetOut(console);
         Directory.Delete(ConfigFolder, true);
     }
