@@ -45,6 +45,9 @@ public abstract class PluginTest : IDisposable
         GameHandler.IsOnIsland = false;
         MapHandler.CurrentSegmentNumber = Segment.Beach;
         Character.localCharacter = null;
+        Traverse.Create(typeof(BetterCoop.Ui.CoopNotice)).Field("Gate").Field("last").Method("Clear").GetValue();
+        Traverse.Create(typeof(BetterCoop.Ui.Notices.NoticeBoard)).Field("font").SetValue(null);
+        Traverse.Create(typeof(BetterCoop.Features.Seats)).Field("frame").SetValue(-1);
         Console.SetOut(console);
         Directory.Delete(ConfigFolder, true);
     }
