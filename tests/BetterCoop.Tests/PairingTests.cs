@@ -37,6 +37,23 @@ public class PairingTests : PluginTest
     }
 
     [Fact]
+    public void A_scout_who_does_not_lead_reads_the_pairs_the_leader_writes()
+    {
+        Start();
+        Host.SpawnCharacters();
+        Photon.Pun.StandIn.SwitchMaster(2);
+        GameHandler.IsOnIsland = true;
+        Photon.Pun.StandIn.ReceiveProperties(2, 0, new Hashtable
+        {
+            ["BetterCoop.Pairs"] = new PairingResult([new Pair(2, 1), new Pair(3, 4)], [], []).Encode(),
+        });
+        Host.Run(1f);
+
+        Assert.Equal(PairRole.Rider, PairRoster.RoleOf(Character.localCharacter));
+        Assert.Contains(Strings.PairFormed("Scout 3", "Scout 4"), Log);
+    }
+
+    [Fact]
     public void A_scout_who_never_lands_is_waited_for_30_seconds_then_left_unpaired()
     {
         var kiosk = Start();
