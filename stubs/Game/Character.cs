@@ -303,7 +303,9 @@ public class CharacterCarrying : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartCarry(Character target)
     {
-        if (target == null || target == character || character.data.carriedPlayer != null || target.data.isCarried) return;
+        // A link that only one side still holds is carried again.
+        if (target == null || target == character || character.data.carriedPlayer != null && character.data.carriedPlayer != target
+            || target.data.isCarried) return;
         character.photonView.RPC("RPCA_StartCarry", RpcTarget.All, target.photonView);
     }
 
@@ -388,7 +390,9 @@ public class CharacterAfflictions : MonoBehaviour
         var inventory = character.player;
         var filled = inventory.itemSlots.Count(slot => !slot.IsEmpty()) + (inventory.backpackSlot.IsEmpty() ? 0 : 1);
         var weight = filled * SlotWeight + (character.data.carriedPlayer != null ? BodyWeight : 0f);
-        if (!Mathf.Approximately(weight, GetCurrentStatus(STATUSTYPE.Weight))) SetStatus(STATUSTYPE.Weight, weight);
+        var before = GetCurrentStatus(STATUSTYPE.Weight);
+        SetStatus(STATUSTYPE.Weight, weight, false);
+        if (!Mathf.Approximately(before, GetCurrentStatus(STATUSTYPE.Weight))) PushStatuses();
     }
 
     public void ClearAllStatus(bool excludeWeight, bool pushStatuses)

@@ -300,6 +300,9 @@ public class CharacterItems : MonoBehaviourPun
             character.data.currentItem = null;
         }
         currentSelectedSlot = slotID;
+        // The back holds one thing: taking the back slot puts down the body carried there.
+        if (slotID.IsSome && slotID.Value == BackSlot && character.data.carriedPlayer != null)
+            character.refs.carriying.Drop(character.data.carriedPlayer);
         var slot = slotID.IsSome ? character.player.GetItemSlot(slotID.Value) : null;
         if (slot == null || slot.IsEmpty()) return;
         var held = Instantiate(slot.prefab);

@@ -45,6 +45,13 @@ public abstract class PluginTest : IDisposable
         GameHandler.IsOnIsland = false;
         MapHandler.CurrentSegmentNumber = Segment.Beach;
         Character.localCharacter = null;
+        foreach (var field in new[] { typeof(Features.RoleSwap), typeof(Features.RescueCarry), typeof(Features.CarryLockPatches), typeof(Features.SharedLife) }
+            .SelectMany(t => t.GetFields(AccessTools.all & ~System.Reflection.BindingFlags.Instance)).Where(f => !f.IsInitOnly && !f.IsLiteral)) field.SetValue(null, null);
+        typeof(BetterCoop.Net.RunRules).GetField("nextPublish", AccessTools.all)!.SetValue(null, 0f);
+        AccessTools.Field(typeof(Features.SharedLife), "riderRevivedAt").SetValue(null, float.NegativeInfinity);
+        ((System.Collections.IDictionary)AccessTools.Field(typeof(Features.TroopLeaderRevive), "Relayed").GetValue(null)!).Clear();
+        ((System.Collections.IDictionary)AccessTools.Field(typeof(Core.NoticeGate), "last").GetValue(AccessTools.Field(typeof(Ui.CoopNotice), "Gate").GetValue(null))!).Clear();
+        ((System.Collections.IDictionary)AccessTools.Field(typeof(Core.SourceGate), "gates").GetValue(AccessTools.Field(typeof(Ui.CoopNotice), "FromPlayers").GetValue(null))!).Clear();
         Console.SetOut(console);
         Directory.Delete(ConfigFolder, true);
     }
