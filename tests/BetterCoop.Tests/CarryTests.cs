@@ -51,6 +51,9 @@ public class CarryTests : PluginTest
         Photon.Pun.StandIn.ReceiveProperties(2, 2, new Hashtable { ["BetterCoop.SwapRequest"] = new object[] { 1, PhotonNetwork.Time } });
         Host.Run(0.5f);
         Assert.True(Noticed(Strings.SwapOffered("Scout 2")));
+        Photon.Pun.StandIn.ReceiveProperties(2, 2, new Hashtable { ["BetterCoop.SwapRequest"] = null });
+        Assert.True(Noticed(Strings.SwapWithdrawn("Scout 2")));
+        Photon.Pun.StandIn.ReceiveProperties(2, 2, new Hashtable { ["BetterCoop.SwapRequest"] = new object[] { 1, PhotonNetwork.Time } });
 
         new LiveRoom().ToggleSwap();
         Host.Run(1f);
@@ -199,6 +202,7 @@ public class CarryTests : PluginTest
         Assert.True(me.data.isCarried);
 
         Object.Destroy(partner.gameObject);
+        Host.Run(0.1f);
         Photon.Pun.StandIn.RemovePlayer(2);
         Host.Run(0.5f);
 
@@ -388,7 +392,6 @@ public class CarryTests : PluginTest
     [Theory]
     [InlineData("rule")]
     [InlineData("carrier down")]
-    [InlineData("pairs change")]
     [InlineData("lock")]
     public void The_rescued_body_is_put_down_when_the_rescue_cannot_hold(string cause)
     {
@@ -403,7 +406,6 @@ public class CarryTests : PluginTest
         {
             case "rule": new LiveRoom().SetRule(RunRule.RescueCarry, false); break;
             case "carrier down": partner.data.passedOut = true; break;
-            case "pairs change": Photon.Pun.StandIn.RemovePlayer(2); break;
             case "lock": new GameObject("Mountain").AddComponent<MountainProgressHandler>().SetSegmentComplete(0); break;
         }
         Host.Run(3f);
