@@ -50,10 +50,13 @@ public abstract class PluginTest : IDisposable
         ((System.Collections.IDictionary)AccessTools.Field(typeof(Core.SourceGate), "gates").GetValue(AccessTools.Field(typeof(Ui.CoopNotice), "FromPlayers").GetValue(null))!).Clear();
         AccessTools.Field(typeof(Features.PairLetters), "followedId").SetValue(null, 0);
         GameHandler.GetService<PersistentPlayerDataService>().PersistentPlayerDatas.Clear();
-        foreach (var field in new[] { typeof(Net.ModPresence), typeof(Net.RunRules), typeof(Net.RoomWrites), typeof(Net.ForeignWrites) }
+        foreach (var field in new[] { typeof(Net.ModPresence), typeof(Net.RunRules), typeof(Net.RoomWrites), typeof(Net.ForeignWrites),
+            typeof(Features.RoleSwap), typeof(Features.RescueCarry), typeof(Features.CarryLockPatches), typeof(Features.SharedLife) }
             .SelectMany(t => t.GetFields(AccessTools.all & ~System.Reflection.BindingFlags.Instance)).Where(f => !f.IsInitOnly && !f.IsLiteral)) field.SetValue(null, null);
         AccessTools.Field(typeof(Features.CarryRecords), "sharedPairs").SetValue(null, string.Empty);
         AccessTools.Field(typeof(Features.Seats), "frame").SetValue(null, -1);
+        AccessTools.Field(typeof(Features.SharedLife), "riderRevivedAt").SetValue(null, float.NegativeInfinity);
+        ((System.Collections.IDictionary)AccessTools.Field(typeof(Features.TroopLeaderRevive), "Relayed").GetValue(null)!).Clear();
         Console.SetOut(console);
         Directory.Delete(ConfigFolder, true);
     }
