@@ -45,6 +45,10 @@ public abstract class PluginTest : IDisposable
         GameHandler.IsOnIsland = false;
         MapHandler.CurrentSegmentNumber = Segment.Beach;
         Character.localCharacter = null;
+        typeof(BetterCoop.Features.PairShuffle).GetField("nextLatePairingCheck", AccessTools.all)!.SetValue(null, 0f);
+        ((BetterCoop.Core.ArrivalClock)typeof(BetterCoop.Features.PairShuffle).GetField("Arrivals", AccessTools.all)!.GetValue(null)!).Clear();
+        typeof(BetterCoop.Features.PairLetters).GetField("followedId", AccessTools.all)!.SetValue(null, 0);
+        typeof(BetterCoop.Net.RunRules).GetField("nextPublish", AccessTools.all)!.SetValue(null, 0f);
         Console.SetOut(console);
         Directory.Delete(ConfigFolder, true);
     }
