@@ -161,22 +161,25 @@ public class PairChangeTests : PluginTest
     }
 
     [Fact]
-    public void Countdown_letter_counts_down_arrives_and_closes_and_a_call_off_stays()
+    public void Pair_letter_previews_the_partner_counts_down_arrives_and_closes_and_a_call_off_stays()
     {
         OnIsland();
         Object.FindAnyObjectByType<PlayerConnectionLog>().text.font = ScriptableObject.CreateInstance<TMPro.TMP_FontAsset>();
         string[] Letter() => Object.FindAnyObjectByType<BetterCoop.Ui.Notices.PairLetter>() is { Showing: true } letter
             ? letter.GetComponentsInChildren<TMPro.TMP_Text>(true).Select(t => t.text).ToArray() : [];
 
-        Campfire();
+        var mine = PairRoster.Pairs.Single(p => p.Contains(1));
+        var room = new LiveRoom();
+        room.Arrange(PairRoster.Pairs.Select(p => p == mine ? new Pair(p.Rider, p.Carrier) : p).ToList());
         Host.Run(0.2f);
-        Assert.Contains("3", Letter());
+        Assert.Contains(Strings.LetterSoon(PairChangeForMe.Swaps, 3), Letter());
+        Assert.Contains($"Scout {mine.PartnerOf(1)}", Letter());
         Host.Run(3f);
         Assert.Contains(Strings.LetterArrived, Letter());
+        Assert.Contains(Strings.LetterDoneFor(PairChangeForMe.Swaps), Letter());
         Host.Run(3.5f);
         Assert.Empty(Letter());
 
-        var room = new LiveRoom();
         room.Shuffle();
         Host.Run(1f);
         room.CallOffShuffle();
@@ -234,7 +237,7 @@ public class PairChangeTests : PluginTest
         me.refs.items.EquipSlot(Optionable<byte>.Some(0));
         var empty = IBinarySerializable.ToManagedArray(new InventorySyncData(new[] { new ItemSlot(0), new ItemSlot(1), new ItemSlot(2) },
             new BackpackSlot(CharacterItems.BackSlot), new ItemSlot(Player.TempSlot)));
-        Photon.Pun.StandIn.ReceiveRpc(2, me.player.view.ViewID, "SyncInventoryRPC", empty, true);
+        me.player.view.RPC("SyncInventoryRPC", RpcTarget.All, empty, true);
         Assert.Null(me.data.currentItem);
     }
 

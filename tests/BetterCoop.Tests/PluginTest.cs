@@ -49,6 +49,7 @@ public abstract class PluginTest : IDisposable
         ((BetterCoop.Core.ArrivalClock)typeof(BetterCoop.Features.PairShuffle).GetField("Arrivals", AccessTools.all)!.GetValue(null)!).Clear();
         typeof(BetterCoop.Features.PairLetters).GetField("followedId", AccessTools.all)!.SetValue(null, 0);
         typeof(BetterCoop.Net.RunRules).GetField("nextPublish", AccessTools.all)!.SetValue(null, 0f);
+        ((System.Collections.IDictionary)AccessTools.Field(typeof(BetterCoop.Core.OrderPace), "last").GetValue(AccessTools.Field(typeof(BetterCoop.Features.LiveRoom), "Pace").GetValue(null))!).Clear();
         Console.SetOut(console);
         Directory.Delete(ConfigFolder, true);
     }
