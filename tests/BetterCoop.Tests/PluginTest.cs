@@ -57,6 +57,9 @@ public abstract class PluginTest : IDisposable
         AccessTools.Field(typeof(Features.Seats), "frame").SetValue(null, -1);
         AccessTools.Field(typeof(Features.SharedLife), "riderRevivedAt").SetValue(null, float.NegativeInfinity);
         ((System.Collections.IDictionary)AccessTools.Field(typeof(Features.TroopLeaderRevive), "Relayed").GetValue(null)!).Clear();
+        AccessTools.Field(typeof(Features.PairShuffle), "nextLatePairingCheck").SetValue(null, 0f);
+        ((Core.ArrivalClock)AccessTools.Field(typeof(Features.PairShuffle), "Arrivals").GetValue(null)!).Clear();
+        ((System.Collections.IDictionary)AccessTools.Field(typeof(Core.OrderPace), "last").GetValue(AccessTools.Field(typeof(Features.LiveRoom), "Pace").GetValue(null))!).Clear();
         Console.SetOut(console);
         Directory.Delete(ConfigFolder, true);
     }
