@@ -45,6 +45,7 @@ public abstract class PluginTest : IDisposable
         GameHandler.IsOnIsland = false;
         MapHandler.CurrentSegmentNumber = Segment.Beach;
         Character.localCharacter = null;
+        Zorro.ControllerSupport.InputHandler.CurrentScheme = Zorro.ControllerSupport.InputScheme.KeyboardMouse;
         Console.SetOut(console);
         Directory.Delete(ConfigFolder, true);
     }
