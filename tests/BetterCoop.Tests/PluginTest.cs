@@ -46,6 +46,12 @@ public abstract class PluginTest : IDisposable
         MapHandler.CurrentSegmentNumber = Segment.Beach;
         Character.localCharacter = null;
         Zorro.ControllerSupport.InputHandler.CurrentScheme = Zorro.ControllerSupport.InputScheme.KeyboardMouse;
+        typeof(Features.RoleSwap).GetField("nextToggle", AccessTools.all)!.SetValue(null, 0f);
+        typeof(Net.RunRules).GetField("nextPublish", AccessTools.all)!.SetValue(null, 0f);
+        typeof(Ui.Paper.ScoutmasterHand).GetField("taken", AccessTools.all)!.SetValue(null, false);
+        // The notice and order gates remember times of a clock that starts again at zero.
+        foreach (var gate in new[] { typeof(Ui.CoopNotice).GetField("Gate", AccessTools.all), typeof(Ui.CoopNotice).GetField("FromPlayers", AccessTools.all), typeof(Features.LiveRoom).GetField("Pace", AccessTools.all) }.Select(f => f!.GetValue(null)!))
+            foreach (var times in gate.GetType().GetFields(AccessTools.all)) (times.GetValue(gate) as System.Collections.IDictionary)?.Clear();
         Console.SetOut(console);
         Directory.Delete(ConfigFolder, true);
     }

@@ -32,7 +32,7 @@ public class RosterPageTests : PluginTest
         Assert.NotEqual(0f, panel.anchoredPosition.y);
         Host.Run(1f);
 
-        Assert.Same(page, menu.GetComponentInParent<PauseMenuHandler>().currentPage);
+        Assert.Same(page, Handler(menu).currentPage);
         Assert.Equal(0f, panel.anchoredPosition.y);
         Assert.Empty(page.GetComponentsInChildren<PauseMenuRebindButton>(true));
         var head = Texts(panel.Find("Title"));
@@ -48,10 +48,9 @@ public class RosterPageTests : PluginTest
         Host.SpawnCharacters();
         var menu = PauseMenu();
         var page = Open(menu);
-        var pages = menu.GetComponentInParent<PauseMenuHandler>();
 
         Press(page.GetComponentsInChildren<Button>().Single(b => b.name == "Back"));
-        Assert.Same(menu, pages.currentPage);
+        Assert.Same(menu, Handler(menu).currentPage);
         Assert.False(page.GetComponentInChildren<CanvasGroup>().interactable);
         Host.Run(0.5f);
         Assert.False(page.gameObject.activeSelf);
@@ -59,7 +58,7 @@ public class RosterPageTests : PluginTest
         Press(RosterButton(menu));
         Host.Run(1f);
         Pause();
-        Assert.Same(menu, pages.currentPage);
+        Assert.Same(menu, Handler(menu).currentPage);
         Host.Run(0.5f);
         Assert.False(page.gameObject.activeSelf);
     }
@@ -77,11 +76,11 @@ public class RosterPageTests : PluginTest
 
         var question = page.transform.Find("BetterCoop.Question");
         Assert.StartsWith(Strings.DiscardDraft, question.GetComponentInChildren<TMP_Text>().text);
-        Assert.Same(page, menu.GetComponentInParent<PauseMenuHandler>().currentPage);
+        Assert.Same(page, Handler(menu).currentPage);
         Press(question.GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<TMP_Text>().text == Strings.StampDiscard));
         Host.Run(0.2f);
 
-        Assert.Same(menu, menu.GetComponentInParent<PauseMenuHandler>().currentPage);
+        Assert.Same(menu, Handler(menu).currentPage);
         Assert.NotNull(Object.FindAnyObjectByType<PaperWad>());
         Host.Run(3f);
         Assert.Null(Object.FindAnyObjectByType<PaperWad>());
@@ -177,8 +176,8 @@ public class RosterPageTests : PluginTest
         Assert.Equal(4, page.GetComponentsInChildren<SlotControl>().Count(s => s.View.Slot.Kind == SlotKind.Unpaired && Texts(s.transform).Any(t => t.StartsWith("Scout"))));
 
         Drag(page, "Scout 1", Seat(page, SlotKind.Carrier, 0));
-        Press(SeatOf(page, "Scout 2"));
-        Press(Seat(page, SlotKind.Rider, 0));
+        Submit(SeatOf(page, "Scout 2"));
+        Submit(Seat(page, SlotKind.Rider, 0));
         Zorro.ControllerSupport.InputHandler.CurrentScheme = Zorro.ControllerSupport.InputScheme.Gamepad;
         Submit(SeatOf(page, "Scout 3"));
         Submit(Seat(page, SlotKind.Carrier, 1));
@@ -198,6 +197,25 @@ public class RosterPageTests : PluginTest
     }
 
     [Fact]
+    public void Once_formed_the_leaders_board_hands_a_new_arrangement_in()
+    {
+        var kiosk = Start();
+        var page = Open(PauseMenu());
+        Board(kiosk);
+        Host.Run(1f);
+        var (first, second) = (PairRoster.Pairs[0], PairRoster.Pairs[1]);
+        Assert.Contains(Texts(page.transform), t => t.EndsWith(Strings.MenuPairs));
+
+        Drag(page, "Scout " + first.Rider, Seat(page, SlotKind.Rider, 1));
+        Press(Control(page, Strings.MenuAssign));
+        Host.Run(8f);
+
+        Assert.Equal(new[] { (first.Carrier, second.Rider), (second.Carrier, first.Rider) }.OrderBy(p => p),
+            PairRoster.Pairs.Select(p => (p.Carrier, p.Rider)).OrderBy(p => p));
+        Assert.Empty(UnityEngine.StandIn.Exceptions);
+    }
+
+    [Fact]
     public void Start_over_puts_the_board_back()
     {
         Start();
@@ -211,7 +229,157 @@ public class RosterPageTests : PluginTest
         Assert.All(new[] { "Scout 3", "Scout 4" }, name => Assert.Equal(SlotKind.Unpaired, SeatOf(page, name).View.Slot.Kind));
     }
 
-    private static PauseMenuHandler Handler(PauseMenuMainPage menu) => menu.GetComponentInParent<PauseMenuHandler>();
+    [Fact]
+    public void Other_players_read_the_leaders_plan_on_a_board_they_cannot_change()
+    {
+        JoinBehindLeader();
+        Photon.Pun.StandIn.ReceiveProperties(1, 0, new Hashtable { ["BetterCoop.Plan"] = new[] { 3, 2, 1, 4 } });
+        var page = Open(PauseMenu());
+
+        Assert.Empty(page.GetComponentsInChildren<SlotControl>());
+        Assert.Null(Row(page, Strings.MenuAssign));
+        var board = Texts(page.transform.Find("BetterCoop.Panel/Viewport/Content/BetterCoop.Board"));
+        Assert.Equal(new[] { "Scout 2", "Scout 1" }, board.Where(t => t.StartsWith("Scout")).Take(2));
+        Assert.Empty(UnityEngine.StandIn.Exceptions);
+    }
+
+    [Fact]
+    public void In_the_airport_the_leaders_draft_starts_from_last_runs_pairs()
+    {
+        System.IO.File.WriteAllText(System.IO.Path.Combine(ConfigFolder, "in.welnolio.bettercoop.last-pairs.txt"),
+            LastRunPairs.Encode(new[] { ("scout-4", "scout-1"), ("scout-2", "scout-3") }));
+        Start();
+        var page = Open(PauseMenu());
+
+        Assert.Contains(Strings.MenuPlanFromLastRun, Texts(page.transform));
+        Assert.Equal(SlotKind.Carrier, SeatOf(page, "Scout 4").View.Slot.Kind);
+        Assert.Equal(SlotKind.Rider, SeatOf(page, "Scout 1").View.Slot.Kind);
+        Press(Control(page, Strings.MenuAssign));
+        Host.Run(4f);
+        Assert.Equal(new[] { (4, 1), (2, 3) }, PairPlans.Read().Select(p => (p.Carrier, p.Rider)));
+    }
+
+    [Fact]
+    public void Before_the_island_the_leaders_shuffle_stamp_draws_a_plan_onto_the_board()
+    {
+        Start();
+        var page = Open(PauseMenu());
+        Assert.Equal(Strings.MenuShufflePlanLabel, Texts(Row(page, Strings.MenuShufflePlanLabel))[0]);
+
+        Press(Control(page, Strings.MenuShufflePlanLabel));
+        Assert.Contains(Strings.StampReally, Texts(Row(page, Strings.MenuShufflePlanLabel)));
+        Press(Control(page, Strings.MenuShufflePlanLabel));
+
+        Assert.Equal(4, page.GetComponentsInChildren<SlotControl>().Count(s => s.View.Slot.Kind != SlotKind.Unpaired && Texts(s.transform).Any(t => t.StartsWith("Scout"))));
+        Assert.Contains(Strings.MenuDraft, Texts(page.transform));
+    }
+
+    [Fact]
+    public void On_the_island_the_leaders_stamps_shuffle_call_off_and_recover_and_tell_how_it_went()
+    {
+        var kiosk = Start();
+        var page = Open(PauseMenu());
+        RunRules.Entry(RunRule.TimedShuffle).Value = true;
+        Board(kiosk);
+        Host.Run(1f);
+        Assert.Matches(@"^\d+:\d\d$", Texts(Row(page, Strings.MenuCallOffLabel))[1]);
+
+        Press(Control(page, Strings.MenuCallOffLabel));
+        Press(Control(page, Strings.MenuCallOffLabel));
+        Assert.Contains("[Notice] " + Strings.ShuffleCalledOffUntil(Strings.Clock(600)), Log);
+
+        Press(Control(page, Strings.MenuShuffleNowLabel));
+        Press(Control(page, Strings.MenuShuffleNowLabel));
+        Assert.Contains("[Notice] " + Strings.ShuffleCountdown(3), Log);
+        Assert.Equal(Strings.MenuShuffleNow, Texts(Row(page, Strings.MenuNextShuffle))[1]);
+        Assert.Equal(Strings.MenuShuffleNow, Texts(Row(page, Strings.MenuCallOffLabel))[1]);
+        Host.Run(1f);
+        Press(Control(page, Strings.MenuShuffleNowLabel));
+        Press(Control(page, Strings.MenuShuffleNowLabel));
+        Assert.Contains("[Notice] " + Strings.MenuBusy, Log);
+
+        Press(Control(page, Strings.MenuRecover));
+        Press(Control(page, Strings.MenuRecover));
+        Assert.Contains("[Notice] " + Strings.Recovered, Log);
+        Assert.Empty(UnityEngine.StandIn.Exceptions);
+    }
+
+    [Fact]
+    public void The_leader_ticks_the_run_rules_and_steps_the_interval_and_they_are_published()
+    {
+        Start();
+        var page = Open(PauseMenu());
+        Press(Control(page, Strings.RuleTimedShuffle));
+        Press(Row(page, Strings.RuleTimedShuffleInterval).Find("Line/Forward").GetComponent<PaperControl>());
+        Host.Run(1f);
+
+        Assert.True(RunRules.Entry(RunRule.TimedShuffle).Value);
+        Assert.Equal(15, CoopConfig.TimedShuffleInterval.Value);
+        Assert.Contains(Strings.Minutes(15), Texts(Row(page, Strings.RuleTimedShuffleInterval)));
+        Assert.Equal(RunRules.Local, PhotonNetwork.CurrentRoom.CustomProperties["BetterCoop.Rules"]);
+    }
+
+    [Fact]
+    public void Other_players_see_the_run_rules_locked()
+    {
+        JoinBehindLeader();
+        var page = Open(PauseMenu());
+        Assert.Contains(Strings.MenuRulesRead, Texts(page.transform));
+
+        Press(Control(page, Strings.RuleTimedShuffle));
+        Press(Row(page, Strings.RuleTimedShuffleInterval).Find("Line/Forward").GetComponent<PaperControl>());
+        Assert.Contains("[Notice] " + Strings.RuleLeaderOnly, Log);
+        Assert.False(RunRules.Entry(RunRule.TimedShuffle).Value);
+        Assert.Equal(10, CoopConfig.TimedShuffleInterval.Value);
+    }
+
+    [Fact]
+    public void Players_without_the_mod_are_listed_with_the_version_they_run()
+    {
+        Start(others: 1);
+        Photon.Pun.StandIn.AddPlayer("Old scout", "old", new Hashtable { ["BetterCoop.Version"] = "0.6.2", ["BetterCoop.Protocol"] = 3 });
+        Photon.Pun.StandIn.AddPlayer("Plain scout", "plain");
+        var page = Open(PauseMenu());
+
+        Assert.Contains(Strings.MenuUnmodded, Texts(page.transform));
+        Assert.Equal(Strings.UnmoddedVersion("0.6.2"), Texts(Row(page, "Old scout"))[1]);
+        Assert.Equal(Strings.UnmoddedVersion(null), Texts(Row(page, "Plain scout"))[1]);
+        Assert.Equal(Strings.FormMembers(4), Texts(page.transform.Find("BetterCoop.Panel/Title"))[2]);
+    }
+
+    [Fact]
+    public void The_leader_signs_with_a_doodle_and_the_makers_names_open_their_pages()
+    {
+        Start();
+        var page = Open(PauseMenu());
+        var signature = page.GetComponentsInChildren<Transform>().Single(t => t.name == "BetterCoop.Signature");
+        Assert.Equal(new[] { Strings.MenuTroopLeaderSign, "Scout 1" }, Texts(signature));
+        Assert.NotNull(signature.Find("Line/Blank/Doodle").GetComponent<RawImage>().texture);
+
+        Press(page.GetComponentsInChildren<LinkControl>()[1]);
+        Assert.Equal(new[] { "https://makers.example/programmer-two" }, UnityEngine.StandIn.OpenedUrls);
+    }
+
+    [Fact]
+    public void Behind_a_leader_on_another_protocol_the_page_rests()
+    {
+        Photon.Pun.StandIn.AddPlayer("Old leader", "old", new Hashtable { ["BetterCoop.Version"] = "0.6.2", ["BetterCoop.Protocol"] = 3 });
+        Start(others: 1);
+        var page = Open(PauseMenu());
+
+        var rows = Texts(page.transform.Find("BetterCoop.Panel/Viewport/Content"));
+        Assert.Equal(new[] { Strings.MenuYou, Strings.Resting("Old leader", "0.6.2", "0.7.1"), "Programmer One", "Programmer Two" },
+            rows.Select(t => t.Replace("1.  ", "")));
+    }
+
+    /// <summary>Joins a room that a modded troop leader (actor 1) already leads.</summary>
+    private void JoinBehindLeader()
+    {
+        Photon.Pun.StandIn.AddPlayer("Leader", "leader", new Hashtable { ["BetterCoop.Version"] = "0.7.1", ["BetterCoop.Protocol"] = 4 });
+        Start(others: 2);
+        Photon.Pun.StandIn.ReceiveProperties(1, 0, new Hashtable { ["BetterCoop.Protocol"] = 4 });
+        Host.Run(0.5f);
+    }
 
     /// <summary>The game's Scoutmaster prefab: his model with its right arm bones.</summary>
     private static GameObject Scoutmaster()
@@ -299,6 +467,8 @@ public class RosterPageTests : PluginTest
         go.transform.SetParent(parent, false);
         return go;
     }
+
+    private static PauseMenuHandler Handler(PauseMenuMainPage menu) => menu.GetComponentInParent<PauseMenuHandler>();
 
     private static Button RosterButton(PauseMenuMainPage menu) =>
         menu.GetComponentsInChildren<Button>(true).Single(b => b.name.EndsWith(Strings.Roster));
