@@ -42,6 +42,15 @@ public class RosterPageTests : PluginTest
     }
 
     [Fact]
+    public void In_a_layout_column_the_Roster_button_goes_right_after_Resume()
+    {
+        Start();
+        var menu = PauseMenu(column: true);
+
+        Assert.Equal(menu.m_resumeButton.transform.GetSiblingIndex() + 1, RosterButton(menu).transform.GetSiblingIndex());
+    }
+
+    [Fact]
     public void Back_or_pause_sinks_the_form_back_to_the_pause_menu()
     {
         Start();
@@ -88,6 +97,26 @@ public class RosterPageTests : PluginTest
         Host.Run(1f);
         Assert.Null(Row(page, Strings.MenuAssignReset));
         Assert.Empty(UnityEngine.StandIn.Exceptions);
+    }
+
+    [Fact]
+    public void Without_the_menus_confirm_window_a_paper_slip_asks_and_a_click_beside_it_stays()
+    {
+        Start();
+        var menu = PauseMenu();
+        menu.confirmWindow = null;
+        var page = Open(menu);
+        Drag(page, "Scout 2", Seat(page, SlotKind.Carrier, 0));
+        Drag(page, "Scout 3", Seat(page, SlotKind.Rider, 0));
+        Press(page.GetComponentsInChildren<Button>().Single(b => b.name == "Back"));
+
+        var question = page.transform.Find("BetterCoop.Question");
+        Assert.Equal(Strings.DiscardDraft, question.Find("Slip/Question").GetComponent<TMP_Text>().text);
+        Press(question.GetComponent<ClickCatcher>());
+        Host.Run(1f);
+        Assert.Null(page.transform.Find("BetterCoop.Question"));
+        Assert.Same(page, Handler(menu).currentPage);
+        Assert.Contains(Strings.MenuDraft, Texts(page.transform));
     }
 
     [Fact]
@@ -427,13 +456,14 @@ public class RosterPageTests : PluginTest
     // ---- the host's part: the game's pause menu and its inputs ----
 
     /// <summary>The game's pause menu: its main page (Resume, Settings, ..., the confirm window), the Controls page with its rebind rows, the page handler.</summary>
-    private static PauseMenuMainPage PauseMenu()
+    private static PauseMenuMainPage PauseMenu(bool column = false)
     {
         var canvas = new GameObject("PauseMenuCanvas", typeof(RectTransform));
         canvas.AddComponent<Canvas>();
         new GameObject("EventSystem").AddComponent<EventSystem>();
         var handler = Rect("PauseMenu", canvas.transform).AddComponent<PauseMenuHandler>();
         var main = Rect("MainPage", handler.transform).AddComponent<PauseMenuMainPage>();
+        if (column) main.gameObject.AddComponent<VerticalLayoutGroup>();
         int row = 0;
         Button Add(string label, Transform parent)
         {
@@ -498,7 +528,7 @@ public class RosterPageTests : PluginTest
 
     private static void Press(Component control)
     {
-        ((IPointerClickHandler)control).OnPointerClick(new PointerEventData(EventSystem.current));
+        ((IPointerClickHandler)control).OnPointerClick(new PointerEventData(EventSystem.current) { pointerCurrentRaycast = new RaycastResult { gameObject = control.gameObject } });
         UnityEngine.StandIn.Step(Host.Frame);
     }
 
