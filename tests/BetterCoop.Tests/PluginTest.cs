@@ -60,6 +60,8 @@ public abstract class PluginTest : IDisposable
         AccessTools.Field(typeof(Features.PairShuffle), "nextLatePairingCheck").SetValue(null, 0f);
         ((Core.ArrivalClock)AccessTools.Field(typeof(Features.PairShuffle), "Arrivals").GetValue(null)!).Clear();
         ((System.Collections.IDictionary)AccessTools.Field(typeof(Core.OrderPace), "last").GetValue(AccessTools.Field(typeof(Features.LiveRoom), "Pace").GetValue(null))!).Clear();
+        Zorro.ControllerSupport.InputHandler.CurrentScheme = Zorro.ControllerSupport.InputScheme.KeyboardMouse;
+        AccessTools.Field(typeof(Ui.Paper.ScoutmasterHand), "taken").SetValue(null, false);
         Console.SetOut(console);
         Directory.Delete(ConfigFolder, true);
     }
