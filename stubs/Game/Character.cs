@@ -499,6 +499,23 @@ public class CharacterBackpackHandler : MonoBehaviour
     public Character character;
     public BackpackOnBackVisuals backpackVisuals, fannypackVisuals, jetpackVisuals, rocketpackVisuals;
 
+    // Every body has a visual of each kind of pack under it, shown only while that kind is worn.
+    private void Awake()
+    {
+        if (backpackVisuals != null) return;
+        backpackVisuals = Visuals("Backpack");
+        fannypackVisuals = Visuals("Fannypack");
+        jetpackVisuals = Visuals("Jetpack");
+        rocketpackVisuals = Visuals("Rocketpack");
+    }
+
+    private BackpackOnBackVisuals Visuals(string kind)
+    {
+        var visuals = new GameObject(kind + "Visuals");
+        visuals.transform.SetParent(transform, false);
+        return visuals.AddComponent<BackpackOnBackVisuals>();
+    }
+
     /// <summary>Shows the visual of the kind worn on the back, and hides the others.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void LateUpdate()

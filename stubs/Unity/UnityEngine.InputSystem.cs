@@ -26,7 +26,8 @@ namespace UnityEngine.InputSystem
         {
             if (down && !pressed)
             {
-                pressedFrame = Time.frameCount;
+                // A press between frames is read by the next frame, as Unity's input update does.
+                pressedFrame = Time.frameCount + 1;
             }
             pressed = down;
         }
