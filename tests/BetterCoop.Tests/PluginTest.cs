@@ -45,6 +45,7 @@ public abstract class PluginTest : IDisposable
         GameHandler.IsOnIsland = false;
         MapHandler.CurrentSegmentNumber = Segment.Beach;
         Character.localCharacter = null;
+        typeof(Features.RiderView).GetField("nextSweep", AccessTools.all)!.SetValue(null, 0f);
         foreach (var action in CharacterInput.hotbarActions.Append(CharacterInput.action_usePrimary).Append(CharacterInput.action_interact)) action.Press(false);
         Console.SetOut(console);
         Directory.Delete(ConfigFolder, true);

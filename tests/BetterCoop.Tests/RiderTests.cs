@@ -16,7 +16,7 @@ public class RiderTests : PluginTest
         kiosk.LoadIslandMaster();
         var characters = Host.SpawnCharacters();
         Host.Run(1f);
-        Assert.Contains(role == "Rider" ? "Scout 2 carries Scout 1." : "Scout 1 carries Scout 2.", Log);
+        Assert.Equal(role, PairRoster.RoleOf(characters[0]).ToString());
         // The remote carrier picks up the local rider, as its machine would.
         if (role == "Rider") Photon.Pun.StandIn.ReceiveRpc(2, characters[1].photonView.ViewID, "RPCA_StartCarry", characters[0].photonView);
         return (characters[0], characters[1]);
@@ -75,6 +75,91 @@ public class RiderTests : PluginTest
         Assert.False(me.input.usePrimaryIsPressed);
         Assert.Equal(Vector2.zero, me.input.movementInput);
         Assert.False(me.refs.items.currentSelectedSlot.IsSome);
+        Assert.Empty(UnityEngine.StandIn.Exceptions);
+    }
+
+    /// <summary>An item of this kind in the character's hand.</summary>
+    private static T Held<T>(Character holder) where T : Component
+    {
+        var go = new GameObject(typeof(T).Name);
+        go.AddComponent<Photon.Pun.PhotonView>().OwnerActorNr = holder.photonView.OwnerActorNr;
+        var item = go.AddComponent<Item>();
+        item.holderCharacter = holder;
+        holder.data.currentItem = item;
+        return go.AddComponent<T>();
+    }
+
+    [Fact]
+    public void The_carriers_wall_climbs_and_rope_spool_follow_the_rider()
+    {
+        var (me, rider) = Paired("Carrier");
+        Photon.Pun.StandIn.ReceiveProperties(2, 2, new ExitGames.Client.Photon.Hashtable { ["BetterCoop.ClimbToggle"] = true });
+        me.data.isGrounded = false;
+        me.input.jumpWasPressed = true;
+        Host.Run(Host.Frame);
+        me.input.jumpWasPressed = false;
+        Assert.True(me.GetComponent<CharacterClimbing>().climbToggledOn);
+
+        var spool = Held<RopeSpool>(me);
+        Photon.Pun.StandIn.ReceiveEvent(2, 185, new RiderActions { Sequence = 1, ScrollTotal = 0f }.Encode());
+        Photon.Pun.StandIn.ReceiveEvent(2, 185, new RiderActions { Sequence = 2, ScrollTotal = 1f }.Encode());
+        Host.Run(Host.Frame * 3);
+        Assert.Equal(1f, spool.scroll);
+        spool.FixedUpdate();
+        Host.Run(Host.Frame);
+        Assert.Single(spool.rope.segments);
+        Assert.Equal(0f, spool.scroll);
+    }
+
+    [Fact]
+    public void The_rider_sees_from_the_carriers_head_with_both_bodies_out_of_the_way()
+    {
+        var (me, carrier) = Paired("Rider");
+        var own = me.gameObject.AddComponent<SkinnedMeshRenderer>();
+        carrier.player.backpackSlot.prefab = new GameObject("Backpack").AddComponent<Backpack>();
+        var book = Held<Guidebook>(carrier);
+        book.isOpen = true;
+        me.data.lookValues = new Vector2(90f, 0f);
+        // Another mod turns the camera to spectating the carrier.
+        new HarmonyLib.Harmony("other.mod").Patch(HarmonyLib.AccessTools.Method(typeof(MainCameraMovement), "LateUpdate"),
+            postfix: new HarmonyLib.HarmonyMethod(typeof(RiderTests), nameof(Spectate)));
+        Host.Run(0.5f);
+
+        var eyes = MainCamera.instance.transform;
+        Assert.Equal(carrier.GetCameraPos(-0.5f), me.GetCameraPos(-0.5f));
+        Assert.True(Vector3.Distance(carrier.GetCameraPos(0f), eyes.position) < 1e-4f);
+        Assert.False(MainCameraMovement.IsSpectating);
+        Assert.True(Vector3.Distance(me.data.lookDirection, eyes.forward) < 1e-4f);
+        Assert.False(carrier.refs.hideTheBody.isShowing);
+        Assert.False(carrier.refs.backpackHandler.backpackVisuals.gameObject.activeSelf);
+        Assert.True(own.forceRenderingOff);
+        Assert.True(Vector3.Distance(eyes.forward, book.bookTransform.forward) < 1e-4f);
+        Assert.Empty(UnityEngine.StandIn.Exceptions);
+    }
+
+    private static void Spectate(MainCameraMovement __instance)
+    {
+        __instance.isSpectating = true;
+        MainCameraMovement.specCharacter = Character.AllCharacters.First(c => !c.IsLocal);
+    }
+
+    [Fact]
+    public void The_riders_hud_shows_the_carrier_and_its_slot_uses()
+    {
+        var (me, carrier) = Paired("Rider");
+        var lantern = new GameObject("Lantern").AddComponent<Item>();
+        carrier.player.itemSlots[0].prefab = lantern;
+        carrier.player.itemSlots[0].data = new ItemInstanceData { data = { [DataEntryKey.Fuel] = new FloatItemData { Value = 0.9f } } };
+        Host.Run(0.2f);
+        Photon.Pun.StandIn.ReceiveEvent(2, 191, new SlotUses(new[] { 0.4f, -1f, -1f, -1f, -1f }, new float[5]).Encode());
+        Host.Run(0.2f);
+        Photon.Pun.StandIn.ReceiveEvent(2, 191, new SlotUses(new[] { 0.4f, -1f, -1f, -1f, -1f }, new float[5]).Encode());
+        Host.Run(0.5f);
+
+        Assert.Same(carrier, Character.observedCharacter);
+        var slot = GUIManager.instance.items[0];
+        Assert.Equal("Lantern", slot.shownName);
+        Assert.Equal(0.4f, slot.fuelBarFill.fillAmount, 3);
         Assert.Empty(UnityEngine.StandIn.Exceptions);
     }
 }
