@@ -46,7 +46,7 @@ public abstract class PluginTest : IDisposable
         MapHandler.CurrentSegmentNumber = Segment.Beach;
         Character.localCharacter = null;
         typeof(Features.RiderView).GetField("nextSweep", AccessTools.all)!.SetValue(null, 0f);
-        foreach (var action in CharacterInput.hotbarActions.Append(CharacterInput.action_usePrimary).Append(CharacterInput.action_interact)) action.Press(false);
+        (CharacterInput.hotbarActions, CharacterInput.action_usePrimary, CharacterInput.action_interact) = (new UnityEngine.InputSystem.InputAction[] { new(), new(), new(), new() }, new(), new());
         Console.SetOut(console);
         Directory.Delete(ConfigFolder, true);
     }

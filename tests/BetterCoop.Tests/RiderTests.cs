@@ -162,4 +162,48 @@ public class RiderTests : PluginTest
         Assert.Equal(0.4f, slot.fuelBarFill.fillAmount, 3);
         Assert.Empty(UnityEngine.StandIn.Exceptions);
     }
+
+    [Fact]
+    public void The_carrier_relays_its_hud_slot_uses_and_use_progress_to_the_rider()
+    {
+        var (me, rider) = Paired("Carrier");
+        var lantern = new GameObject("Lantern").AddComponent<Item>();
+        me.player.itemSlots[0].prefab = lantern;
+        me.player.itemSlots[0].data = new ItemInstanceData { data = { [DataEntryKey.Fuel] = new FloatItemData { Value = 0.6f } } };
+        var spool = Held<RopeSpool>(me);
+        spool.rope.segments.AddRange(new[] { Vector3.zero, Vector3.zero, Vector3.zero });
+        me.refs.items.throwChargeLevel = 0.5f;
+        Photon.Pun.StandIn.ReceiveEvent(2, 185, new RiderActions { Sequence = 1, Primary = new ButtonCounters(true, 1, 0) }.Encode());
+        Host.Run(0.3f);
+
+        var sent = Photon.Pun.StandIn.Sent;
+        Assert.All(sent.Where(s => s.Event.Code is 187 or 188 or 191), s => Assert.Equal(new[] { 2 }, s.Options.TargetActors));
+        var hud = CarrierHud.Decode(sent.Last(s => s.Event.Code == 188).Event.CustomData)!.Value;
+        Assert.Equal((0.5f, (short)3), (hud.ThrowCharge, hud.RopeSegments));
+        Assert.Equal(0.6f, SlotUses.Decode(sent.Last(s => s.Event.Code == 191).Event.CustomData)!.Value.Values[0]);
+        Assert.InRange((float)sent.Last(s => s.Event.Code == 187).Event.CustomData, 0.1f, 1f);
+        // A partnered carrier's own item prompts are hidden.
+        Assert.False(GUIManager.instance.itemPromptMain.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void The_riders_hud_draws_the_carriers_reticle_throw_rope_and_use_ring()
+    {
+        var (me, carrier) = Paired("Rider");
+        Held<RopeSpool>(carrier);
+        Host.Run(0.2f);
+        Photon.Pun.StandIn.ReceiveEvent(2, 188, new CarrierHud(2, true, 0.5f, 4).Encode());
+        Photon.Pun.StandIn.ReceiveEvent(2, 187, 0.6f);
+        Photon.Pun.StandIn.ReceiveEvent(3, 187, 0.9f);
+        Host.Run(Host.Frame);
+
+        var gui = GUIManager.instance;
+        Assert.True(gui.reticleGrasp.activeSelf);
+        Assert.Equal(gui.reticleColorHighlight, gui.reticleDefaultImage.color);
+        Assert.Equal(0.75f, gui.throwBar.fillAmount, 3);
+        Assert.Equal(4, gui.ui_rope.segments);
+        Assert.Equal(0.6f, gui.GetComponentInChildren<UI_UseItemProgress>().fill.fillAmount, 3);
+        Assert.Empty(UnityEngine.StandIn.Exceptions);
+    }
 }
+
