@@ -205,5 +205,41 @@ public class RiderTests : PluginTest
         Assert.Equal(0.6f, gui.GetComponentInChildren<UI_UseItemProgress>().fill.fillAmount, 3);
         Assert.Empty(UnityEngine.StandIn.Exceptions);
     }
-}
 
+    private static SFX_Instance Sound(string name)
+    {
+        var sound = ScriptableObject.CreateInstance<SFX_Instance>();
+        sound.name = name;
+        return sound;
+    }
+
+    [Fact]
+    public void The_carriers_item_sounds_go_to_the_rider()
+    {
+        var (me, rider) = Paired("Carrier");
+        Held<Lantern>(me).sfx = Sound("Lantern On");
+        Photon.Pun.StandIn.ReceiveEvent(2, 185, new RiderActions { Sequence = 1, Primary = new ButtonCounters(true, 1, 0) }.Encode());
+        Host.Run(1.2f);
+
+        var sound = Photon.Pun.StandIn.Sent.Single(s => s.Event.Code == 189);
+        Assert.Equal(new[] { 2 }, sound.Options.TargetActors);
+        Assert.Equal("Lantern On", ((object[])sound.Event.CustomData)[0]);
+    }
+
+    [Fact]
+    public void The_rider_replays_the_carriers_sounds_at_a_limited_rate()
+    {
+        var (me, carrier) = Paired("Rider");
+        var dart = Sound("Dart");
+        Host.Run(0.2f);
+        for (int i = 0; i < 12; i++) Photon.Pun.StandIn.ReceiveEvent(2, 189, new object[] { "Dart", new Vector3(1f, 2f, 3f) });
+        Photon.Pun.StandIn.ReceiveEvent(3, 189, new object[] { "Dart", Vector3.zero });
+        Host.Run(1f);
+        Photon.Pun.StandIn.ReceiveEvent(2, 189, new object[] { "Dart", new Vector3(float.NaN, 0f, 0f) });
+        Photon.Pun.StandIn.ReceiveEvent(2, 189, new object[] { "Dart", Vector3.up });
+
+        Assert.Equal(Enumerable.Repeat(new Vector3(1f, 2f, 3f), 8).Append(Vector3.up),
+            SFX_Player.instance.played.Where(p => p.sound == dart).Select(p => p.position));
+        Assert.Empty(UnityEngine.StandIn.Exceptions);
+    }
+}
