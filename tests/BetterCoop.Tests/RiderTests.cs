@@ -242,4 +242,56 @@ public class RiderTests : PluginTest
             SFX_Player.instance.played.Where(p => p.sound == dart).Select(p => p.position));
         Assert.Empty(UnityEngine.StandIn.Exceptions);
     }
+
+    [Fact]
+    public void The_carriers_tints_flashes_bubble_and_binoculars_show_on_the_riders_screen()
+    {
+        var (me, carrier) = Paired("Rider");
+        var glasses = Held<Actions_Binoculars>(carrier);
+        var overlay = glasses.gameObject.AddComponent<Action_ShowBinocularOverlay>();
+        var afflictions = carrier.refs.afflictions;
+        afflictions.afflictionList.Add(new Peak.Afflictions.Affliction_Sunscreen());
+        afflictions.afflictionList.Add(new Peak.Afflictions.Affliction_AdjustColdOverTime { statusPerSecond = -0.1f });
+        Host.Run(Host.Frame);
+        afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Poison, 0.2f);
+        afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Weight, 0.3f);
+        var bubble = new GameObject("Bubble").AddComponent<AntiSphere>();
+        bubble.transform.position = carrier.Center;
+        bubble.FixedUpdate();
+        Photon.Pun.StandIn.ReceiveRpc(2, glasses.item.view.ViewID, "ToggleUseRPC", true);
+        me.input.scrollInput = 2f;
+        Host.Run(0.2f);
+
+        var gui = GUIManager.instance;
+        Assert.True(gui.sunscreen && gui.heat && gui.anti);
+        Assert.False(gui.sugarRush || gui.numb);
+        Assert.Equal(new[] { (CharacterAfflictions.STATUSTYPE.Poison, 0.2f) }, gui.statusFX);
+        Assert.True(overlay.featureManager.active);
+        Assert.Same(overlay.cameraOverride, MainCamera.instance.camOverride);
+        Assert.Equal(10f, overlay.cameraOverride.fov);
+        Host.Run(0.5f);
+        Assert.False(gui.anti);
+        Assert.Empty(UnityEngine.StandIn.Exceptions);
+    }
+
+    [Fact]
+    public void The_carriers_aim_previews_are_cast_from_the_riders_aim()
+    {
+        var (me, carrier) = Paired("Rider");
+        var construct = Held<Constructable>(carrier);
+        construct.isAngleable = true;
+        var turn = construct.gameObject.AddComponent<Action_ConstructableScoutCannonScroll>();
+        var hook = new GameObject("Hook").AddComponent<Item>();
+        hook.holderCharacter = carrier;
+        hook.gameObject.AddComponent<RescueHook>();
+        me.input.scrollInput = 2f;
+        Host.Run(0.2f);
+
+        Assert.Equal(10f, turn.angle);
+        // Nothing stands in the rider's aim on the stand-in island: neither may be used.
+        Assert.False(construct.item.overrideUsability.Value);
+        Assert.False(construct.currentPreview.activeSelf);
+        Assert.False(hook.overrideUsability.Value);
+        Assert.Empty(UnityEngine.StandIn.Exceptions);
+    }
 }
