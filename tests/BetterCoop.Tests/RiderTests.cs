@@ -294,4 +294,79 @@ public class RiderTests : PluginTest
         Assert.False(hook.overrideUsability.Value);
         Assert.Empty(UnityEngine.StandIn.Exceptions);
     }
+
+    /// <summary>A backpack on the character's back, with a rope in its second pocket.</summary>
+    private static void WearsBackpack(Character wearer)
+    {
+        wearer.player.backpackSlot.prefab = new GameObject("Backpack").AddComponent<Backpack>();
+        BackpackReference.GetFromEquippedBackpack(wearer).GetData().itemSlots[1].prefab = new GameObject("Rope").AddComponent<Item>();
+    }
+
+    private static (WheelSignal signal, int[] to) LastWheelSignal()
+    {
+        var sent = Photon.Pun.StandIn.Sent.Last(s => s.Event.Code == 190);
+        Assert.True(WheelSignal.TryDecode(sent.Event.CustomData, out var signal));
+        return (signal, sent.Options.TargetActors);
+    }
+
+    [Fact]
+    public void The_carrier_holds_the_back_slot_key_to_open_its_backpack_and_the_rider_picks_from_it()
+    {
+        var (me, rider) = Paired("Carrier");
+        WearsBackpack(me);
+        var backKey = CharacterInput.hotbarActions[3];
+        backKey.Press(true);
+        Host.Run(0.4f);
+
+        var (open, to) = LastWheelSignal();
+        Assert.Equal((WheelSignalKind.Open, true, true, 2), (open.Kind, open.Equipped, open.RiderPicks, to.Single()));
+        Assert.True(GUIManager.instance.backpackWheel.gameObject.activeSelf);
+        Photon.Pun.StandIn.ReceiveEvent(2, 190, WheelSignal.Pick(open.Session, WheelSlice.Slot, 1).Encode());
+        Host.Run(Host.Frame);
+        Assert.Equal("Rope", me.player.itemSlots[0].GetPrefabName());
+        Assert.Equal(WheelSignalKind.Close, LastWheelSignal().signal.Kind);
+        Assert.False(GUIManager.instance.backpackWheel.gameObject.activeSelf);
+
+        // A tap still selects the back slot.
+        backKey.Press(false);
+        Host.Run(0.2f);
+        backKey.Press(true);
+        Host.Run(Host.Frame);
+        backKey.Press(false);
+        Host.Run(Host.Frame * 2);
+        Assert.Equal(3, me.refs.items.currentSelectedSlot.Value);
+        Assert.Empty(UnityEngine.StandIn.Exceptions);
+    }
+
+    [Fact]
+    public void The_rider_sees_the_carriers_wheel_and_picks_or_only_watches()
+    {
+        var (me, carrier) = Paired("Rider");
+        WearsBackpack(carrier);
+        Host.Run(0.2f);
+        var wheel = GUIManager.instance.backpackWheel;
+        Photon.Pun.StandIn.ReceiveEvent(2, 190, WheelSignal.Open(7, true, true, carrier.photonView.ViewID, 4, 0).Encode());
+        Host.Run(Host.Frame);
+        Assert.True(wheel.gameObject.activeSelf);
+        wheel.slices[1].OnPointerEnter(null);
+        CharacterInput.action_usePrimary.Press(true);
+        Host.Run(Host.Frame);
+
+        var (pick, to) = LastWheelSignal();
+        Assert.Equal((WheelSignalKind.Pick, 7, WheelSlice.Slot, (byte)1, 2), (pick.Kind, pick.Session, pick.Slice, pick.SlotId, to.Single()));
+        Assert.False(wheel.gameObject.activeSelf);
+        Assert.Equal(0, LastSent().Primary.Presses);
+
+        // Without Rider Picks From Backpack the rider's pointer does nothing; the carrier's hover shows.
+        CharacterInput.action_usePrimary.Press(false);
+        Photon.Pun.StandIn.ReceiveEvent(2, 190, WheelSignal.Open(8, true, false, carrier.photonView.ViewID, 4, 0).Encode());
+        Host.Run(Host.Frame);
+        wheel.slices[0].OnPointerEnter(null);
+        Assert.False(wheel.chosenSlice.IsSome);
+        Photon.Pun.StandIn.ReceiveEvent(2, 190, WheelSignal.Hover(8, WheelSlice.Slot, 1).Encode());
+        Assert.Equal("Rope", wheel.chosenItemText.text);
+        Photon.Pun.StandIn.ReceiveEvent(2, 190, WheelSignal.Close(8).Encode());
+        Assert.False(wheel.gameObject.activeSelf);
+        Assert.Empty(UnityEngine.StandIn.Exceptions);
+    }
 }
