@@ -46,6 +46,8 @@ public abstract class PluginTest : IDisposable
         MapHandler.CurrentSegmentNumber = Segment.Beach;
         Character.localCharacter = null;
         typeof(Features.RiderView).GetField("nextSweep", AccessTools.all)!.SetValue(null, 0f);
+        foreach (var next in new[] { "nextSend", "nextButtonSend" }) typeof(Features.ControlSplit).GetField(next, AccessTools.all)!.SetValue(null, 0f);
+        typeof(Features.RiderHud).GetField("cachedFrame", AccessTools.all)!.SetValue(null, -1);
         (CharacterInput.hotbarActions, CharacterInput.action_usePrimary, CharacterInput.action_interact) = (new UnityEngine.InputSystem.InputAction[] { new(), new(), new(), new() }, new(), new());
         Console.SetOut(console);
         Directory.Delete(ConfigFolder, true);

@@ -47,10 +47,11 @@ public class RiderTests : PluginTest
         Assert.Equal(new Vector2(30f, 85f), me.data.lookValues);
         Assert.NotEqual(start, me.transform.position);
 
-        // A non-finite aim, a short payload and a stranger's snapshot are refused.
+        // A non-finite aim, a short payload, a stranger's and an older snapshot are refused.
         Photon.Pun.StandIn.ReceiveEvent(2, 185, new RiderActions { Sequence = 3, Yaw = float.NaN, Pitch = 0f }.Encode());
         Photon.Pun.StandIn.ReceiveEvent(2, 185, new byte[5]);
         Photon.Pun.StandIn.ReceiveEvent(3, 185, new RiderActions { Sequence = 4, Yaw = -40f, Pitch = 0f }.Encode());
+        Photon.Pun.StandIn.ReceiveEvent(2, 185, new RiderActions { Sequence = 1, Yaw = -40f, Pitch = 0f }.Encode());
         Host.Run(0.5f);
         Assert.Equal(new Vector2(30f, 85f), me.data.lookValues);
         Assert.Empty(UnityEngine.StandIn.Exceptions);
@@ -60,6 +61,8 @@ public class RiderTests : PluginTest
     public void The_riders_aim_and_use_go_to_the_carrier_and_its_own_body_does_nothing()
     {
         var (me, carrier) = Paired("Rider");
+        Host.Run(Host.Frame);
+        int presses = LastSent().Primary.Presses;
         me.input.lookInput = new Vector2(2f, 0f);
         me.input.movementInput = new Vector2(0f, 1f);
         CharacterInput.action_usePrimary.Press(true);
@@ -69,7 +72,7 @@ public class RiderTests : PluginTest
         var sent = Photon.Pun.StandIn.Sent.Last(s => s.Event.Code == 185);
         Assert.Equal(new[] { 2 }, sent.Options.TargetActors);
         var actions = LastSent();
-        Assert.Equal(new ButtonCounters(true, 1, 0), actions.Primary);
+        Assert.Equal(new ButtonCounters(true, (ushort)(presses + 1), 0), actions.Primary);
         Assert.Equal(me.data.lookValues.x, actions.Yaw);
         Assert.True(actions.Yaw > 0f);
         Assert.False(me.input.usePrimaryIsPressed);
@@ -349,13 +352,14 @@ public class RiderTests : PluginTest
         Host.Run(Host.Frame);
         Assert.True(wheel.gameObject.activeSelf);
         wheel.slices[1].OnPointerEnter(null);
+        int presses = LastSent().Primary.Presses;
         CharacterInput.action_usePrimary.Press(true);
         Host.Run(Host.Frame);
 
         var (pick, to) = LastWheelSignal();
         Assert.Equal((WheelSignalKind.Pick, 7, WheelSlice.Slot, (byte)1, 2), (pick.Kind, pick.Session, pick.Slice, pick.SlotId, to.Single()));
         Assert.False(wheel.gameObject.activeSelf);
-        Assert.Equal(0, LastSent().Primary.Presses);
+        Assert.Equal(presses, LastSent().Primary.Presses);
 
         // Without Rider Picks From Backpack the rider's pointer does nothing; the carrier's hover shows.
         CharacterInput.action_usePrimary.Press(false);
@@ -367,6 +371,42 @@ public class RiderTests : PluginTest
         Assert.Equal("Rope", wheel.chosenItemText.text);
         Photon.Pun.StandIn.ReceiveEvent(2, 190, WheelSignal.Close(8).Encode());
         Assert.False(wheel.gameObject.activeSelf);
+        Assert.Empty(UnityEngine.StandIn.Exceptions);
+    }
+
+    private sealed class OtherModBar : MonoBehaviour
+    {
+        public Character follows;
+    }
+
+    private static GameObject BarFollowing(Canvas canvas, Character character)
+    {
+        var bar = new GameObject("Bar of " + character.characterName);
+        bar.transform.SetParent(canvas.transform, false);
+        bar.AddComponent<OtherModBar>().follows = character;
+        return bar;
+    }
+
+    [Fact]
+    public void Other_mods_bars_that_follow_a_rider_or_its_carrier_are_hidden_while_riding_and_restored()
+    {
+        var (me, carrier) = Paired("Rider");
+        var canvas = new GameObject("Other mod").AddComponent<Canvas>();
+        var mine = BarFollowing(canvas, me);
+        var carriers = BarFollowing(canvas, carrier);
+        var group = carriers.AddComponent<UnityEngine.CanvasGroup>();
+        group.alpha = 0.8f;
+        Host.Run(0.5f);
+
+        Assert.Equal(0f, mine.GetComponent<UnityEngine.CanvasGroup>().alpha);
+        Assert.True(mine.GetComponent<UnityEngine.UI.LayoutElement>().ignoreLayout);
+        Assert.Equal(0f, group.alpha);
+
+        GameHandler.IsOnIsland = false;
+        Host.Run(1.5f);
+        Assert.Null(PairRoster.Read());
+        Assert.Null(mine.GetComponent<UnityEngine.CanvasGroup>());
+        Assert.Equal(0.8f, group.alpha);
         Assert.Empty(UnityEngine.StandIn.Exceptions);
     }
 }
