@@ -73,6 +73,9 @@ public class RiderTests : PluginTest
         Assert.Equal(new[] { 2 }, sent.Options.TargetActors);
         var actions = LastSent();
         Assert.Equal(new ButtonCounters(true, (ushort)(presses + 1), 0), actions.Primary);
+        // The press goes out reliably, the look that follows it unreliably.
+        Assert.True(Photon.Pun.StandIn.Sent.First(s => s.Event.Code == 185 && RiderActions.TryDecode(s.Event.CustomData, out var a) && a.Primary.Presses > presses).SendOptions.Reliability);
+        Assert.False(sent.SendOptions.Reliability);
         Assert.Equal(me.data.lookValues.x, actions.Yaw);
         Assert.True(actions.Yaw > 0f);
         Assert.False(me.input.usePrimaryIsPressed);
@@ -408,5 +411,23 @@ public class RiderTests : PluginTest
         Assert.Null(mine.GetComponent<UnityEngine.CanvasGroup>());
         Assert.Equal(0.8f, group.alpha);
         Assert.Empty(UnityEngine.StandIn.Exceptions);
+    }
+
+    [Fact]
+    public void A_press_the_rider_made_while_the_carrier_could_not_act_never_fires_later()
+    {
+        var (me, rider) = Paired("Carrier");
+        Photon.Pun.StandIn.ReceiveEvent(2, 185, new RiderActions { Sequence = 1 }.Encode());
+        Host.Run(Host.Frame);
+        GUIManager.instance.windowBlockingInput = true;
+        Photon.Pun.StandIn.ReceiveEvent(2, 185, new RiderActions { Sequence = 2, Primary = new ButtonCounters(false, 1, 1) }.Encode());
+        Host.Run(Host.Frame);
+        GUIManager.instance.windowBlockingInput = false;
+
+        for (int frame = 0; frame < 3; frame++)
+        {
+            Host.Run(Host.Frame);
+            Assert.False(me.input.usePrimaryWasPressed);
+        }
     }
 }
