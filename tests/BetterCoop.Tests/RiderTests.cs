@@ -156,6 +156,7 @@ public class RiderTests : PluginTest
         var lantern = new GameObject("Lantern").AddComponent<Item>();
         carrier.player.itemSlots[0].prefab = lantern;
         carrier.player.itemSlots[0].data = new ItemInstanceData { data = { [DataEntryKey.Fuel] = new FloatItemData { Value = 0.9f } } };
+        carrier.refs.items.EquipSlot(Zorro.Core.Optionable<byte>.Some(0));
         Host.Run(0.2f);
         Photon.Pun.StandIn.ReceiveEvent(2, 191, new SlotUses(new[] { 0.4f, -1f, -1f, -1f, -1f }, new float[5]).Encode());
         Host.Run(0.2f);
@@ -166,6 +167,9 @@ public class RiderTests : PluginTest
         var slot = GUIManager.instance.items[0];
         Assert.Equal("Lantern", slot.shownName);
         Assert.Equal(0.4f, slot.fuelBarFill.fillAmount, 3);
+        Assert.True(slot.isSelected);
+        Assert.True(GUIManager.instance.itemPromptMain.gameObject.activeSelf);
+        Assert.Equal("USE", GUIManager.instance.itemPromptMain.text);
         Assert.Empty(UnityEngine.StandIn.Exceptions);
     }
 
