@@ -140,6 +140,13 @@ public class RiderTests : PluginTest
         Assert.False(carrier.refs.backpackHandler.backpackVisuals.gameObject.activeSelf);
         Assert.True(own.forceRenderingOff);
         Assert.True(Vector3.Distance(eyes.forward, book.bookTransform.forward) < 1e-4f);
+
+        // Set down, the rider sees from its own head and both bodies show again.
+        Photon.Pun.StandIn.ReceiveRpc(2, carrier.photonView.ViewID, "RPCA_Drop", me.photonView);
+        Host.Run(0.5f);
+        Assert.True(Vector3.Distance(me.transform.position + Vector3.up * 0.6f, MainCamera.instance.transform.position) < 1e-4f);
+        Assert.True(carrier.refs.hideTheBody.isShowing);
+        Assert.False(own.forceRenderingOff);
         Assert.Empty(UnityEngine.StandIn.Exceptions);
     }
 
