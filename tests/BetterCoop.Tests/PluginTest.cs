@@ -62,6 +62,10 @@ public abstract class PluginTest : IDisposable
         ((System.Collections.IDictionary)AccessTools.Field(typeof(Core.OrderPace), "last").GetValue(AccessTools.Field(typeof(Features.LiveRoom), "Pace").GetValue(null))!).Clear();
         Zorro.ControllerSupport.InputHandler.CurrentScheme = Zorro.ControllerSupport.InputScheme.KeyboardMouse;
         AccessTools.Field(typeof(Ui.Paper.ScoutmasterHand), "taken").SetValue(null, false);
+        AccessTools.Field(typeof(Features.RiderView), "nextSweep").SetValue(null, 0f);
+        foreach (var next in new[] { "nextSend", "nextButtonSend" }) AccessTools.Field(typeof(Features.ControlSplit), next).SetValue(null, 0f);
+        AccessTools.Field(typeof(Features.RiderHud), "cachedFrame").SetValue(null, -1);
+        (CharacterInput.hotbarActions, CharacterInput.action_usePrimary, CharacterInput.action_interact) = (new UnityEngine.InputSystem.InputAction[] { new(), new(), new(), new() }, new(), new());
         Console.SetOut(console);
         Directory.Delete(ConfigFolder, true);
     }
