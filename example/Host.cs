@@ -30,6 +30,7 @@ public static class Host
         game.AddComponent<GameHandler>();
         game.AddComponent<RunManager>();
         game.AddComponent<SFX_Player>();
+        game.AddComponent<Customization>();
         new GameObject("MainCamera").AddComponent<MainCameraMovement>();
         new GameObject("GUIManager").AddComponent<GUIManager>();
         new GameObject("PlayerConnectionLog").AddComponent<PlayerConnectionLog>();

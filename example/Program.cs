@@ -19,7 +19,13 @@ for (int i = 0; i + 1 < args.Length; i += 2)
     }
 }
 
-Host.Load(config ?? Host.NewConfigFolder());
+// A new config folder starts with the Verbose Log on, so the console shows what the plug-in does.
+if (config == null)
+{
+    config = Host.NewConfigFolder();
+    System.IO.File.WriteAllText(System.IO.Path.Combine(config, "com.example.bettercoop.cfg"), "[Debug]\nVerbose Log = true\n");
+}
+Host.Load(config);
 var kiosk = Host.OpenAirport();
 Host.JoinRoom(players);
 Host.Run(1f);
