@@ -23,7 +23,7 @@ namespace UnityEngine
             Console.Error.WriteLine(e);
         }
 
-        /// <summary>Runs one frame of the given length: Start, Update, coroutines, LateUpdate, the deferred destroys,
+        /// <summary>Runs one frame of the given length: Start, one FixedUpdate, Update, coroutines, LateUpdate, the deferred destroys,
         /// Canvas.willRenderCanvases (where Unity renders), the end-of-frame coroutines, then what they destroyed.</summary>
         public static void Step(float seconds)
         {
@@ -36,6 +36,7 @@ namespace UnityEngine
                     b.started = true;
                     b.Send("Start");
                 }
+            Run("FixedUpdate");
             Run("Update");
             Scene.Resume(Coroutine.Wait.Frame);
             Run("LateUpdate");

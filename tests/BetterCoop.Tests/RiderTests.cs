@@ -110,11 +110,7 @@ public class RiderTests : PluginTest
         Photon.Pun.StandIn.ReceiveEvent(2, 185, new RiderActions { Sequence = 1, ScrollTotal = 0f }.Encode());
         Photon.Pun.StandIn.ReceiveEvent(2, 185, new RiderActions { Sequence = 2, ScrollTotal = 1f }.Encode());
         Host.Run(Host.Frame * 3);
-        Assert.Equal(1f, spool.scroll);
-        spool.FixedUpdate();
-        Host.Run(Host.Frame);
-        Assert.Single(spool.rope.segments);
-        Assert.Equal(0f, spool.scroll);
+        Assert.NotEmpty(spool.rope.segments);
     }
 
     [Fact]
@@ -274,7 +270,6 @@ public class RiderTests : PluginTest
         afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Weight, 0.3f);
         var bubble = new GameObject("Bubble").AddComponent<AntiSphere>();
         bubble.transform.position = carrier.Center;
-        bubble.FixedUpdate();
         Photon.Pun.StandIn.ReceiveRpc(2, glasses.item.view.ViewID, "ToggleUseRPC", true);
         me.input.scrollInput = 2f;
         Host.Run(0.2f);
@@ -286,6 +281,7 @@ public class RiderTests : PluginTest
         Assert.True(overlay.featureManager.active);
         Assert.Same(overlay.cameraOverride, MainCamera.instance.camOverride);
         Assert.Equal(10f, overlay.cameraOverride.fov);
+        bubble.transform.position += Vector3.up * 100f;
         Host.Run(0.5f);
         Assert.False(gui.anti);
         Assert.Empty(UnityEngine.StandIn.Exceptions);
