@@ -63,7 +63,6 @@ namespace BepInEx.Configuration
         public ConfigDescription Description { get; }
         public abstract object BoxedValue { get; }
         internal abstract object BoxedDefault { get; }
-        internal abstract void Load(string text);
 
         internal static string Write(object value) => value switch
         {
@@ -109,7 +108,7 @@ namespace BepInEx.Configuration
             Description.AcceptableValues is { } acceptable ? (T)acceptable.Clamp(wanted) : wanted;
 
         /// <summary>Takes a value read from the file; one that does not parse leaves the default.</summary>
-        internal override void Load(string text)
+        internal void Load(string text)
         {
             try
             {

@@ -54,8 +54,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; set; }
-        public BaseUnityPlugin Instance { get; set; }
     }
 
     /// <summary>
@@ -70,7 +68,7 @@ namespace BepInEx
                                    throw new InvalidOperationException($"{GetType()} has no [BepInPlugin].");
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false);
-            Chainloader.PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Instance = this };
+            Chainloader.PluginInfos[metadata.GUID] = new PluginInfo();
         }
 
         protected ManualLogSource Logger { get; }
