@@ -152,8 +152,6 @@ public static class HelperFunctions
     {
         AllPhysical,
         TerrainMap,
-        Terrain,
-        Map,
     }
 
     public static int GetMask(LayerType layerType) => layerType == LayerType.AllPhysical ? ~0 : 1 << (int)layerType;

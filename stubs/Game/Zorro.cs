@@ -138,7 +138,6 @@ namespace Zorro.UI
 
     public interface INavigationPage
     {
-        GameObject GetFirstSelectedGameObject();
     }
 
     /// <summary>Holds a menu's pages and shows one at a time.</summary>

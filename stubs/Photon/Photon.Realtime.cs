@@ -23,7 +23,6 @@ namespace Photon.Realtime
         public const byte PlayerProperties = 249;
         public const byte Properties = 251;
         public const byte TargetActorNr = 253;
-        public const byte ActorNr = 254;
     }
 
     /// <summary>Keys of a room's and a player's own (not custom) properties.</summary>
