@@ -12,15 +12,11 @@ namespace UnityEngine
 
         public static Vector2 zero => new(0f, 0f);
         public static Vector2 one => new(1f, 1f);
-        public static Vector2 up => new(0f, 1f);
-        public static Vector2 right => new(1f, 0f);
 
         public float sqrMagnitude => x * x + y * y;
         public float magnitude => MathF.Sqrt(sqrMagnitude);
         public Vector2 normalized => magnitude > 1E-05f ? this / magnitude : zero;
 
-        public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
-        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
         public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
         public static Vector2 LerpUnclamped(Vector2 a, Vector2 b, float t) => a + (b - a) * t;
         public static Vector2 Min(Vector2 a, Vector2 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y));
@@ -29,10 +25,7 @@ namespace UnityEngine
 
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => a * d;
-        public static Vector2 operator *(Vector2 a, Vector2 b) => Scale(a, b);
         public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
         public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1E-10f;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
@@ -64,9 +57,7 @@ namespace UnityEngine
         public static Vector3 up => new(0f, 1f, 0f);
         public static Vector3 down => new(0f, -1f, 0f);
         public static Vector3 forward => new(0f, 0f, 1f);
-        public static Vector3 back => new(0f, 0f, -1f);
         public static Vector3 right => new(1f, 0f, 0f);
-        public static Vector3 left => new(-1f, 0f, 0f);
 
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => MathF.Sqrt(sqrMagnitude);
@@ -111,11 +102,6 @@ namespace UnityEngine
         public static Vector4 zero => new(0f, 0f, 0f, 0f);
 
         public static implicit operator Vector4(Vector2 v) => new(v.x, v.y);
-        public static implicit operator Vector4(Vector3 v) => new(v.x, v.y, v.z, 0f);
-        public static implicit operator Vector2(Vector4 v) => new(v.x, v.y);
-        public static implicit operator Vector3(Vector4 v) => new(v.x, v.y, v.z);
-        public static bool operator ==(Vector4 a, Vector4 b) => a.Equals(b);
-        public static bool operator !=(Vector4 a, Vector4 b) => !a.Equals(b);
 
         public bool Equals(Vector4 other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
         public override bool Equals(object other) => other is Vector4 v && Equals(v);
@@ -142,7 +128,6 @@ namespace UnityEngine
         public static Quaternion Euler(float x, float y, float z) =>
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
 
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
 
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
@@ -220,8 +205,6 @@ namespace UnityEngine
             return v + q.w * t + Vector3.Cross(u, t);
         }
 
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
 
         public bool Equals(Quaternion other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
         public override bool Equals(object other) => other is Quaternion q && Equals(q);
@@ -245,7 +228,6 @@ namespace UnityEngine
 
         public static Color clear => new(0f, 0f, 0f, 0f);
         public static Color white => new(1f, 1f, 1f);
-        public static Color black => new(0f, 0f, 0f);
         public static Color magenta => new(1f, 0f, 1f);
 
         public static Color Lerp(Color a, Color b, float t)
@@ -259,7 +241,6 @@ namespace UnityEngine
 
         static float Linear(float c) => c <= 0.04045f ? c / 12.92f : MathF.Pow((c + 0.055f) / 1.055f, 2.4f);
 
-        public static Color operator *(Color c, float d) => new(c.r * d, c.g * d, c.b * d, c.a * d);
         public static bool operator ==(Color x, Color y) => x.Equals(y);
         public static bool operator !=(Color x, Color y) => !x.Equals(y);
         public static implicit operator Color32(Color c) => new(Byte(c.r), Byte(c.g), Byte(c.b), Byte(c.a));
@@ -294,7 +275,6 @@ namespace UnityEngine
         public float yMin => bottom;
         public float xMax => left + w;
         public float yMax => bottom + h;
-        public Vector2 position => new(left, bottom);
         public Vector2 size => new(w, h);
         public Vector2 min => new(xMin, yMin);
         public Vector2 max => new(xMax, yMax);
@@ -316,7 +296,6 @@ namespace UnityEngine
         public const float Deg2Rad = MathF.PI / 180f;
         public const float Rad2Deg = 180f / MathF.PI;
         public const float Epsilon = float.Epsilon;
-        public const float Infinity = float.PositiveInfinity;
 
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
@@ -341,7 +320,6 @@ namespace UnityEngine
 
         public static bool Approximately(float a, float b) => Abs(b - a) < Max(1E-06f * Max(Abs(a), Abs(b)), Epsilon * 8f);
         public static float Abs(float f) => MathF.Abs(f);
-        public static int Abs(int i) => Math.Abs(i);
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
         public static float Sqrt(float f) => MathF.Sqrt(f);
         public static float Pow(float f, float p) => MathF.Pow(f, p);
@@ -349,10 +327,8 @@ namespace UnityEngine
         public static float Sin(float f) => MathF.Sin(f);
         public static float Cos(float f) => MathF.Cos(f);
         public static float Floor(float f) => MathF.Floor(f);
-        public static float Ceil(float f) => MathF.Ceiling(f);
         public static float Round(float f) => MathF.Round(f);
         public static int RoundToInt(float f) => (int)MathF.Round(f);
-        public static int FloorToInt(float f) => (int)MathF.Floor(f);
         public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
     }
 
