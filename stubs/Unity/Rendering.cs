@@ -70,7 +70,6 @@ namespace UnityEngine
         }
 
         public Color32[] GetPixels32() => (Color32[])Pixels.Clone();
-        public Color[] GetPixels() => Array.ConvertAll(Pixels, c => (Color)c);
 
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, Pixels, Math.Min(colors.Length, Pixels.Length));
         public void SetPixels(Color[] colors)
@@ -78,11 +77,6 @@ namespace UnityEngine
             for (int i = 0; i < Math.Min(colors.Length, Pixels.Length); i++) pixels[i] = colors[i];
         }
 
-        public Color GetPixel(int x, int y) => Pixels[Math.Clamp(y, 0, h - 1) * w + Math.Clamp(x, 0, w - 1)];
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && y >= 0 && x < w && y < h) Pixels[y * w + x] = color;
-        }
 
         /// <summary>Reads the source rect of RenderTexture.active (or of the blank screen) into this texture at (destX, destY).</summary>
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
@@ -109,16 +103,13 @@ namespace UnityEngine
             this.width = width;
             this.height = height;
             this.colorFormat = colorFormat;
-            depthBufferBits_ = depthBufferBits;
             msaaSamples = 1;
             sRGB = useMipMap = autoGenerateMips = false;
         }
 
-        int depthBufferBits_;
         public int width { get; set; }
         public int height { get; set; }
         public RenderTextureFormat colorFormat { get; set; }
-        public int depthBufferBits { get => depthBufferBits_; set => depthBufferBits_ = value; }
         public int msaaSamples { get; set; }
         public bool sRGB { get; set; }
         public bool useMipMap { get; set; }
@@ -253,9 +244,7 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
-        public Material material { get; set; }
     }
 
     public class SkinnedMeshRenderer : Renderer
@@ -278,7 +267,6 @@ namespace UnityEngine
 
         public static float GetGlobalFloat(int nameID) => globals.TryGetValue(nameID, out var v) ? v : 0f;
         public static void SetGlobalFloat(int nameID, float value) => globals[nameID] = value;
-        public static void SetGlobalFloat(string name, float value) => SetGlobalFloat(PropertyToID(name), value);
     }
 
     public class Material : Object
@@ -298,17 +286,12 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
         public Texture mainTexture { get => values.TryGetValue("_MainTex", out var t) ? (Texture)t : null; set => values["_MainTex"] = value; }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 
         public bool HasProperty(string name) => values.ContainsKey(name);
         public void SetColor(string name, Color value) => values[name] = value;
-        public Color GetColor(string name) => values.TryGetValue(name, out var v) ? (Color)v : default;
-        public void SetFloat(string name, float value) => values[name] = value;
         public float GetFloat(string name) => values.TryGetValue(name, out var v) ? (float)v : 0f;
         public void SetVector(string name, Vector4 value) => values[name] = value;
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public bool SetPass(int pass) => true;
     }
 
