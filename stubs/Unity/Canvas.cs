@@ -118,7 +118,6 @@ namespace UnityEngine
         public float scaleFactor { get => scale; set { scale = value; Fit(); } }
         public Camera worldCamera { get; set; }
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
         public bool isRootCanvas => transform.parent?.GetComponentInParent<Canvas>(true) is null;
 
         public Canvas rootCanvas
@@ -137,7 +136,6 @@ namespace UnityEngine
         /// <summary>Raised each frame after LateUpdate, where Unity lays out and draws its canvases (see StandIn.Step).</summary>
         public static event WillRenderCanvases willRenderCanvases;
 
-        public static void ForceUpdateCanvases() => willRenderCanvases?.Invoke();
 
         internal static void Render()
         {
@@ -173,7 +171,6 @@ namespace UnityEngine
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     public class RectOffset
@@ -183,8 +180,6 @@ namespace UnityEngine
         public RectOffset() { }
         public RectOffset(int left, int right, int top, int bottom) => (this.left, this.right, this.top, this.bottom) = (left, right, top, bottom);
 
-        public int horizontal => left + right;
-        public int vertical => top + bottom;
     }
 
     /// <summary>Screen points are pixels; a null camera is an overlay canvas, where world space is screen space.</summary>

@@ -1,6 +1,6 @@
 // Stand-in for the rest of the Unity engine that the plug-in touches (UnityEngine): Screen,
-// Application, Resources, ScriptableObject, Debug, Physics (no colliders, so no hits), the physics,
-// audio and animation components (plain holders), Gradient, LayerMask and TextAnchor.
+// Application, Resources, ScriptableObject, Physics (no colliders, so no hits), the physics,
+// audio and animation components (plain holders), Gradient and TextAnchor.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -37,21 +37,6 @@ namespace UnityEngine
     public class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
-    }
-
-    public static class Debug
-    {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.Error.WriteLine(message);
-        public static void LogException(Exception exception) => StandIn.Report(exception);
-    }
-
-    public struct LayerMask
-    {
-        public int value;
-        public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int value) => new() { value = value };
     }
 
     public struct RaycastHit
