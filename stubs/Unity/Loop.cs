@@ -134,7 +134,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; private set; }
         public static int frameCount { get; private set; }
         public static float time => (float)scaled;
-        public static double timeAsDouble => scaled;
         public static float unscaledTime => (float)unscaled;
         public static double unscaledTimeAsDouble => unscaled;
         public static float realtimeSinceStartup => (float)unscaled;
@@ -163,12 +162,6 @@ namespace UnityEngine
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-        public WaitForSeconds(float seconds) => this.seconds = seconds;
-    }
-
     public sealed class Coroutine : YieldInstruction
     {
         internal enum Wait { Frame, EndOfFrame }
@@ -176,7 +169,6 @@ namespace UnityEngine
         internal readonly MonoBehaviour owner;
         readonly Stack<IEnumerator> stack = new();
         Wait wait;
-        double until;
         Coroutine inner;
         int frame;
         internal bool done;
@@ -187,9 +179,7 @@ namespace UnityEngine
             stack.Push(routine);
         }
 
-        internal bool Runs(IEnumerator routine) => stack.Contains(routine);
-
-        internal bool Due(Wait at) => !done && at == wait && (at == Wait.EndOfFrame || Time.frameCount > frame && (inner is null || inner.done) && Time.timeAsDouble >= until);
+        internal bool Due(Wait at) => !done && at == wait && (at == Wait.EndOfFrame || Time.frameCount > frame && (inner is null || inner.done));
 
         internal void Stop()
         {
@@ -219,14 +209,12 @@ namespace UnityEngine
                     return;
                 }
                 inner = null;
-                until = 0;
                 wait = Wait.Frame;
                 frame = Time.frameCount;
                 switch (stack.Peek().Current)
                 {
                     case IEnumerator nested: stack.Push(nested); continue;
                     case WaitForEndOfFrame: wait = Wait.EndOfFrame; break;
-                    case WaitForSeconds w: until = Time.timeAsDouble + w.seconds; break;
                     case Coroutine c: inner = c; break;
                 }
                 return;

@@ -36,7 +36,6 @@ namespace UnityEngine
         static bool Gone(Object o) => o is null || o.destroyed;
         public static bool operator ==(Object a, Object b) => Gone(a) || Gone(b) ? Gone(a) && Gone(b) : ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !Gone(o);
 
         /// <summary>Destroyed at the end of the frame (see StandIn.Step).</summary>
         public static void Destroy(Object obj)
@@ -227,10 +226,8 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go.transform;
         internal override string Name { get => go.name; set => go.name = value; }
-        public string tag { get => go.tag; set => go.tag = value; }
 
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
@@ -275,9 +272,6 @@ namespace UnityEngine
         Vector3 localScl = Vector3.one;
 
         public Transform parent { get => mother; set => SetParent(value, true); }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-        public Transform root => mother is null ? this : mother.root;
 
         public virtual Vector3 localPosition { get => localPos; set => localPos = value; }
         public Quaternion localRotation { get => localRot; set => localRot = value; }
@@ -298,7 +292,6 @@ namespace UnityEngine
         public Vector3 lossyScale => mother is null ? localScl : Vector3.Scale(mother.lossyScale, localScl);
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
@@ -320,8 +313,6 @@ namespace UnityEngine
 
         static float Div(float a, float b) => b == 0f ? 0f : a / b;
 
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays) => SetParent(parent, worldPositionStays, true);
@@ -548,8 +539,6 @@ namespace UnityEngine
             return co;
         }
 
-        public void StopCoroutine(Coroutine routine) => routine?.Stop();
-        public void StopCoroutine(IEnumerator routine) => Scene.Coroutines.FirstOrDefault(c => c.owner == this && c.Runs(routine))?.Stop();
         public void StopAllCoroutines() { foreach (var c in Scene.Coroutines.Where(c => c.owner == this).ToList()) c.Stop(); }
     }
 }
