@@ -136,26 +136,6 @@ namespace UnityEngine.EventSystems
         None,
     }
 
-    public interface IPointerEnterHandler
-    {
-        void OnPointerEnter(PointerEventData eventData);
-    }
-
-    public interface IPointerExitHandler
-    {
-        void OnPointerExit(PointerEventData eventData);
-    }
-
-    public interface IPointerDownHandler
-    {
-        void OnPointerDown(PointerEventData eventData);
-    }
-
-    public interface IPointerUpHandler
-    {
-        void OnPointerUp(PointerEventData eventData);
-    }
-
     public interface IPointerClickHandler
     {
         void OnPointerClick(PointerEventData eventData);
@@ -163,22 +143,18 @@ namespace UnityEngine.EventSystems
 
     public interface IBeginDragHandler
     {
-        void OnBeginDrag(PointerEventData eventData);
     }
 
     public interface IDragHandler
     {
-        void OnDrag(PointerEventData eventData);
     }
 
     public interface IEndDragHandler
     {
-        void OnEndDrag(PointerEventData eventData);
     }
 
     public interface IScrollHandler
     {
-        void OnScroll(PointerEventData eventData);
     }
 
     public interface ISelectHandler
@@ -189,11 +165,6 @@ namespace UnityEngine.EventSystems
     public interface IDeselectHandler
     {
         void OnDeselect(BaseEventData eventData);
-    }
-
-    public interface IMoveHandler
-    {
-        void OnMove(AxisEventData eventData);
     }
 
     public interface ISubmitHandler

@@ -147,8 +147,6 @@ namespace UnityEngine.UI
         }
 
         public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-
-        public override Texture mainTexture => m_Texture != null ? m_Texture : s_WhiteTexture;
     }
 
     public struct UIVertex
@@ -225,15 +223,13 @@ namespace UnityEngine.UI
     }
 
     /// <summary>
-    /// A control that can be selected, pressed and hovered. Each change of state calls
+    /// A control that can be selected and hovered. Each change of state calls
     /// DoStateTransition; a move selects the nearest enabled selectable in that direction.
     /// </summary>
-    public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler,
-        IPointerExitHandler, ISelectHandler, IDeselectHandler
+    public class Selectable : UIBehaviour, ISelectHandler, IDeselectHandler
     {
         private static readonly List<Selectable> enabledSelectables = new();
         private bool pointerInside;
-        private bool pointerDown;
         private bool hasSelection;
 
         public enum Transition
@@ -295,38 +291,9 @@ namespace UnityEngine.UI
             }
         }
 
-        public virtual void OnPointerDown(PointerEventData eventData)
-        {
-            if (eventData.button != PointerEventData.InputButton.Left)
-            {
-                return;
-            }
-            if (IsInteractable() && navigation.mode != Navigation.Mode.None)
-            {
-                Select();
-            }
-            pointerDown = true;
-            Evaluate(false);
-        }
-
-        public virtual void OnPointerUp(PointerEventData eventData)
-        {
-            if (eventData.button == PointerEventData.InputButton.Left)
-            {
-                pointerDown = false;
-                Evaluate(false);
-            }
-        }
-
         public virtual void OnPointerEnter(PointerEventData eventData)
         {
             pointerInside = true;
-            Evaluate(false);
-        }
-
-        public virtual void OnPointerExit(PointerEventData eventData)
-        {
-            pointerInside = false;
             Evaluate(false);
         }
 
@@ -356,14 +323,13 @@ namespace UnityEngine.UI
         protected override void OnDisable()
         {
             enabledSelectables.Remove(this);
-            pointerInside = pointerDown = hasSelection = false;
+            pointerInside = hasSelection = false;
             Evaluate(true);
         }
 
         private void Evaluate(bool instant)
         {
             SelectionState state = !IsInteractable() ? SelectionState.Disabled
-                : pointerDown ? SelectionState.Pressed
                 : hasSelection ? SelectionState.Selected
                 : pointerInside ? SelectionState.Highlighted
                 : SelectionState.Normal;
