@@ -6,15 +6,15 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat, Clamp }
     public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum RenderTextureFormat { ARGB32, Depth, ARGBHalf, Default = 7 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum RenderTextureFormat { ARGB32 }
+    public enum RenderTextureReadWrite { Default }
     public enum ColorSpace { Uninitialized = -1, Gamma, Linear }
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
     public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightShadows { None }
 
     public class Texture : Object
     {

@@ -52,7 +52,6 @@ namespace TMPro
     [Flags]
     public enum TMP_VertexDataUpdateFlags
     {
-        None = 0,
         Colors32 = 1,
     }
 

@@ -133,7 +133,6 @@ namespace UnityEngine.EventSystems
         Up,
         Right,
         Down,
-        None,
     }
 
     public interface IPointerClickHandler
