@@ -277,7 +277,6 @@ namespace UnityEngine
         public float yMax => bottom + h;
         public Vector2 size => new(w, h);
         public Vector2 min => new(xMin, yMin);
-        public Vector2 max => new(xMax, yMax);
         public Vector2 center => new(left + w / 2f, bottom + h / 2f);
 
         public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
