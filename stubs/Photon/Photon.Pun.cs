@@ -30,23 +30,19 @@ namespace Photon.Pun
     /// <summary>Handed to an RPC method that takes it as its last parameter.</summary>
     public struct PhotonMessageInfo
     {
-        public PhotonMessageInfo(Player sender, PhotonView view, double sentServerTime)
+        public PhotonMessageInfo(Player sender)
         {
             Sender = sender;
-            photonView = view;
-            SentServerTime = sentServerTime;
         }
 
         public readonly Player Sender;
-        public readonly PhotonView photonView;
-        public readonly double SentServerTime;
     }
 
     public static class PhotonNetwork
     {
         /// <summary>The event code an RPC travels under.</summary>
         internal const byte RpcEvent = 200;
-        private const byte RpcView = 0, RpcTime = 2, RpcMethod = 3, RpcParameters = 4;
+        private const byte RpcView = 0, RpcMethod = 3, RpcParameters = 4;
 
         public static LoadBalancingClient NetworkingClient { get; } = new LoadBalancingClient();
 
@@ -133,11 +129,10 @@ namespace Photon.Pun
             if (toSelf) ExecuteRpc(rpcData, LocalPlayer);
         }
 
-        /// <summary>What an RPC event carries: the view, when it was sent, the method and its values.</summary>
+        /// <summary>What an RPC event carries: the view, the method and its values.</summary>
         internal static Hashtable RpcData(int viewId, string methodName, object[] parameters) => new Hashtable
         {
             [RpcView] = viewId,
-            [RpcTime] = Time,
             [RpcMethod] = methodName,
             [RpcParameters] = parameters ?? Array.Empty<object>(),
         };
@@ -162,7 +157,7 @@ namespace Photon.Pun
                 return;
             }
             object[] parameters = rpcData[RpcParameters] as object[] ?? Array.Empty<object>();
-            var info = new PhotonMessageInfo(sender, view, rpcData[RpcTime] as double? ?? Time);
+            var info = new PhotonMessageInfo(sender);
             bool found = false;
             foreach (MonoBehaviour behaviour in view.GetComponents<MonoBehaviour>())
             {
