@@ -314,11 +314,16 @@ internal static class PairShuffle
             published = cancelled;
             RoomWrites.Set(new ExitGames.Client.Photon.Hashtable { ["BetterCoop.Operation"] = cancelled.Encode() });
             Plugin.Verbose($"Called off {op.Kind} #{op.Id}: {rule} was turned off.");
+            // The one the queue was holding behind it runs on a later frame rather than being
+            // dropped, and nothing else runs this frame.
+            return;
+        }
 
-            // The one the queue was holding behind it runs now rather than being dropped.
-            if (Queue.After(cancelled, now) is { } next) Publish(next);
-            // The operation held behind the cancelled one is published in its place, and nothing
-            // else runs this frame.
+        // What the queue holds behind a finished or called-off operation is published once the
+        // room has that state, so every machine sees the operation end before its successor.
+        if (op is { Done: true } && mine && Queue.Waiting != OperationKind.None)
+        {
+            if (Echoed) Publish(Queue.After(op, now));
             return;
         }
 
@@ -397,7 +402,7 @@ internal static class PairShuffle
         return candidates;
     }
 
-    // Carries out one announced operation, then starts whatever the queue holds behind it.
+    // Carries out one announced operation; HostTick starts whatever the queue holds behind it.
     private static void Execute(Operation op)
     {
         // This is recorded first, so an operation that changes nothing is still never carried out
@@ -444,12 +449,9 @@ internal static class PairShuffle
             Plugin.Verbose($"{op.Kind} #{op.Id} changed nothing.");
 
         // The finished state is kept as published before the write, so Current does not fall back
-        // to the room's unfinished copy. A queued operation published next replaces it.
-        var done = op.Finished();
-        published = done;
+        // to the room's unfinished copy. A queued operation published later replaces it.
+        published = op.Finished();
         RoomWrites.Set(hashtable);
-
-        if (Queue.After(done, PhotonNetwork.Time) is { } waiting) Publish(waiting);
     }
 
     // A fresh pairing of the living hikers. Pairs with a dead member are kept as they are.

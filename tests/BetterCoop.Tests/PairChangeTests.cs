@@ -291,6 +291,39 @@ public class PairChangeTests : PluginTest
     }
 
     [Fact]
+    public void A_queued_shuffle_follows_a_finished_or_called_off_change_only_after_it_is_seen_to_end()
+    {
+        OnIsland();
+        var heard = new List<string>();
+        void Starting(Api.PairChange change) => heard.Add($"+{change}");
+        void Finished(Api.PairChange change) => heard.Add($"-{change}");
+        Api.PairChangeStarting += Starting;
+        Api.PairChangeFinished += Finished;
+        try
+        {
+            var room = new LiveRoom();
+            room.Arrange(PairRoster.Pairs.Select((p, i) => i == 0 ? new Pair(p.Rider, p.Carrier) : p).ToList());
+            Assert.Equal(OrderOutcome.Queued, room.Shuffle());
+            Host.Run(8f);
+        }
+        finally
+        {
+            Api.PairChangeStarting -= Starting;
+            Api.PairChangeFinished -= Finished;
+        }
+        Assert.Equal(new[] { "+Assignment", "-Assignment", "+Shuffle", "-Shuffle" }, heard);
+
+        var mine = PairRoster.Pairs.Single(p => p.Contains(1));
+        Assert.True(PairShuffle.Request(OperationKind.RoleSwap, mine.Carrier, mine.Rider));
+        Assert.Equal(OrderOutcome.Queued, new LiveRoom().Shuffle());
+        Host.Run(1f);
+        CoopConfig.AllowSwapRequests.Value = false;
+        Host.Run(0.5f);
+        Assert.Contains(Strings.CalledOffByRule(OperationKind.RoleSwap), Log);
+        Assert.True(RoomOperation() is { Kind: OperationKind.OrderedShuffle, Done: false });
+    }
+
+    [Fact]
     public void Operations_queue_one_shuffle_call_off_only_what_has_not_landed_and_count_across_the_wrap()
     {
         var queue = new OperationQueue();
