@@ -71,8 +71,9 @@ namespace BetterCoop.Core
             reliable = false;
             if (lastSent is CarrierHud sent)
             {
-                // An identical state is never sent again.
-                if (sent.Equals(hud)) return false;
+                // An identical state is sent again only while a charge is held, on the paced path,
+                // so that the rider's copy of it does not go stale.
+                if (sent.Equals(hud) && hud.ThrowCharge <= 0f) return false;
                 // A charge falling from above zero to zero or below counts as a cue, like a change
                 // of shape.
                 if (!sent.SameShape(hud) || (hud.ThrowCharge <= 0f && sent.ThrowCharge > 0f))

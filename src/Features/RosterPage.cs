@@ -163,7 +163,7 @@ internal sealed class RosterPage : PaperPage
     }
 
     /// <summary>Forget the draft so it re-seeds from the current pairs or plan.</summary>
-    protected override void DropDraft() => draft?.Reset(Basis(), room.Players);
+    protected override void DropDraft() => StartOver();
 
     /// <summary>The last run's report, one level down: built once, told the room it reads, then shown.</summary>
     private void OpenReport()

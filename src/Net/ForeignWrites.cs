@@ -22,7 +22,6 @@ internal static class ForeignWrites {
         "BetterCoop.Protocol",
         "BetterCoop.Role",
         "BetterCoop.SwapRequest",
-        "BetterCoop.ClimbToggle",
     };
 
     private static double nextNote;

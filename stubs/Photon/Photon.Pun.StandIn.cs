@@ -120,6 +120,6 @@ namespace Photon.Pun
         public static void ReceiveRpc(int sender, int viewID, string methodName, params object[] parameters) =>
             ReceiveEvent(sender, PhotonNetwork.RpcEvent, PhotonNetwork.RpcData(viewID, methodName, parameters));
 
-        private static int NextActor(Room room) => room.Players.Count == 0 ? 1 : room.Players.Keys.Max() + 1;
+        private static int NextActor(Room room) => ++room.LastActor;
     }
 }

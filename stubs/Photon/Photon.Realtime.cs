@@ -93,6 +93,9 @@ namespace Photon.Realtime
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
         public int MasterClientId { get; internal set; }
 
+        /// <summary>The last actor number handed out here; each join gets a new one, as in Photon.</summary>
+        internal int LastActor;
+
         public Player GetPlayer(int id) => Players.TryGetValue(id, out Player player) ? player : null;
 
         /// <summary>Merges the values in for everyone; the change comes back as a properties event.</summary>

@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace BetterCoop.Tests;
 
-/// <summary>Role swaps, the carry, shared life and the rescue carry (issue 13).</summary>
+/// <summary>Role swaps, the carry, shared life and the rescue carry.</summary>
 public class CarryTests : PluginTest
 {
     private Character me = null!, partner = null!, third = null!;

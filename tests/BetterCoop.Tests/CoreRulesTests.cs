@@ -58,19 +58,4 @@ public class CoreRulesTests
         // A clock gone back is let through.
         Assert.True(gate.Take(1));
     }
-
-    [Fact]
-    public void NoticeGatesHoldBackRepeats()
-    {
-        var notices = new NoticeGate();
-        Assert.True(notices.Allow("Ann now carries Bo.", 100));
-        Assert.False(notices.Allow("Ann now carries Bo.", 101));
-        Assert.True(notices.Allow("Bo now carries Ann.", 101));
-        Assert.True(notices.Allow("Ann now carries Bo.", 100 + NoticeGate.Seconds));
-
-        var players = new SourceGate();
-        for (int i = 0; i < SourceGate.Burst; i++) Assert.True(players.Allow(7, 100));
-        Assert.False(players.Allow(7, 100));
-        Assert.True(players.Allow(8, 100));
-    }
 }

@@ -57,6 +57,12 @@ public class NoticeTests : PluginTest
         Assert.Contains("[Notice] Scout 2 offers 3.", Log);
         Assert.DoesNotContain("[Notice] Scout 2 offers 4.", Log);
         Assert.Contains("[Notice] Scout 3 offers 1.", Log);
+
+        CoopNotice.Info("Again, and more.");
+        Host.Run((float)NoticeGate.Seconds);
+        CoopNotice.Info("Again.");
+        Assert.Contains("[Notice] Again, and more.", Log);
+        Assert.Equal(2, Log.Split('\n').Count(line => line.Contains("[Notice] Again.")));
     }
 
     [Fact]

@@ -151,7 +151,7 @@ public class PairingTests : PluginTest
         PairingResult written = PairRoster.Read();
         Assert.Equal(32, written.Pairs.Count);
         Assert.Equal(new[] { 65, 66 }, written.Unpaired.Order());
-        Assert.Contains(Strings.Overfull(64), Log);
+        Assert.Single(Log.Split('\n'), line => line.Contains("[Notice] " + Strings.Overfull(64)));
     }
 
     [Fact]

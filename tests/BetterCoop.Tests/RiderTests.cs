@@ -216,6 +216,16 @@ public class RiderTests : PluginTest
         Assert.Equal(0.75f, gui.throwBar.fillAmount, 3);
         Assert.Equal(4, gui.ui_rope.segments);
         Assert.Equal(0.6f, gui.GetComponentInChildren<UI_UseItemProgress>().fill.fillAmount, 3);
+
+        // A charge the carrier holds steady for a second keeps coming through its feed and stays shown.
+        var feed = new HudFeed();
+        for (int frame = 0; frame < 60; frame++)
+        {
+            var held = new CarrierHud(2, true, 0.5f, 4);
+            if (feed.ShouldSend(held, Time.unscaledTime, out _)) Photon.Pun.StandIn.ReceiveEvent(2, 188, held.Encode());
+            Host.Run(Host.Frame);
+        }
+        Assert.True(gui.throwGO.activeSelf);
         Assert.Empty(UnityEngine.StandIn.Exceptions);
     }
 

@@ -195,15 +195,6 @@ public class RoomTests : PluginTest
     }
 
     [Fact]
-    public void More_than_64_pairable_players_give_the_overfull_caution()
-    {
-        Start(64);
-        Host.Run(6f);
-
-        Assert.Equal(1, Notices(Strings.Overfull(64)));
-    }
-
-    [Fact]
     public void Departure_is_refused_for_an_odd_count_and_goes_ahead_when_they_pair_up()
     {
         var kiosk = Start(2);

@@ -79,6 +79,7 @@ public class RosterPageTests : PluginTest
         Host.SpawnCharacters();
         var menu = PauseMenu();
         var page = Open(menu);
+        var laid = Texts(Seat(page, SlotKind.Carrier, 0).transform);
         Drag(page, "Scout 2", Seat(page, SlotKind.Carrier, 0));
         Drag(page, "Scout 3", Seat(page, SlotKind.Rider, 0));
         Pause();
@@ -96,6 +97,7 @@ public class RosterPageTests : PluginTest
         Press(RosterButton(menu));
         Host.Run(1f);
         Assert.Null(Row(page, Strings.MenuAssignReset));
+        Assert.Equal(laid, Texts(Seat(page, SlotKind.Carrier, 0).transform));
         Assert.Empty(UnityEngine.StandIn.Exceptions);
     }
 
