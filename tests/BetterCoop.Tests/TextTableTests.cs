@@ -27,10 +27,34 @@ public class TextTableTests
         Assert.Equal("c", table.Get("c", "fr"));
         Assert.Equal("d", table.Get("d", "en"));
         Assert.Equal("x", TextTable.Empty.Get("x", "en"));
+    }
 
-        // The embedded table holds English only: every other language reads the English text.
-        var embedded = Embedded();
-        Assert.Equal("Roster", embedded.Get("roster.title", "ja"));
+    [Fact]
+    public void Text_follows_the_games_language()
+    {
+        LocalizedText.CURRENT_LANGUAGE = LocalizedText.Language.DE;
+        try
+        {
+            Assert.Equal("Ann trägt Bo.", BetterCoop.Ui.Strings.PairFormed("Ann", "Bo"));
+        }
+        finally
+        {
+            LocalizedText.CURRENT_LANGUAGE = LocalizedText.Language.English;
+        }
+    }
+
+    [Fact]
+    public void Every_language_has_every_entry_with_the_placeholders_of_the_English()
+    {
+        using var stream = typeof(TextTable).Assembly.GetManifestResourceStream("BetterCoop.strings.json");
+        var entries = JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, System.Collections.Generic.Dictionary<string, string>>>(stream!)!;
+        string Placeholders(string text) => string.Join(" ", Regex.Matches(text, @"\{(\w+)\}").Select(m => m.Value).Distinct().Order());
+
+        Assert.All(entries, entry =>
+        {
+            Assert.Equal(15, entry.Value.Count);
+            Assert.All(entry.Value, text => Assert.Equal(Placeholders(entry.Value["en"]), Placeholders(text.Value)));
+        });
     }
 
     [Fact]
