@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -30,7 +31,7 @@ public class TextTableTests
     }
 
     [Fact]
-    public void Text_follows_the_games_language()
+    public void TextFollowsTheGamesLanguage()
     {
         LocalizedText.CURRENT_LANGUAGE = LocalizedText.Language.DE;
         try
@@ -44,10 +45,10 @@ public class TextTableTests
     }
 
     [Fact]
-    public void Every_language_has_every_entry_with_the_placeholders_of_the_English()
+    public void EveryLanguageHasEveryEntryWithThePlaceholdersOfTheEnglish()
     {
         using var stream = typeof(TextTable).Assembly.GetManifestResourceStream("BetterCoop.strings.json");
-        var entries = JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, System.Collections.Generic.Dictionary<string, string>>>(stream!)!;
+        var entries = JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, string>>>(stream!)!;
         string Placeholders(string text) => string.Join(" ", Regex.Matches(text, @"\{(\w+)\}").Select(m => m.Value).Distinct().Order());
 
         Assert.All(entries, entry =>
