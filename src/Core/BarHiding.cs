@@ -30,7 +30,7 @@ static class BarHiding
                 // carrier does, hidden or not.
                 if (Equals(otherCharacter, character)) continue;
 
-                if (isInside(other, piece))
+                if (isInside(piece, other))
                 {
                     contained = true;
                     break;

@@ -85,6 +85,8 @@ namespace BetterCoop.Core
 
         public void Reset(float position = 0)
         {
+            // A reset also ends any travel under way.
+            travelled = float.MaxValue;
             target = Clamp(position, 0, max);
             Position = target;
             velocity = 0;

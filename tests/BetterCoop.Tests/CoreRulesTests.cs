@@ -58,4 +58,15 @@ public class CoreRulesTests
         // A clock gone back is let through.
         Assert.True(gate.Take(1));
     }
+
+    [Fact]
+    public void AResetScrollStaysWhereItWasPut()
+    {
+        var scroll = new ScrollMotion { Max = 500 };
+        scroll.Travel(400, 1);
+        scroll.Step(0.1f);
+        scroll.Reset();
+        scroll.Step(0.1f);
+        Assert.Equal(0f, scroll.Position);
+    }
 }

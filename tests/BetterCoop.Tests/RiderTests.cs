@@ -414,6 +414,10 @@ public class RiderTests : PluginTest
         var canvas = new GameObject("Other mod").AddComponent<Canvas>();
         var mine = BarFollowing(canvas, me);
         var carriers = BarFollowing(canvas, carrier);
+        // A piece inside a hidden bar goes with that bar and is not hidden on its own.
+        var inner = new GameObject("Name of " + carrier.characterName);
+        inner.transform.SetParent(mine.transform, false);
+        inner.AddComponent<OtherModBar>().follows = carrier;
         var group = carriers.AddComponent<UnityEngine.CanvasGroup>();
         group.alpha = 0.8f;
         Host.Run(0.5f);
@@ -421,6 +425,7 @@ public class RiderTests : PluginTest
         Assert.Equal(0f, mine.GetComponent<UnityEngine.CanvasGroup>().alpha);
         Assert.True(mine.GetComponent<UnityEngine.UI.LayoutElement>().ignoreLayout);
         Assert.Equal(0f, group.alpha);
+        Assert.Null(inner.GetComponent<UnityEngine.CanvasGroup>());
 
         GameHandler.IsOnIsland = false;
         Host.Run(1.5f);
