@@ -293,10 +293,13 @@ namespace BetterCoop.Features
         /// <summary>A Rider's statuses may only go down.</summary>
         [HarmonyPrefix]
         [HarmonyPatch(typeof(CharacterAfflictions), "SetStatus")]
-        private static bool RiderStatusStaysClear(CharacterAfflictions __instance, float amount)
+        private static bool RiderStatusStaysClear(CharacterAfflictions __instance,
+            CharacterAfflictions.STATUSTYPE statusType, float amount)
         {
-            // A zero or negative amount passes for anyone, and only a rise on a Rider is refused.
-            return amount <= 0f || PairRoster.RoleOf(__instance.character) != PairRole.Rider;
+            // An amount no higher than the status holds passes for anyone, and only a rise on a
+            // Rider is refused.
+            return amount <= __instance.GetCurrentStatus(statusType)
+                || PairRoster.RoleOf(__instance.character) != PairRole.Rider;
         }
 
         /// <summary>Refused drops repeat every frame, so their log lines are gathered.</summary>

@@ -220,8 +220,8 @@ internal static class RiderView
         __instance.rocketpackVisuals.SetViewActive(false);
     }
 
-    // A guidebook the Rider is holding has to follow their eyes too, or it floats in the middle of
-    // the view.
+    // A guidebook the Rider reads in the Carrier's hands has to follow their eyes too, or it floats
+    // in the middle of the view.
     [HarmonyPostfix]
     [HarmonyPatch(typeof(Guidebook), "LateUpdate")]
     private static void HoldGuidebookForRider(Guidebook __instance)

@@ -218,6 +218,8 @@ internal sealed class RosterPage : PaperPage
             return;
         }
 
+        // A drawn plan no longer comes from the last run.
+        fromLastRun = false;
         draft.Lay(room.DrawPlan(), room.Players);
         board?.Redraw();
     }

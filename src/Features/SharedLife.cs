@@ -148,9 +148,8 @@ internal static class SharedLife
     // not yet known, and only if the eater has chosen to eat.
     private static bool CouldEat(Photon.Realtime.Player sender, Character carrier)
     {
-        // A Carrier who has not consented, is not a skeleton and has no unknown consent cannot be
-        // eaten by anyone.
-        if (!carrier.data._cannibalismPermitted && !carrier.data.isSkeleton
+        // A Carrier who has not consented and has no unknown consent cannot be eaten by anyone.
+        if (!carrier.data._cannibalismPermitted
             && !consentUnknown.Contains(carrier.photonView.ViewID)) return false;
         return PairRoster.TryGetCharacter(sender.ActorNumber, out var eater) && eater.data.cannibalismPermitted;
     }
