@@ -261,6 +261,20 @@ public class RosterPageTests : PluginTest
     }
 
     [Fact]
+    public void A_photo_glides_from_where_it_was_and_ends_in_its_own_place()
+    {
+        var canvas = new GameObject("Board").AddComponent<Canvas>();
+        var photo = PaperList.NewRect("Photo", canvas.transform);
+        photo.anchoredPosition = new Vector2(30f, -12f);
+        var from = photo.position + new Vector3(-50f, 20f, 0f);
+        Glide.Start(photo, from);
+        Assert.True(Vector3.Distance(from, photo.position) < 1e-3f);
+
+        Host.Run(1f);
+        Assert.Equal(new Vector2(30f, -12f), photo.anchoredPosition);
+    }
+
+    [Fact]
     public void Other_players_read_the_leaders_plan_on_a_board_they_cannot_change()
     {
         JoinBehindLeader();

@@ -192,7 +192,7 @@ internal sealed class PairLetter : MonoBehaviour {
         line.fontStyle = FontStyles.Bold;
         PaperText.Fit(line, 15f);
         // 352 wide is the sheet's 420 less Side on each edge.
-        NoticeSlip.Place(line.rectTransform, Side, Below, 352f, Side);
+        NoticeSlip.Place(line.rectTransform, Side, Below, 352f, Line);
 
         // The airmail strip, under the status line.
         var airmail = PaperList.NewRect("Airmail", rect);

@@ -81,7 +81,7 @@ internal sealed class CorrectionTape : MonoBehaviour
             if (r != drawn)
             {
                 // Lift resets these to 1, not to any alpha they held before.
-                var group = r.GetComponent<CanvasGroup>() ?? r.gameObject.AddComponent<CanvasGroup>();
+                var group = r.TryGetComponent(out CanvasGroup had) ? had : r.gameObject.AddComponent<CanvasGroup>();
                 group.alpha = alpha;
                 under.Add(group);
             }

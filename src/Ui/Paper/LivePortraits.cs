@@ -51,7 +51,10 @@ namespace BetterCoop.Ui.Paper
                 if (look != null && !PhotoStudio.Has(look))
                 {
                     Take(player.ActorNumber);
-                    return true;
+                    // Within two seconds of the last photo Take paints nothing, and the next
+                    // passenger is tried.
+                    if (PhotoStudio.Has(look))
+                        return true;
                 }
             }
             return false;

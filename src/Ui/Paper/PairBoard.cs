@@ -165,6 +165,11 @@ internal sealed class PairBoard : MonoBehaviour
             Plugin.Verbose($"Moved {actorNumber} on the Pair Assignment board to {view.Slot}.");
             moved(actorNumber);
         }
+        else
+        {
+            // No redraw follows a refused move, so the frozen point is not kept for a later one.
+            released = null;
+        }
     }
 
     /// <summary>Where every photo is, so a move can glide instead of jump: rows reshuffle.</summary>

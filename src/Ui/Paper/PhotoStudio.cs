@@ -93,6 +93,8 @@ namespace BetterCoop.Ui.Paper
                 var picture = ModelStage.Draw(model.gameObject, shot, Width, Height);
                 picture.name = "BetterCoop.Photo";
 
+                // A photograph of this look that lost its contents is given up first.
+                Forget(look);
                 // Oldest first. With `>=` the count is at most 47 before the add and 48 after.
                 // Forget drops the look from Order, so the loop always shrinks.
                 while (Order.Count >= MostPhotos)

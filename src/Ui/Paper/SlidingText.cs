@@ -89,6 +89,8 @@ internal sealed class Glide : MonoBehaviour {
     private const float Seconds = 0.42f;
 
     private Vector2 start;
+    // The panel's own place, where the glide ends.
+    private Vector2 home;
     private CanvasGroup fade;
     private float progress = 1f;
 
@@ -96,15 +98,20 @@ internal sealed class Glide : MonoBehaviour {
     public static void Start(RectTransform rect, Vector3? from) {
         // An existing Glide is reused, so starting again replaces the running glide instead of
         // adding a second one.
-        var glide = rect.GetComponent<Glide>() ?? rect.gameObject.AddComponent<Glide>();
-        // The offset from the panel to the origin is measured in the parent's local space. Without
-        // a RectTransform parent the start is zero, so the panel does not move.
+        var glide = rect.TryGetComponent(out Glide running) ? running : rect.gameObject.AddComponent<Glide>();
+        // A glide from rest ends where the panel stands; one still running keeps its place.
+        if (glide.progress >= 1f) glide.home = rect.anchoredPosition;
+        // The offset from the panel's place to the origin is measured in the parent's local space.
+        // Without a RectTransform parent the start is zero, so the panel does not move.
         glide.start = from is { } origin && rect.parent is RectTransform parent
             ? (Vector2)parent.InverseTransformPoint(origin) - (Vector2)parent.InverseTransformPoint(rect.position)
+              + rect.anchoredPosition - glide.home
             : Vector2.zero;
         // A CanvasGroup fade is used only when there is no origin. A glide from a point leaves the
         // alpha as it is.
-        glide.fade = from is null ? rect.GetComponent<CanvasGroup>() ?? rect.gameObject.AddComponent<CanvasGroup>() : null;
+        glide.fade = from is null
+            ? rect.TryGetComponent(out CanvasGroup group) ? group : rect.gameObject.AddComponent<CanvasGroup>()
+            : null;
         glide.progress = 0f;
         glide.Pose();
     }
@@ -116,7 +123,7 @@ internal sealed class Glide : MonoBehaviour {
     }
 
     private void Pose() {
-        ((RectTransform)transform).anchoredPosition = start * (1f - Easing.InOut(progress));
+        ((RectTransform)transform).anchoredPosition = home + start * (1f - Easing.InOut(progress));
         if (fade != null) fade.alpha = Easing.Out(progress);
         // Posing at progress 0 turns the component back on, and reaching 1 turns it off until the
         // next start.
