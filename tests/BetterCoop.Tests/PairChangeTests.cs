@@ -40,6 +40,26 @@ public class PairChangeTests : PluginTest
 
     private static void Campfire() => new GameObject("Mountain").AddComponent<MountainProgressHandler>().SetSegmentComplete(0);
 
+    // What other mods hear of the pair changes while the steps run: +Kind as one starts, -Kind as it finishes.
+    private static List<string> Heard(System.Action steps)
+    {
+        var heard = new List<string>();
+        void Starting(Api.PairChange change) => heard.Add($"+{change}");
+        void Finished(Api.PairChange change) => heard.Add($"-{change}");
+        Api.PairChangeStarting += Starting;
+        Api.PairChangeFinished += Finished;
+        try
+        {
+            steps();
+        }
+        finally
+        {
+            Api.PairChangeStarting -= Starting;
+            Api.PairChangeFinished -= Finished;
+        }
+        return heard;
+    }
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
@@ -265,12 +285,7 @@ public class PairChangeTests : PluginTest
     public void Other_mods_hear_each_change_start_and_finish_once_and_nothing_of_a_call_off()
     {
         OnIsland("[Shuffle]\nTimed Shuffle = true\n");
-        var heard = new List<string>();
-        void Starting(Api.PairChange change) => heard.Add($"+{change}");
-        void Finished(Api.PairChange change) => heard.Add($"-{change}");
-        Api.PairChangeStarting += Starting;
-        Api.PairChangeFinished += Finished;
-        try
+        var heard = Heard(() =>
         {
             Campfire();
             Host.Run(4f);
@@ -279,12 +294,7 @@ public class PairChangeTests : PluginTest
             Host.Run(4f);
             room.CallOffShuffle();
             Host.Run(1f);
-        }
-        finally
-        {
-            Api.PairChangeStarting -= Starting;
-            Api.PairChangeFinished -= Finished;
-        }
+        });
 
         Assert.Equal(new[] { "+Shuffle", "-Shuffle", "+Assignment", "-Assignment" }, heard);
         Assert.True(RoomOperation() is { Kind: OperationKind.TimedShuffle, CalledOff: true });
@@ -294,23 +304,13 @@ public class PairChangeTests : PluginTest
     public void A_queued_shuffle_follows_a_finished_or_called_off_change_only_after_it_is_seen_to_end()
     {
         OnIsland();
-        var heard = new List<string>();
-        void Starting(Api.PairChange change) => heard.Add($"+{change}");
-        void Finished(Api.PairChange change) => heard.Add($"-{change}");
-        Api.PairChangeStarting += Starting;
-        Api.PairChangeFinished += Finished;
-        try
+        var heard = Heard(() =>
         {
             var room = new LiveRoom();
             room.Arrange(PairRoster.Pairs.Select((p, i) => i == 0 ? new Pair(p.Rider, p.Carrier) : p).ToList());
             Assert.Equal(OrderOutcome.Queued, room.Shuffle());
             Host.Run(8f);
-        }
-        finally
-        {
-            Api.PairChangeStarting -= Starting;
-            Api.PairChangeFinished -= Finished;
-        }
+        });
         Assert.Equal(new[] { "+Assignment", "-Assignment", "+Shuffle", "-Shuffle" }, heard);
 
         var mine = PairRoster.Pairs.Single(p => p.Contains(1));
