@@ -38,9 +38,8 @@ internal sealed class ModPresence : MonoBehaviourPunCallbacks {
     /// <summary>Whether a player published that they climb with the toggle input.</summary>
     public static bool ClimbTogglesOf(Photon.Realtime.Player player) {
         // Missing or not a bool reads as false.
-        bool enabled = player.CustomProperties.TryGetValue("BetterCoop.ClimbToggle", out object value)
+        return player.CustomProperties.TryGetValue("BetterCoop.ClimbToggle", out object value)
             && value is bool toggle && toggle;
-        return enabled;
     }
 
     /// <summary>

@@ -13,7 +13,7 @@ internal static class RoomProtocol {
     public const int Current = 4;
 
     /// <summary>The protocol version a player is publishing on their own properties.</summary>
-    public static int? Of(Photon.Realtime.Player player) => player.CustomProperties.TryGetValue("BetterCoop.Protocol", out var v) && v is int x ? x : (int?)null;
+    public static int? Of(Photon.Realtime.Player player) => player.CustomProperties.TryGetValue("BetterCoop.Protocol", out var v) && v is int x ? x : null;
 
     /// <summary>
     /// Whether this player publishes the current protocol.
@@ -23,7 +23,7 @@ internal static class RoomProtocol {
     /// <summary>
     /// The protocol version the room advertises, if any.
     /// </summary>
-    public static int? OfRoom() => PhotonNetwork.InRoom && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue("BetterCoop.Protocol", out var v) && v is int x ? x : (int?)null;
+    public static int? OfRoom() => PhotonNetwork.InRoom && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue("BetterCoop.Protocol", out var v) && v is int x ? x : null;
 
     /// <summary>
     /// Whether this side may act on the room's shared keys: the room advertises the current

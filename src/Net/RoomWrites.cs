@@ -57,7 +57,7 @@ internal sealed class RoomWrites : MonoBehaviourPunCallbacks
     /// <summary>True when the room's current value for a key is one we wrote.</summary>
     public static bool IsOwn(string key) =>
         Ward.IsOwn(key,
-            PhotonNetwork.InRoom && ((RoomInfo)PhotonNetwork.CurrentRoom).CustomProperties
+            PhotonNetwork.InRoom && PhotonNetwork.CurrentRoom.CustomProperties
                 .TryGetValue(key, out var value) ? value : null,
             Now);
 
@@ -125,20 +125,20 @@ internal sealed class RoomWrites : MonoBehaviourPunCallbacks
         if (!RoomProtocol.Readable)
         {
             var cleanup = new Hashtable
-                { ["BetterCoop.Protocol"] = 4 };
+                { ["BetterCoop.Protocol"] = RoomProtocol.Current };
             foreach (string key in Kept)
-                if (key != "BetterCoop.Protocol" && ((RoomInfo)PhotonNetwork.CurrentRoom).CustomProperties.ContainsKey(key))
+                if (key != "BetterCoop.Protocol" && PhotonNetwork.CurrentRoom.CustomProperties.ContainsKey(key))
                     cleanup[key] = null;
             // The rules go in the same write, so the stamped room is never left without them.
             cleanup["BetterCoop.Rules"] = RunRules.Local;
             Plugin.Verbose(
-                $"Stamped the room with protocol 4 (was {RoomProtocol.OfRoom()?.ToString() ?? "none"}) and cleared its other values.");
+                $"Stamped the room with protocol {RoomProtocol.Current} (was {RoomProtocol.OfRoom()?.ToString() ?? "none"}) and cleared its other values.");
             Set(cleanup);
             return;
         }
         var kept = new List<KeyValuePair<string, object>>();
         foreach (string key in Kept)
-            if (((RoomInfo)PhotonNetwork.CurrentRoom).CustomProperties.TryGetValue(key, out object value))
+            if (PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(key, out object value))
                 kept.Add(new KeyValuePair<string, object>(key, value));
         // Trusted values count as ours, so another player's later write is put back to them.
         Ward.Trust(kept, Now);
@@ -172,7 +172,7 @@ internal sealed class RoomWrites : MonoBehaviourPunCallbacks
         foreach (string key in Changed)
         {
             // Read again now: a key already back at our value needs no write.
-            object current = ((RoomInfo)PhotonNetwork.CurrentRoom).CustomProperties.TryGetValue(key, out object value)
+            object current = PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(key, out object value)
                 ? value
                 : null;
             // Dropped keys are restored even when the room's value reads as ours.

@@ -262,7 +262,7 @@ internal sealed class RunRules : MonoBehaviourPunCallbacks
         // A room word under two seconds old may be a write the former Troop Leader had not yet put
         // back, so the steady word before it wins; with none, the room's word stands.
         return seen is var (_, since) && Time.realtimeSinceStartup - since < SteadySeconds
-            && steady is int { } word ? word : room;
+            && steady is int word ? word : room;
     }
 
     /// <summary>When the Troop Leader left, the new Troop Leader keeps the switches they trust in play as their own word.</summary>
