@@ -52,11 +52,12 @@ internal static class CoopConfig
             Strings.English("config.campfireShuffle"));
         TimedShuffle = config.Bind("Shuffle", "Timed Shuffle", defaultValue: false,
             Strings.English("config.timedShuffle"));
-        // BepInEx clamps the value to 1–60. The same bounds are written into the description text,
-        // so change both together.
-        TimedShuffleInterval = config.Bind("Shuffle", "Timed Shuffle Interval", defaultValue: 10,
-            new ConfigDescription(Strings.English("config.timedShuffleInterval", ("min", 1), ("max", 60)),
-                new AcceptableValueRange<int>(1, 60)));
+        // BepInEx clamps the value to ShuffleInterval's bounds, which the description text names too.
+        TimedShuffleInterval = config.Bind("Shuffle", "Timed Shuffle Interval",
+            defaultValue: ShuffleInterval.DefaultMinutes,
+            new ConfigDescription(Strings.English("config.timedShuffleInterval",
+                    ("min", ShuffleInterval.MinMinutes), ("max", ShuffleInterval.MaxMinutes)),
+                new AcceptableValueRange<int>(ShuffleInterval.MinMinutes, ShuffleInterval.MaxMinutes)));
         HandOverPlace = config.Bind("Shuffle", "Hand Over Place", defaultValue: true,
             Strings.English("config.handOverPlace"));
         HandOverItems = config.Bind("Shuffle", "Hand Over Items", defaultValue: true,
