@@ -1,10 +1,8 @@
 using System.Linq;
-using Photon.Pun;
-using Photon.Realtime;
 
 namespace BetterCoop.Core;
 
-// The pairing for the whole room, carried as an issue id and a flat list of
+// The pairing for the whole room, carried as an operation id and a flat list of
 // carrier and rider actor numbers.
 static class Arrangement
 {
@@ -25,7 +23,7 @@ static class Arrangement
     {
         if (value is not object[] data || data.Length != 2) return null;
         // A value carrying a different id than the one asked for gives null.
-        if (data[0] is not int integer || integer != id) return null;
+        if (data[0] is not int carriedId || carriedId != id) return null;
         if (data[1] is not int[] flat) return null;
         if (flat.Length % 2 != 0) return null;
         // At most 128 actor numbers, that is 64 pairs. The actor numbers themselves are not

@@ -21,11 +21,11 @@ namespace BetterCoop.Core {
         // frozen while the room under it still changes.
         public static string Shape(this ICoopRoom room) {
             if (!room.InRoom) return "out";
-            var contract = string.Join(",", room.Pairs.Select(p => $"{p.Carrier}>{p.Rider}"));
+            var pairs = string.Join(",", room.Pairs.Select(p => $"{p.Carrier}>{p.Rider}"));
             var plan = string.Join(",", room.Plan.Select(p => $"{p.Carrier}>{p.Rider}"));
             var roster = string.Join(",", room.Players);
             // Pairs, plan and roster keep their order here, so a reorder alone changes the shape.
-            return $"{room.IsTroopLeader}|{room.Formed}|{room.Planning}|{contract}|{plan}|{roster}|{room.Record != null}|{room.HasReport()}";
+            return $"{room.IsTroopLeader}|{room.Formed}|{room.Planning}|{pairs}|{plan}|{roster}|{room.Record != null}|{room.HasReport()}";
         }
     }
 }

@@ -13,9 +13,9 @@ namespace BetterCoop.Core {
         public static (float comb, float ghost) At(float depth, float elapsed) {
             // The front runs from -0.18 to 1.48 over the turn, so nothing has started at 0 s and
             // the bottom row's tail has fully cleared at 0.8 s.
-            float sky = -Edge + (1 + 2 * Edge + Wet) * Clamp(elapsed / TurnSeconds);
-            float comb = Smooth((sky - depth) / Edge);
-            float tail = 1 - Smooth((sky - depth - Edge) / Wet);
+            float front = -Edge + (1 + 2 * Edge + Wet) * Clamp(elapsed / TurnSeconds);
+            float comb = Smooth((front - depth) / Edge);
+            float tail = 1 - Smooth((front - depth - Edge) / Wet);
             // Multiplying by comb keeps points ahead of the comb free of tint.
             return (comb, comb * tail);
         }

@@ -118,13 +118,13 @@ internal static class FormDrawing
 		for (int i = 0; i < 5; i++)
 		{
 			// Five rows centred on the middle row, each gap apart.
-			float row = cy + (float)(i - 2) * gap;
+			float row = cy + (i - 2) * gap;
 			StringBuilder path = new StringBuilder(F($"M{left} {row}"));
 			for (int j = 1; j <= 24; j++)
 			{
-				float t = (float)j / 24f;
+				float t = j / 24f;
 				// 4π over t from 0 to 1 gives each wave line two full periods.
-				path.Append(F($"L{left + span * t} {row + (float)Math.Sin((double)t * Math.PI * 4.0) * wave}"));
+				path.Append(F($"L{left + span * t} {row + (float)Math.Sin(t * Math.PI * 4.0) * wave}"));
 			}
 			svg.Append(F($"<path d=\"{path}\" fill=\"none\" stroke=\"{ink}\" stroke-width=\"2.2\" stroke-linecap=\"round\" stroke-linejoin=\"round\"/>"));
 		}
@@ -190,7 +190,7 @@ internal static class FormDrawing
 			for (int i = 0; i <= steps; i++)
 			{
 				int index = (back ? (steps - i) : i);
-				float x = 1.5f + (width - 1.5f - tear) * (float)index / (float)steps;
+				float x = 1.5f + (width - 1.5f - tear) * index / steps;
 				float jitter = (InkDrying.Noise(x / 14f, salt, seed + salt) - 0.5f) * 1.6f;
 				path.Append(F($"L{x} {y + jitter + shift} "));
 			}
@@ -204,7 +204,7 @@ internal static class FormDrawing
 			int bands = 4;
 			for (int i = 1; i < bands; i++)
 			{
-				float y = top + (bottom - top) * (float)i / (float)bands;
+				float y = top + (bottom - top) * i / bands;
 				// Odd steps push out toward the full tear width and even steps pull back in, which
 				// gives the torn end its zigzag.
 				float x = width - tear + ((i % 2 == 1) ? (tear * Next(hand, 0.55f, 1f)) : (tear * Next(hand, 0f, 0.35f)));
@@ -335,7 +335,7 @@ internal static class FormDrawing
 		float half = width * 0.34f;
 		float wrist = height * 0.62f;
 		// The sleeve starts one stroke above the canvas so its top outline stays hidden.
-		svg.Append(F($"<path d=\"M{cx - half} {0f - stroke}L{cx - half * 0.9f} {wrist}L{cx + half * 0.9f} {wrist}L{cx + half} {0f - stroke}Z\" fill=\"{sleeve.Hex}\" stroke=\"{outline}\" stroke-width=\"{stroke}\" stroke-linejoin=\"round\"/>"));
+		svg.Append(F($"<path d=\"M{cx - half} {-stroke}L{cx - half * 0.9f} {wrist}L{cx + half * 0.9f} {wrist}L{cx + half} {-stroke}Z\" fill=\"{sleeve.Hex}\" stroke=\"{outline}\" stroke-width=\"{stroke}\" stroke-linejoin=\"round\"/>"));
 		svg.Append(F($"<path d=\"M{cx + half * 0.25f} {height * 0.1f}C{cx + half * 0.1f} {height * 0.3f} {cx + half * 0.35f} {height * 0.42f} {cx + half * 0.2f} {wrist - stroke * 2f}\" fill=\"none\" stroke=\"{sleeve.Mix(PaperDrawing.InkBlack, 0.35f).Hex}\" stroke-width=\"{stroke * 0.6f}\" stroke-linecap=\"round\"/>"));
 		float palm = width * 0.36f;
 		float palmY = wrist + palm * 0.85f;
@@ -344,7 +344,7 @@ internal static class FormDrawing
 		svg.Append(F($"<ellipse cx=\"{cx}\" cy=\"{palmY}\" rx=\"{palm}\" ry=\"{palm * 1.08f}\" fill=\"{skinHex}\" stroke=\"{outline}\" stroke-width=\"{stroke}\"/>"));
 		for (int i = -1; i <= 1; i++)
 		{
-			float x = cx + (float)i * palm * 0.42f;
+			float x = cx + i * palm * 0.42f;
 			svg.Append(F($"<path d=\"M{x} {palmY + palm * 0.35f}L{x} {palmY + palm * 0.85f}\" stroke=\"{skin.Mix(PaperDrawing.InkBlack, 0.4f).Hex}\" stroke-width=\"{stroke * 0.6f}\" stroke-linecap=\"round\" fill=\"none\"/>"));
 		}
 		svg.Append(F($"<rect x=\"{cx - half * 0.98f}\" y=\"{wrist - height * 0.05f}\" width=\"{half * 1.96f}\" height=\"{height * 0.07f}\" rx=\"{height * 0.02f}\" fill=\"{sleeve.Mix(PaperDrawing.InkBlack, 0.15f).Hex}\" stroke=\"{outline}\" stroke-width=\"{stroke}\"/>"));
@@ -381,7 +381,7 @@ internal static class FormDrawing
 			Crayon(svg, hand, Round(centre, radius, radius, 0.0, 2.1, 30), orange, h);
 			for (int j = 0; j < 9; j++)
 			{
-				double angle = Math.PI * 2.0 * (double)j / 9.0 + 0.2;
+				double angle = Math.PI * 2.0 * j / 9.0 + 0.2;
 				Crayon(svg, hand, new (float, float)[2]
 				{
 					Polar(centre, radius * 1.35f, angle),
@@ -429,7 +429,7 @@ internal static class FormDrawing
 				(w * 0.53f, h * 0.58f)
 			}, dark, h);
 			Crayon(svg, hand, Round((w * 0.46f, h * 0.84f), radius * 0.42f, radius * 0.22f, 1.15, 0.7, 9), dark, h);
-			var mark = (Item1: w * 0.8f, Item2: h * 0.2f);
+			var mark = (w * 0.8f, h * 0.2f);
 			float arm = h * 0.07f;
 			Crayon(svg, hand, new (float, float)[3]
 			{
@@ -525,22 +525,22 @@ internal static class FormDrawing
 		List<(float, float)> sand = new List<(float, float)>();
 		for (int i = 0; i <= 12; i++)
 		{
-			float t = (float)i / 12f;
+			float t = i / 12f;
 			sand.Add((left - w * 0.06f + (right - left + w * 0.12f) * t, ground + (float)Math.Sin(t * Math.PI * 4.0) * h * 0.02f));
 		}
 		Pencil(svg, hand, sand, Lead, h);
 		for (int j = 0; j < 7; j++)
 		{
-			float t = (float)j / 6f;
+			float t = j / 6f;
 			(float, float) root = (left + (right - left) * t, rim - h * 0.02f);
-			double angle = Math.PI * (1.22 + 0.56 * (double)t);
+			double angle = Math.PI * (1.22 + 0.56 * t);
 			float length = h * Next(shape, 0.3f, 0.4f);
 			double phase = Next(shape, 0f, 6.3f);
 			List<(float, float)> tentacle = new List<(float, float)>();
 			for (int k = 0; k <= 8; k++)
 			{
-				float reach = length * (float)k / 8f;
-				float along = (float)Math.Sin(phase + k * 0.9) * h * 0.04f * (float)k / 8f;
+				float reach = length * k / 8f;
+				float along = (float)Math.Sin(phase + k * 0.9) * h * 0.04f * k / 8f;
 				tentacle.Add((root.Item1 + (float)Math.Cos(angle) * reach - (float)Math.Sin(angle) * along, root.Item2 + (float)Math.Sin(angle) * reach + (float)Math.Cos(angle) * along));
 			}
 			Pencil(svg, hand, tentacle, Lead, h);
@@ -581,21 +581,21 @@ internal static class FormDrawing
 			List<(float, float)> strand = new List<(float, float)>();
 			for (int j = 0; j <= 10; j++)
 			{
-				float t = (float)j / 10f;
-				strand.Add((w * (0.225f - 0.19f * t - 0.02f * (float)i * t), h * (0.64f + (0.16f + 0.05f * (float)i) * (float)Math.Pow(t, 1.4) + 0.025f * (float)Math.Sin((double)t * Math.PI * 2.2 + (double)i))));
+				float t = j / 10f;
+				strand.Add((w * (0.225f - 0.19f * t - 0.02f * i * t), h * (0.64f + (0.16f + 0.05f * i) * (float)Math.Pow(t, 1.4) + 0.025f * (float)Math.Sin(t * Math.PI * 2.2 + i))));
 			}
 			Pencil(svg, hand, strand, Lead, h);
 		}
-		var lineStart = (Item1: w * 0.44f, Item2: h * 0.62f);
-		var lineTip = (Item1: w * 0.17f, Item2: h * 0.3f);
-		var lineEnd = (Item1: w * 0.31f, Item2: h * 0.62f);
+		var lineStart = (w * 0.44f, h * 0.62f);
+		var lineTip = (w * 0.17f, h * 0.3f);
+		var lineEnd = (w * 0.31f, h * 0.62f);
 		Pencil(svg, hand, new List<(float, float)> { lineStart, (w * 0.38f, h * 0.44f), (w * 0.28f, h * 0.33f), lineTip }, Lead, h);
 		for (int k = 0; k < 4; k++)
 		{
 			var span = (k / 4f, (k + 1) / 4f);
-			var from = (Item1: lineTip.Item1 + (lineEnd.Item1 - lineTip.Item1) * span.Item1, Item2: lineTip.Item2 + (lineEnd.Item2 - lineTip.Item2) * span.Item1);
-			var to = (Item1: lineTip.Item1 + (lineEnd.Item1 - lineTip.Item1) * span.Item2, Item2: lineTip.Item2 + (lineEnd.Item2 - lineTip.Item2) * span.Item2);
-			var notch = (Item1: (from.Item1 + to.Item1) / 2f - h * 0.05f, Item2: (from.Item2 + to.Item2) / 2f + h * 0.01f);
+			var from = (lineTip.Item1 + (lineEnd.Item1 - lineTip.Item1) * span.Item1, lineTip.Item2 + (lineEnd.Item2 - lineTip.Item2) * span.Item1);
+			var to = (lineTip.Item1 + (lineEnd.Item1 - lineTip.Item1) * span.Item2, lineTip.Item2 + (lineEnd.Item2 - lineTip.Item2) * span.Item2);
+			var notch = ((from.Item1 + to.Item1) / 2f - h * 0.05f, (from.Item2 + to.Item2) / 2f + h * 0.01f);
 			Pencil(svg, hand, new List<(float, float)>
 			{
 				from,
@@ -604,7 +604,7 @@ internal static class FormDrawing
 				to
 			}, Lead, h);
 		}
-		var head = (Item1: w * 0.62f, Item2: h * 0.37f);
+		var head = (w * 0.62f, h * 0.37f);
 		float r = h * 0.235f;
 		Pencil(svg, hand, Round(head, r, r, 0.45, 1.75, 30), Lead, h);
 		Pencil(svg, hand, Round((head.Item1 + r * 0.8f, head.Item2 + r * 0.5f), r * 0.36f, r * 0.36f, 1.4, 1.12, 14), Lead, h);
@@ -647,12 +647,12 @@ internal static class FormDrawing
 			(head.Item1 - r * 0.88f, head.Item2 + r * 0.3f),
 			(head.Item1 - r * 0.92f, head.Item2 + r * 0.95f)
 		}, Lead, h);
-		var nearEye = (Item1: head.Item1 + r * 0.08f, Item2: head.Item2 + r * 0.05f);
-		var farEye = (Item1: head.Item1 + r * 0.62f, Item2: head.Item2 + r * 0.02f);
+		var nearEye = (head.Item1 + r * 0.08f, head.Item2 + r * 0.05f);
+		var farEye = (head.Item1 + r * 0.62f, head.Item2 + r * 0.02f);
 		Pencil(svg, hand, Round(nearEye, r * 0.28f, r * 0.36f, 0.0, 2.0, 16), Lead, h);
 		Pencil(svg, hand, Round(farEye, r * 0.2f, r * 0.32f, 0.0, 2.0, 14), Lead, h);
-		var nearPupil = (Item1: nearEye.Item1 - r * 0.1f, Item2: nearEye.Item2 - r * 0.15f);
-		var farPupil = (Item1: farEye.Item1 + r * 0.06f, Item2: farEye.Item2 + r * 0.15f);
+		var nearPupil = (nearEye.Item1 - r * 0.1f, nearEye.Item2 - r * 0.15f);
+		var farPupil = (farEye.Item1 + r * 0.06f, farEye.Item2 + r * 0.15f);
 		svg.Append(F($"<circle cx=\"{nearPupil.Item1}\" cy=\"{nearPupil.Item2}\" r=\"{r * 0.14f}\" fill=\"{lead}\"/>"));
 		svg.Append(F($"<circle cx=\"{farPupil.Item1}\" cy=\"{farPupil.Item2}\" r=\"{r * 0.11f}\" fill=\"{lead}\"/>"));
 		svg.Append(F($"<circle cx=\"{nearPupil.Item1 + r * 0.05f}\" cy=\"{nearPupil.Item2 - r * 0.05f}\" r=\"{r * 0.045f}\" fill=\"{paper}\"/>"));
@@ -672,7 +672,7 @@ internal static class FormDrawing
 			(farEye.Item1 + r * 0.16f, farEye.Item2 - r * 0.24f),
 			(farEye.Item1 + r * 0.27f, farEye.Item2 - r * 0.33f)
 		}, Lead, h);
-		var mouth = (Item1: head.Item1 + r * 0.72f, Item2: head.Item2 + r * 0.66f);
+		var mouth = (head.Item1 + r * 0.72f, head.Item2 + r * 0.66f);
 		Pencil(svg, hand, new List<(float, float)>
 		{
 			(mouth.Item1 - r * 0.3f, mouth.Item2 - r * 0.04f),
@@ -680,7 +680,7 @@ internal static class FormDrawing
 		}, Lead, h);
 		Pencil(svg, hand, Round((mouth.Item1, mouth.Item2 - r * 0.03f), r * 0.29f, r * 0.2f, 0.0, 1.0, 10), Lead, h);
 		Pencil(svg, hand, Round((mouth.Item1 + r * 0.02f, mouth.Item2 + r * 0.12f), r * 0.12f, r * 0.06f, 1.0, 1.0, 6), Lead, h);
-		var pot = (Item1: w * 0.89f, Item2: h * 0.85f);
+		var pot = (w * 0.89f, h * 0.85f);
 		float size = h * 0.07f;
 		Pencil(svg, hand, new List<(float, float)>
 		{
@@ -714,7 +714,7 @@ internal static class FormDrawing
 		// Badge art is laid out in an s×s square centred on the canvas, so it fits whichever side
 		// is shorter.
 		float s = Math.Min(width, height);
-		var c = (Item1: width / 2f, Item2: height / 2f);
+		var c = (width / 2f, height / 2f);
 		Pencil(svg, hand, Round(c, s * 0.46f, s * 0.46f, 0.0, 2.04, 36), Lead, s);
 		Pencil(svg, hand, Round(c, s * 0.38f, s * 0.38f, 0.0, 2.04, 30), Lead, s);
 		// Twenty dashes, each covering half of its 2π/20 slot, give a dashed ring between the two
@@ -903,7 +903,7 @@ internal static class FormDrawing
 			for (int j = 0; j < wandered.Count; j++)
 			{
 				float jitter = stroke * 0.2f;
-				path.Append(F($"{((j == 0) ? 'M' : 'L')}{wandered[j].Item1 + Next(hand, 0f - jitter, jitter)} {wandered[j].Item2 + Next(hand, 0f - jitter, jitter)}"));
+				path.Append(F($"{((j == 0) ? 'M' : 'L')}{wandered[j].Item1 + Next(hand, -jitter, jitter)} {wandered[j].Item2 + Next(hand, -jitter, jitter)}"));
 			}
 			svg.Append(F($"<path d=\"{path}\" fill=\"none\" stroke=\"{colour.Mix(Paper, fades[i]).Hex}\" stroke-width=\"{stroke * widths[i]}\" stroke-linecap=\"round\" stroke-linejoin=\"round\"/>"));
 		}
@@ -928,7 +928,7 @@ internal static class FormDrawing
 		// Wander takes three draws from the shared generator before any point. Adding or
 		// reordering draws here shifts every later mark drawn with the same generator.
 		double phase = hand.NextDouble() * Math.PI * 2.0;
-		double frequency = Math.PI * 2.0 / (double)(size * Next(hand, 0.16f, 0.28f));
+		double frequency = Math.PI * 2.0 / (size * Next(hand, 0.16f, 0.28f));
 		double ratio = Next(hand, 0.4f, 0.8f);
 		float travelled = 0f;
 		result.Add(points[0]);
@@ -941,11 +941,11 @@ internal static class FormDrawing
 			// no samples and no distance.
 			if (!(distance < 0.001f))
 			{
-				(float, float) normal = (0f - (y1 - y0) / distance, (x1 - x0) / distance);
+				(float, float) normal = (-(y1 - y0) / distance, (x1 - x0) / distance);
 				int count = Math.Max(1, (int)Math.Ceiling(distance / step));
 				for (int j = 1; j <= count; j++)
 				{
-					float t = (float)j / (float)count;
+					float t = (float)j / count;
 					// The distance travelled carries across segments, so the wobble phase runs on
 					// through corners instead of restarting at each point.
 					double along = travelled + distance * t;
@@ -980,7 +980,7 @@ internal static class FormDrawing
 			for (int j = 0; j < points.Count; j++)
 			{
 				float jitter = stroke * 0.35f;
-				path.Append(F($"{((j == 0) ? 'M' : 'L')}{points[j].Item1 + Next(hand, 0f - jitter, jitter)} {points[j].Item2 + Next(hand, 0f - jitter, jitter)}"));
+				path.Append(F($"{((j == 0) ? 'M' : 'L')}{points[j].Item1 + Next(hand, -jitter, jitter)} {points[j].Item2 + Next(hand, -jitter, jitter)}"));
 			}
 			svg.Append(F($"<path d=\"{path}\" fill=\"none\" stroke=\"{colour.Mix(Paper, fades[i]).Hex}\" stroke-width=\"{stroke * widths[i]}\" stroke-linecap=\"round\" stroke-linejoin=\"round\"/>"));
 		}
@@ -998,8 +998,8 @@ internal static class FormDrawing
 				{
 					float t = along / distance;
 					float fleck = Next(hand, 0.5f, 1.1f);
-					float x = points[k - 1].Item1 + (points[k].Item1 - points[k - 1].Item1) * t + Next(hand, (0f - stroke) * 0.4f, stroke * 0.4f);
-					float y = points[k - 1].Item2 + (points[k].Item2 - points[k - 1].Item2) * t + Next(hand, (0f - stroke) * 0.4f, stroke * 0.4f);
+					float x = points[k - 1].Item1 + (points[k].Item1 - points[k - 1].Item1) * t + Next(hand, -stroke * 0.4f, stroke * 0.4f);
+					float y = points[k - 1].Item2 + (points[k].Item2 - points[k - 1].Item2) * t + Next(hand, -stroke * 0.4f, stroke * 0.4f);
 					svg.Append(F($"<rect x=\"{x}\" y=\"{y}\" width=\"{fleck}\" height=\"{fleck * 0.7f}\" fill=\"{paper}\"/>"));
 				}
 			}
@@ -1016,7 +1016,7 @@ internal static class FormDrawing
 		List<(float, float)> points = new List<(float, float)>(steps + 1);
 		for (int i = 0; i <= steps; i++)
 		{
-			double angle = Math.PI * (start + sweep * (double)i / (double)steps);
+			double angle = Math.PI * (start + sweep * i / steps);
 			points.Add((centre.X + (float)Math.Cos(angle) * rx, centre.Y + (float)Math.Sin(angle) * ry));
 		}
 		return points;
@@ -1031,7 +1031,7 @@ internal static class FormDrawing
 		List<(float, float)> points = new List<(float, float)>(steps + 1);
 		for (int i = 0; i <= steps; i++)
 		{
-			float t = (float)i / (float)steps;
+			float t = (float)i / steps;
 			float rest = 1f - t;
 			points.Add((rest * rest * from.X + 2f * rest * t * toward.X + t * t * to.X, rest * rest * from.Y + 2f * rest * t * toward.Y + t * t * to.Y));
 		}
@@ -1150,8 +1150,8 @@ internal static class FormDrawing
 			int count = Math.Max(1, (int)Math.Round(length / 4.2f));
 			for (int i = 1; i <= count; i++)
 			{
-				float mid = ((float)i - 0.5f) / (float)count;
-				float end = (float)i / (float)count;
+				float mid = (i - 0.5f) / count;
+				float end = (float)i / count;
 				float controlX = fromX + (toX - fromX) * mid + nx * 0.9f;
 				float controlY = fromY + (toY - fromY) * mid + ny * 0.9f;
 				path.Append(F($"Q{controlX} {controlY} {fromX + (toX - fromX) * end} {fromY + (toY - fromY) * end}"));
@@ -1282,7 +1282,7 @@ internal static class FormDrawing
 			for (int j = 1; j <= 3; j++)
 			{
 				// Rings every 10 units inward from the disc's edge.
-				Ring(svg, cx, cy, r - (float)j * 10f, 3f, inked ? paper : line);
+				Ring(svg, cx, cy, r - j * 10f, 3f, inked ? paper : line);
 			}
 			Band(svg, cx, cy, r, inked ? line : paper, inked ? paper : line);
 			break;
@@ -1294,7 +1294,7 @@ internal static class FormDrawing
 			{
 				// Ten points alternate between the outer reach and 0.42 of it, starting straight
 				// up, which gives a five-pointed star.
-				double angle = -Math.PI / 2.0 + (double)k * Math.PI / 5.0;
+				double angle = -Math.PI / 2.0 + k * Math.PI / 5.0;
 				float reach = ((k % 2 == 0) ? (r - 6f) : ((r - 6f) * 0.42f));
 				star.Append(F($"{((k == 0) ? "M" : "L")}{cx + (float)Math.Cos(angle) * reach} {cy + (float)Math.Sin(angle) * reach}"));
 			}
@@ -1353,20 +1353,20 @@ internal static class FormDrawing
 		// 88, the path closes with Z.
 		for (int i = 0; i < 88; i++)
 		{
-			double angle = (double)i * Math.PI / 44.0;
+			double angle = i * Math.PI / 44.0;
 			float reach = ((i % 2 == 0) ? r : (r - 4f));
 			rim.Append(F($"{((i == 0) ? "M" : "L")}{cx + (float)Math.Cos(angle) * reach} {cy + (float)Math.Sin(angle) * reach}"));
 		}
 		if (deep)
 		{
 			// The deep seal adds a faint broad band inside the inner ring.
-			string stopColour = Paper.Mix(EmbossShade, 0.3f).Hex;
-			svg.Append(F($"<circle cx=\"{cx}\" cy=\"{cy}\" r=\"{r - 15.5f}\" fill=\"none\" stroke=\"{stopColour}\" stroke-width=\"14\"/>"));
+			string bandColour = Paper.Mix(EmbossShade, 0.3f).Hex;
+			svg.Append(F($"<circle cx=\"{cx}\" cy=\"{cy}\" r=\"{r - 15.5f}\" fill=\"none\" stroke=\"{bandColour}\" stroke-width=\"14\"/>"));
 		}
 		foreach (var pass in new List<(float, Ink)>
 		{
 			(depth, EmbossShade),
-			(0f - depth * 0.8f, EmbossLight)
+			(-depth * 0.8f, EmbossLight)
 		})
 		{
 			var (offset, ink) = pass;
@@ -1395,7 +1395,7 @@ internal static class FormDrawing
 		float pitch = span / 8f;
 		for (int i = 0; i < 8; i++)
 		{
-			float y = 3f + pitch * ((float)i + 0.5f);
+			float y = 3f + pitch * (i + 0.5f);
 			float rel = (y - height / 2f) / (span / 2f);
 			// The floor of 6.4 equals the bar height, so the outer bars still draw as full round
 			// caps.
@@ -1494,7 +1494,7 @@ internal static class FormDrawing
 		double turn = Next(hand, 0f, (float)Math.PI);
 		for (int i = 0; i < 6; i++)
 		{
-			double angle = turn + (double)i * 2.0 * Math.PI / 6.0;
+			double angle = turn + i * 2.0 * Math.PI / 6.0;
 			float reach = size * 0.5f * Next(hand, 0.55f, 1.15f);
 			path.Append(F($"{((i == 0) ? "M" : "L")}{x + (float)Math.Cos(angle) * reach} {y + (float)Math.Sin(angle) * reach * 0.8f}"));
 		}
@@ -1516,7 +1516,7 @@ internal static class FormDrawing
 		{
 			// Each spot is jittered within its slot by at most 0.8 of a slot, so t stays below 1
 			// and the perimeter walkers never run past their last piece.
-			var (x, y, nx, ny) = at(((float)i + Next(random, 0f, 0.8f)) / (float)count);
+			var (x, y, nx, ny) = at((i + Next(random, 0f, 0.8f)) / count);
 			float noise = InkDrying.Noise(x / 6f, y / 6f, seed + 211);
 			if (noise > 0.6f)
 			{
@@ -1535,7 +1535,7 @@ internal static class FormDrawing
 	{
 		Fray(svg, (float)Math.PI * 2f * r, delegate(float t)
 		{
-			double angle = (double)t * 2.0 * Math.PI;
+			double angle = t * 2.0 * Math.PI;
 			float cos = (float)Math.Cos(angle);
 			float sin = (float)Math.Sin(angle);
 			return (cx + cos * r, cy + sin * r, cos, sin);
@@ -1548,7 +1548,7 @@ internal static class FormDrawing
 		// positions.
 		Fray(svg, (float)Math.PI * (rx + ry), delegate(float t)
 		{
-			double angle = (double)t * 2.0 * Math.PI;
+			double angle = t * 2.0 * Math.PI;
 			float cos = (float)Math.Cos(angle);
 			float sin = (float)Math.Sin(angle);
 			// The normal comes from the ellipse gradient (cos/rx, sin/ry), normalised. The radial
@@ -1583,7 +1583,7 @@ internal static class FormDrawing
 			along -= across;
 			if (along < arc)
 			{
-				return Corner(width - corner, corner, 0f - quarter, along);
+				return Corner(width - corner, corner, -quarter, along);
 			}
 			along -= arc;
 			if (along < down)

@@ -57,9 +57,9 @@ namespace BetterCoop.Core
             List<LatePairing> formed = new List<LatePairing>();
             bool Take(LateCandidate first, LateCandidate second)
             {
-                LatePairing formed1 = Form(first, second, random, former);
-                if (formed1 == null) return false;
-                formed.Add(formed1);
+                LatePairing pairing = Form(first, second, random, former);
+                if (pairing == null) return false;
+                formed.Add(pairing);
                 left.Remove(first);
                 left.Remove(second);
                 return true;
@@ -148,8 +148,8 @@ namespace BetterCoop.Core
             if (rider.Preference == RolePreference.Carrier) overridden.Add(rider.Actor);
             // Only an awake rider who is strictly taller makes the carrier move; equal heights do
             // not.
-            bool swap = rider.Awake && rider.Height > carrier.Height;
-            return new LatePairing(new Pair(carrier.Actor, rider.Actor), swap, overridden);
+            bool carrierMoves = rider.Awake && rider.Height > carrier.Height;
+            return new LatePairing(new Pair(carrier.Actor, rider.Actor), carrierMoves, overridden);
         }
 
         private static int CarrierWish(LateCandidate candidate)

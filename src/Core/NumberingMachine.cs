@@ -20,7 +20,7 @@ namespace BetterCoop.Core
             // When the layouts differ there is no turn, and the target shows at once; Seconds
             // returns 0 for the same case.
             if (!SameLayout(from, to)) return to;
-            float last = Lead(from, to, fullTurn);
+            float lead = Lead(from, to, fullTurn);
             StringBuilder shown = new StringBuilder(to.Length);
             int figure = 0;
             foreach (char letter in to)
@@ -35,7 +35,7 @@ namespace BetterCoop.Core
                 }
                 // Only turning numerals are counted, so a still numeral adds no gap. The first
                 // turner rests at Lead, each next one GapSeconds later.
-                float restsAt = last + figure++ * GapSeconds;
+                float restsAt = lead + figure++ * GapSeconds;
                 // Capped at revolutions, so before a wheel starts it shows its from numeral; with
                 // fullTurn a same numeral turns 10 and looks unchanged.
                 int left = Math.Min(revolutions, Remaining(restsAt, elapsed));

@@ -148,20 +148,18 @@ namespace BetterCoop.Core
         public static Operation Decode(object value)
         {
             object[] a = value as object[];
-            int[] j;
             // Any other shape, type or length is rejected with null rather than an exception,
             // since the value comes off the network.
             if (a == null || a.Length != 8 || !(a[0] is int) || !(a[1] is byte) || !(a[2] is double)
                 || !(a[3] is int) || !(a[4] is int) || !(a[5] is bool) || !(a[6] is bool)
-                || !(a[7] is int[] jj) || jj.Length > 64 || !ServerClock.IsTime((double)a[2]) || !Enum.IsDefined(typeof(OperationKind), a[1]))
+                || !(a[7] is int[] flat) || flat.Length > 64 || !ServerClock.IsTime((double)a[2]) || !Enum.IsDefined(typeof(OperationKind), a[1]))
             {
                 return null;
             }
-            j = jj;
             var joining = new System.Collections.Generic.List<Pair>();
             // An odd trailing number is ignored; only whole carrier and rider couples become
             // pairs.
-            for (int k = 0; k + 1 < j.Length; k += 2) joining.Add(new Pair(j[k], j[k + 1]));
+            for (int k = 0; k + 1 < flat.Length; k += 2) joining.Add(new Pair(flat[k], flat[k + 1]));
 
             return new Operation((int)a[0], (OperationKind)a[1], (double)a[2], (int)a[3], (int)a[4],
                                  (bool)a[5], (bool)a[6], PairingRules.Distinct(joining));

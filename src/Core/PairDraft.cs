@@ -72,14 +72,14 @@ namespace BetterCoop.Core
                 var (carrier, rider) = rows[i];
                 // A departed player's seat is emptied but the row is kept, so the partner stays
                 // seated; Tidy then drops rows left fully empty.
-                rows[i] = (Alive(carrier), Alive(rider));
+                rows[i] = (Present(carrier), Present(rider));
             }
             unpaired.RemoveAll(a => !players.Contains(a));
             // Newcomers go to the end of the waiting list, and only if not already seated or
             // waiting.
             unpaired.AddRange(players.Where(a => !rows.Any(r => r.Carrier == a || r.Rider == a) && !unpaired.Contains(a)));
 
-            int? Alive(int? actor) => actor.HasValue && players.Contains(actor.Value) ? actor.Value : (int?)null;
+            int? Present(int? actor) => actor.HasValue && players.Contains(actor.Value) ? actor.Value : null;
             Tidy();
         }
 
@@ -91,7 +91,7 @@ namespace BetterCoop.Core
                 // An out-of-range index gives nobody rather than throwing.
                 case SlotKind.Carrier: return slot.Index >= 0 && slot.Index < rows.Count ? rows[slot.Index].Carrier : null;
                 case SlotKind.Rider: return slot.Index >= 0 && slot.Index < rows.Count ? rows[slot.Index].Rider : null;
-                case SlotKind.Unpaired: return slot.Index >= 0 && slot.Index < unpaired.Count ? unpaired[slot.Index] : (int?)null;
+                case SlotKind.Unpaired: return slot.Index >= 0 && slot.Index < unpaired.Count ? unpaired[slot.Index] : null;
                 default: return null;
             }
         }
@@ -106,7 +106,7 @@ namespace BetterCoop.Core
                 if (rows[i].Rider == actor) return new Slot(SlotKind.Rider, i);
             }
             int w = unpaired.IndexOf(actor);
-            return w >= 0 ? new Slot(SlotKind.Unpaired, w) : (Slot?)null;
+            return w >= 0 ? new Slot(SlotKind.Unpaired, w) : null;
         }
 
         /// <summary>

@@ -40,7 +40,7 @@ internal sealed class PaperCrumple
 
         foreach (var crease in creases) amplitudes += Math.Abs(crease.Amplitude);
 
-        var hands = new List<Fold>
+        var foldOrder = new List<Fold>
         {
             Edge(hand, new Vector2(-1f, 0f), width / 2f, width),
             Edge(hand, new Vector2(1f, 0f), width / 2f, width),
@@ -50,20 +50,20 @@ internal sealed class PaperCrumple
 
         // Shuffles the four edge folds, because fold order sets when each one starts in Shape. The
         // corner fold is added after the shuffle, so it always folds last.
-        for (var i = hands.Count - 1; i > 0; i--)
+        for (var i = foldOrder.Count - 1; i > 0; i--)
         {
             var j = hand.Next(i + 1);
-            var shelf = hands[i];
-            hands[i] = hands[j];
-            hands[j] = shelf;
+            var swap = foldOrder[i];
+            foldOrder[i] = foldOrder[j];
+            foldOrder[j] = swap;
         }
 
         var diag = Vector2.Normalize(new Vector2(hand.Next(2) == 0 ? -width : width, hand.Next(2) == 0 ? -height : height));
         // The corner fold line sits at 55–70% of the way from the centre to the sheet corner,
         // measured along the diagonal.
-        hands.Add(new Fold(diag, Math.Abs(Vector2.Dot(new Vector2(width, height) / 2f, diag)) * Next(hand, 0.55f, 0.7f), Angle(hand), Toward(hand)));
+        foldOrder.Add(new Fold(diag, Math.Abs(Vector2.Dot(new Vector2(width, height) / 2f, diag)) * Next(hand, 0.55f, 0.7f), Angle(hand), Toward(hand)));
 
-        folds = hands.ToArray();
+        folds = foldOrder.ToArray();
     }
 
     public float Width { get; }
@@ -102,7 +102,7 @@ internal sealed class PaperCrumple
             {
                 var rest = Rest(column, row);
                 var flatPosition = new Vector2(rest.X, rest.Y);
-                var method = new Vector3(rest.X, rest.Y, Ridge(creases, flatPosition) * roll);
+                var point = new Vector3(rest.X, rest.Y, Ridge(creases, flatPosition) * roll);
 
                 // Folds are applied in sequence to the already-turned point, so each later fold
                 // acts on where earlier folds moved it.
@@ -111,7 +111,7 @@ internal sealed class PaperCrumple
                     var fold = folds[idx];
                     var on = FoldsFrom + idx * bite;
                     var share = Easing.InOut((progress - on) / (bite * 1.6f));
-                    if (share > 0f) method = fold.Turn(method, share);
+                    if (share > 0f) point = fold.Turn(point, share);
                 }
 
                 var small = Ridge(crinkles, flatPosition);
@@ -119,19 +119,19 @@ internal sealed class PaperCrumple
                 // and the crinkles add relief.
                 var squeeze = 1f - (1f - Pressed) * press;
                 var spread = 1f + 0.35f * press * small / side * 8f;
-                var flattened = new Vector3(method.X * squeeze * spread, method.Y * squeeze * spread, method.Z * (1f + press) + small * press * 1.8f);
+                var flattened = new Vector3(point.X * squeeze * spread, point.Y * squeeze * spread, point.Z * (1f + press) + small * press * 1.8f);
 
                 var range = 0.5f * Math.Max(Width, Height) * 0.75f;
                 // Distance from the centre maps to the angle from the ball's pole, capped at 0.8π
                 // for points at or beyond range (0.375 of the longer side). This leaves the ball
                 // open at the far side.
-                var polar = Math.Min(1f, new Vector2(method.X, method.Y).Length() / range) * (float)Math.PI * 0.8f;
-                var azimuth = (float)Math.Atan2(method.Y, method.X);
+                var polar = Math.Min(1f, new Vector2(point.X, point.Y).Length() / range) * (float)Math.PI * 0.8f;
+                var azimuth = (float)Math.Atan2(point.Y, point.X);
                 var radius = side * 0.2f * (1f + 0.25f * small / (side * 0.1f));
                 var ball = new Vector3(
                     (float)(Math.Sin(polar) * Math.Cos(azimuth)) * radius,
                     (float)(Math.Sin(polar) * Math.Sin(azimuth)) * radius,
-                    -(float)Math.Cos(polar) * radius + method.Z * 0.3f);
+                    -(float)Math.Cos(polar) * radius + point.Z * 0.3f);
 
                 // At full press the blend is only 0.6 toward the ball, so some of the pressed
                 // sheet's shape always remains.

@@ -19,11 +19,11 @@ namespace BetterCoop.Core
 
         public void Wrote(string key, object value, double now)
         {
-            if (!recent.TryGetValue(key, out var entry)) recent[key] = entry = new List<(string, double)>();
+            if (!recent.TryGetValue(key, out var prints)) recent[key] = prints = new List<(string, double)>();
             // Entries older than the window are dropped, and so are entries stamped after now,
             // which can only appear if the clock went back.
-            entry.RemoveAll(p => now - p.At > EchoSeconds || p.At > now);
-            entry.Add((Print(value), now));
+            prints.RemoveAll(p => now - p.At > EchoSeconds || p.At > now);
+            prints.Add((Print(value), now));
             // The value itself is kept, not its print, so Restore can write it back unchanged.
             latest[key] = value;
         }
@@ -43,7 +43,7 @@ namespace BetterCoop.Core
         {
             var print = Print(value);
             // Any print written inside the window counts as ours, not only the newest one.
-            if (recent.TryGetValue(key, out var entry) && entry.Any(p => p.Print == print && now - p.At <= EchoSeconds))
+            if (recent.TryGetValue(key, out var prints) && prints.Any(p => p.Print == print && now - p.At <= EchoSeconds))
                 return true;
             // With nothing accepted for the key, only null counts as ours.
             if (!latest.TryGetValue(key, out var agreed)) return value == null;

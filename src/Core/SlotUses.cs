@@ -53,25 +53,25 @@ namespace BetterCoop.Core
         private float nextSend;
 
         /// <summary>
-        /// <paramref name="now"/> is copied, since the caller refills the same array every frame.
+        /// <paramref name="figures"/> is copied, since the caller refills the same array every frame.
         /// </summary>
-        public bool ShouldSend(float[] now, float time, out SlotUses uses)
+        public bool ShouldSend(float[] figures, float time, out SlotUses uses)
         {
             uses = default;
             if (lastSent != null)
             {
                 // An identical set of figures is never sent again.
-                if (now.SequenceEqual(lastSent)) return false;
-                bool itemChanged = now.Where((v, i) => (v == SlotUses.NoFigure) != (lastSent[i] == SlotUses.NoFigure)).Any();
+                if (figures.SequenceEqual(lastSent)) return false;
+                bool itemChanged = figures.Where((v, i) => (v == SlotUses.NoFigure) != (lastSent[i] == SlotUses.NoFigure)).Any();
                 if (!itemChanged && time < nextSend) return false;
             }
-            var rates = new float[now.Length];
+            var rates = new float[figures.Length];
             // A rate needs a figure at both ends and a clock that moved forward; otherwise it is 0.
-            for (int i = 0; lastSent != null && time > lastAt && i < now.Length; i++)
+            for (int i = 0; lastSent != null && time > lastAt && i < figures.Length; i++)
             {
-                if (now[i] != SlotUses.NoFigure && lastSent[i] != SlotUses.NoFigure) rates[i] = (now[i] - lastSent[i]) / (time - lastAt);
+                if (figures[i] != SlotUses.NoFigure && lastSent[i] != SlotUses.NoFigure) rates[i] = (figures[i] - lastSent[i]) / (time - lastAt);
             }
-            lastSent = (float[])now.Clone();
+            lastSent = (float[])figures.Clone();
             lastAt = time;
             nextSend = time + SendInterval;
             uses = new SlotUses(lastSent, rates);
