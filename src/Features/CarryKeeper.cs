@@ -124,21 +124,21 @@ namespace BetterCoop.Features
 
             // These are the Rider's own items, and both drop RPCs below go out through the Rider's
             // PhotonView.
-            CharacterItems carrierItems = rider.refs.items;
+            CharacterItems riderItems = rider.refs.items;
 
             if (rider.data.currentItem != null)
             {
                 // With no slot selected, heldSlot stays null and the item is only unequipped.
-                ItemSlot heldSlot = carrierItems.currentSelectedSlot.IsSome
-                    ? rider.player.GetItemSlot(carrierItems.currentSelectedSlot.Value)
+                ItemSlot heldSlot = riderItems.currentSelectedSlot.IsSome
+                    ? rider.player.GetItemSlot(riderItems.currentSelectedSlot.Value)
                     : null;
 
                 if (heldSlot != null && !heldSlot.IsEmpty())
                 {
                     Plugin.Verbose($"Dropping {heldSlot.GetPrefabName()} from the Rider's hand.");
 
-                    carrierItems.photonView.RPC("DropItemRpc", RpcTarget.All,
-                        0f, carrierItems.currentSelectedSlot.Value,
+                    riderItems.photonView.RPC("DropItemRpc", RpcTarget.All,
+                        0f, riderItems.currentSelectedSlot.Value,
                         dropAt, Vector3.zero, Quaternion.identity,
                         heldSlot.data, true);
 
@@ -147,7 +147,7 @@ namespace BetterCoop.Features
                 else
                 {
                     // Nothing in the slot to drop: just unequip.
-                    carrierItems.EquipSlot(Optionable<byte>.None);
+                    riderItems.EquipSlot(Optionable<byte>.None);
                 }
             }
 
@@ -166,7 +166,7 @@ namespace BetterCoop.Features
             else
             {
                 Plugin.Verbose($"Dropping {rider.player.backpackSlot.GetPrefabName()} from the Rider's back.");
-                carrierItems.photonView.RPC("DropItemFromSlotRPC", RpcTarget.All,
+                riderItems.photonView.RPC("DropItemFromSlotRPC", RpcTarget.All,
                     BackpackSlotIndex, dropAt + Vector3.up * 0.5f);
                 CoopNotice.Show(NoticeKind.Tag, Strings.RiderBackEmptied);
             }

@@ -48,7 +48,7 @@ namespace BetterCoop.Features
         /// <summary>
         /// Only gates the log line, so each rescuer-and-rescued pair is logged once.
         /// </summary>
-        private static readonly HashSet<(int Rescuer, int Shared)> Rescuing = new();
+        private static readonly HashSet<(int Rescuer, int Rescued)> Rescuing = new();
         private static string sharedPairs = string.Empty;
 
         private static object Room(string key) =>
@@ -167,9 +167,9 @@ namespace BetterCoop.Features
         }
 
         /// <summary>Players carrying home a passed-out Character that is not their own partner.</summary>
-        private static List<(string Carrier, string Rescued)> Rescuers()
+        private static List<(string Id, string Name)> Rescuers()
         {
-            var rescued = new List<(string, string)>();
+            var rescuers = new List<(string, string)>();
 
             foreach (Character other in Character.AllCharacters)
             {
@@ -178,21 +178,21 @@ namespace BetterCoop.Features
                     continue;
                 }
 
-                Character mid = other.data.carriedPlayer;
+                Character carried = other.data.carriedPlayer;
 
-                if (mid == null || mid.data.dead)
+                if (carried == null || carried.data.dead)
                 {
                     continue;
                 }
 
                 // Only a passed-out carried Character counts as a rescue.
-                if (!mid.data.passedOut && !mid.data.fullyPassedOut)
+                if (!carried.data.passedOut && !carried.data.fullyPassedOut)
                 {
                     continue;
                 }
 
                 // A Carrier carrying its own Rider is no rescue.
-                if (PairRoster.TryGetPartner(other, out Character partner) && partner == mid)
+                if (PairRoster.TryGetPartner(other, out Character partner) && partner == carried)
                 {
                     continue;
                 }
@@ -200,9 +200,9 @@ namespace BetterCoop.Features
                 int actor = PairRoster.ActorOf(other);
 
                 // Logged before the role filter, so a rescue that adds no names is still logged.
-                if (Rescuing.Add((actor, PairRoster.ActorOf(mid))))
+                if (Rescuing.Add((actor, PairRoster.ActorOf(carried))))
                 {
-                    Plugin.Verbose($"Counting a rescue: {other.characterName} ({PairRoster.RoleOf(other)}) carries {mid.characterName}.");
+                    Plugin.Verbose($"Counting a rescue: {other.characterName} ({PairRoster.RoleOf(other)}) carries {carried.characterName}.");
                 }
 
                 PairRole role = PairRoster.RoleOf(other);
@@ -212,19 +212,19 @@ namespace BetterCoop.Features
                     // A Rider rescuing credits both members of its Pair. A Carrier rescuing adds
                     // no names. An unpaired rescuer adds itself only when the rescued one is in a
                     // Pair.
-                    if (role == PairRole.Rider && PairRoster.TryGetPair(other, out Pair held))
+                    if (role == PairRole.Rider && PairRoster.TryGetPair(other, out Pair pair))
                     {
-                        rescued.Add((IdOf(held.Carrier), NameOf(held.Carrier)));
-                        rescued.Add((IdOf(held.Rider), NameOf(held.Rider)));
+                        rescuers.Add((IdOf(pair.Carrier), NameOf(pair.Carrier)));
+                        rescuers.Add((IdOf(pair.Rider), NameOf(pair.Rider)));
                     }
                 }
-                else if (PairRoster.RoleOf(mid) != PairRole.None)
+                else if (PairRoster.RoleOf(carried) != PairRole.None)
                 {
-                    rescued.Add((IdOf(actor), NameOf(actor)));
+                    rescuers.Add((IdOf(actor), NameOf(actor)));
                 }
             }
 
-            return rescued;
+            return rescuers;
         }
 
         /// <summary>A run that ends without a Report is filed as Returned.</summary>

@@ -366,7 +366,7 @@ internal static class ControlSplit
         var target = new RaiseEventOptions { TargetActors = new[] { PairRoster.ActorOf(carrier!) } };
         // Code 185 must match Receive. Look-only snapshots are unreliable; each carries the full
         // state and totals, so the next one supersedes a lost one.
-        PhotonNetwork.RaiseEvent((byte)185, actions.Encode(), target,
+        PhotonNetwork.RaiseEvent(185, actions.Encode(), target,
             buttonEdge ? SendOptions.SendReliable : SendOptions.SendUnreliable);
         if (buttonEdge)
         {

@@ -96,9 +96,9 @@ internal static class PairLetters
         // A called-off Operation shows the roster's current Pair, which is the one that stays.
         if (op.CalledOff)
         {
-            Pair abandoned = PairRoster.Pairs.FirstOrDefault(p => p.Contains(me));
+            Pair staying = PairRoster.Pairs.FirstOrDefault(p => p.Contains(me));
             letter.Show(
-                abandoned?.PartnerOf(me), abandoned is null ? null : abandoned.Carrier == me,
+                staying?.PartnerOf(me), staying is null ? null : staying.Carrier == me,
                 known: true,
                 Strings.LetterCalledOff, Strings.LetterStays);
 
@@ -134,8 +134,7 @@ internal static class PairLetters
 
         (int? actor, bool? carrying) result = preview ?? (null, null);
         // A shuffle's outcome is not known before it lands.
-        bool carry = !op.IsShuffle;
-        bool known = carry && (result.actor is not null || preview is not null);
+        bool known = !op.IsShuffle && (result.actor is not null || preview is not null);
         // At zero or below, the heading reads as arrived instead of a count.
         string number = secondsLeft > 0 ? secondsLeft.ToString() : Strings.LetterArrived;
         PairChangeForMe change = PairLetterPlan.ChangeFor(

@@ -149,8 +149,7 @@ internal static class Seats
         frame = UnityEngine.Time.frameCount;
         // Outside a room nobody holds a seat.
         var actors = PhotonNetwork.InRoom
-            ? System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(
-                System.Linq.Enumerable.Where(PhotonNetwork.PlayerList, p => !p.IsInactive && RoomProtocol.Speaks(p)), p => p.ActorNumber))
+            ? PhotonNetwork.PlayerList.Where(p => !p.IsInactive && RoomProtocol.Speaks(p)).Select(p => p.ActorNumber).ToList()
             : new List<int>();
         pairable = actors.Count;
         seated = PairSeats.Seated(actors, 64);

@@ -58,11 +58,11 @@ internal static class PairRows
         PairBoard board = null;
 
         // The board sits in a custom row; its first tile takes the selection.
-        var collar = list.Custom("Board", () => { }, () => board?.First);
+        var row = list.Custom("Board", () => { }, () => board?.First);
 
         // Built after the row exists, since the board is placed inside it.
         board = PairBoard.Build(
-            collar,
+            row,
             list.Template,
             draft,
             portraits,

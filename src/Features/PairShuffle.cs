@@ -346,7 +346,7 @@ internal static class PairShuffle
             {
                 StartClock();
             }
-            else if (ServerClock.Since(now, begun) >= RunRules.TimedShuffleSeconds - 3)
+            else if (ServerClock.Since(now, begun) >= RunRules.TimedShuffleSeconds - Operation.CountdownSeconds)
             {
                 // This is asked for 3 seconds early: with 300 seconds set, at 297. It is asked
                 // again every frame until it starts.
@@ -513,7 +513,7 @@ internal static class PairShuffle
             .Where(a => !pairs.Any(p => p.Contains(a))).ToList();
         // Members of the new pairs leave the overridden list, and those the late pairing overrode
         // are added to it.
-        var waiving = before.PreferenceOverridden.Where(a => !formed.Any(f => f.Pair.Contains(a)))
+        var overridden = before.PreferenceOverridden.Where(a => !formed.Any(f => f.Pair.Contains(a)))
             .Concat(formed.SelectMany(f => f.PreferenceOverridden)).ToList();
 
         // Where a carrier that moves to its rider goes: the rider's position, with no statuses to hand over.
@@ -534,7 +534,7 @@ internal static class PairShuffle
         // A late pairing always moves bodies, whether or not the Run Rule for handing over places
         // is on.
         plan = new HandoverPlan(op.Id, movesPlaces: true, entries);
-        return new PairingResult(pairs, unpaired, waiving);
+        return new PairingResult(pairs, unpaired, overridden);
     }
 
     // A chosen arrangement, applied as announced. Only pairs that were turned round are handed over.
@@ -543,8 +543,8 @@ internal static class PairShuffle
         plan = null;
         // The local copy is used when it belongs to this operation, since the room's value may not
         // have echoed yet.
-        var idOnly = op.Id == Arrangement.IdOf(publishedAssignment) ? publishedAssignment : RoomProtocol.Get("BetterCoop.Assignment");
-        if (Arrangement.Decode(idOnly, op.Id) is not { } wanted) return null;
+        var encoded = op.Id == Arrangement.IdOf(publishedAssignment) ? publishedAssignment : RoomProtocol.Get("BetterCoop.Assignment");
+        if (Arrangement.Decode(encoded, op.Id) is not { } wanted) return null;
         if (Arranged(before, wanted) is not { } after) return null;
 
         var turned = PairingRules.TurnedRound(before.Pairs, after.Pairs);
@@ -577,8 +577,8 @@ internal static class PairShuffle
         var pairs = before.Pairs.Select(p => p == pair ? new Pair(p.Rider, p.Carrier) : p).ToList();
 
         // The two who swapped no longer count as having their preference overridden.
-        var waiving = before.PreferenceOverridden.Where(a => !pair.Contains(a)).ToList();
-        return new PairingResult(pairs, before.Unpaired, waiving);
+        var overridden = before.PreferenceOverridden.Where(a => !pair.Contains(a)).ToList();
+        return new PairingResult(pairs, before.Unpaired, overridden);
     }
 
     // Every body that changes hands: where its source stands, and the statuses and stamina it carries.

@@ -135,16 +135,16 @@ internal sealed class PairingDirector : MonoBehaviourPunCallbacks
         }
 
         // Announce takes this value as the previous roster and Read() as the current one.
-        PairingResult now = PairRoster.Reload();
+        PairingResult previous = PairRoster.Reload();
 
         // A roster with Pairs whose current reading is null was just cleared, so it is kept as the
         // last Run's.
-        if (now?.Pairs is { Count: > 0 } && PairRoster.Read() == null)
+        if (previous?.Pairs is { Count: > 0 } && PairRoster.Read() == null)
         {
-            PairPlans.RememberLastRun(now);
+            PairPlans.RememberLastRun(previous);
         }
 
-        Announce(now, PairRoster.Read());
+        Announce(previous, PairRoster.Read());
         Api.RaisePairsChanged();
     }
 

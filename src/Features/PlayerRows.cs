@@ -50,7 +50,6 @@ internal static class PlayerRows
             () => paired() && answering(), face: new SealFace(StampShape.Star, FormDrawing.StampBlue, null, null, 11));
 
         // The role preference, marked as ignored while the run does not follow preferences.
-        Func<bool> wishesHeard = () => room.Rule(RunRule.FollowRolePreferences);
         // The choice stays editable while preferences are ignored; only the help text changes.
         list.Choice(
             () => Strings.MenuRolePreference,
@@ -58,7 +57,7 @@ internal static class PlayerRows
             value => room.Preference = value,
             () => Preferences,
             Strings.RoleName,
-            () => wishesHeard() ? Strings.AboutRolePreference : Strings.AboutRolePreferenceIgnored);
+            () => room.Rule(RunRule.FollowRolePreferences) ? Strings.AboutRolePreference : Strings.AboutRolePreferenceIgnored);
 
         // The time to the next shuffle, once formed and while one is running or timed.
         list.Field(
