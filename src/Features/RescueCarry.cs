@@ -36,7 +36,7 @@ namespace BetterCoop.Features
                 return null;
             }
             var body = rider.data.carriedPlayer;
-            return body != null && body != null && body != carrier ? body : null;
+            return body != null && body != carrier ? body : null;
         }
 
         private static RescueStanding StandingOf(Character character)
@@ -53,7 +53,7 @@ namespace BetterCoop.Features
         {
             // Null when unpaired. Keep compares these snapshots to notice roster changes during a
             // rescue.
-            return PairRoster.TryGetPair(character, out var pair) ? (pair.Carrier, pair.Rider) : ((int Carrier, int Rider)?)null;
+            return PairRoster.TryGetPair(character, out var pair) ? (pair.Carrier, pair.Rider) : null;
         }
 
         private static bool Rescuable(Character target)
@@ -253,13 +253,13 @@ namespace BetterCoop.Features
                 return;
             }
 
-            var draggable = PairRoster.TryGetPartner(carrier, out var rider);
+            var hasPartner = PairRoster.TryGetPartner(carrier, out var partner);
             // A non-rider always counts as walking. A rider counts as walking only while its
             // carrier exists and is up.
-            var walking = PairRoster.RoleOf(carrier) != PairRole.Rider || (draggable && Up(rider));
+            var walking = PairRoster.RoleOf(carrier) != PairRole.Rider || (hasPartner && Up(partner));
             var locked = PairShuffle.Locked(PairRoster.ActorOf(carrier))
                 || PairShuffle.Locked(PairRoster.ActorOf(target))
-                || (draggable && PairShuffle.Locked(PairRoster.ActorOf(rider)));
+                || (hasPartner && PairShuffle.Locked(PairRoster.ActorOf(partner)));
             var after = new RescueHold(PairKeyOf(carrier), PairKeyOf(target));
             // While the rescue cannot hold, the drop is retried at most once every 0.5 s.
             if (RescueRules.Keeps(before, after, RunRules.RescueCarry, walking, locked)
@@ -278,11 +278,11 @@ namespace BetterCoop.Features
         /// </summary>
         internal static bool PutDownForBackSlot(Character carrier)
         {
-            if (!backSlotTaken || !carrier.IsLocal || RescuedOn(carrier) is not Character rider)
+            if (!backSlotTaken || !carrier.IsLocal || RescuedOn(carrier) is not Character body)
             {
                 return false;
             }
-            AskRider(carrier, rider, pickUp: false);
+            AskRider(carrier, body, pickUp: false);
             return true;
         }
 

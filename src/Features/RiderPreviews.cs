@@ -56,8 +56,7 @@ internal static class RiderPreviews
         // mouse.
         if (RiderIntent.ScrollBackward) action.Scrolled(-1f);
         if (RiderIntent.ScrollForward) action.Scrolled(1f);
-        if (RiderIntent.Scroll != 0f && InputHandler.GetCurrentUsedInputScheme() is var scheme
-            && scheme == InputScheme.KeyboardMouse)
+        if (RiderIntent.Scroll != 0f && InputHandler.GetCurrentUsedInputScheme() == InputScheme.KeyboardMouse)
             action.Scrolled(RiderIntent.Scroll);
     }
 
@@ -253,12 +252,10 @@ internal static class RiderPreviews
 
         // The ghost ends when the key comes up, or when its spot lies beyond the ghost's
         // distance from the rope.
-        var stillBlocked = anchorGhost == null || !anchorPlace.HasValue ||
+        var stillInReach = anchorGhost == null || !anchorPlace.HasValue ||
                            Vector3.Distance(anchorPlace.Value.point, rope.transform.position) <=
                            rope.maxAnchorGhostDistance;
-        // The ghost ends when the key is up, or when its placed spot lies more than
-        // maxAnchorGhostDistance from the rope.
-        if (!RiderIntent.Primary || !stillBlocked)
+        if (!RiderIntent.Primary || !stillInReach)
         {
             EndRopeAnchor();
             return;

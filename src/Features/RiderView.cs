@@ -321,9 +321,9 @@ internal static class RiderView
             Transform rt = r.transform;
             // Renderers under the shadowCaster or shadowCasterHat objects are left out of the
             // hidden set.
-            bool belongsToShadowBelt = (owner != null && owner.shadowCaster != null && rt.IsChildOf(owner.shadowCaster.transform))
+            bool underShadowCaster = (owner != null && owner.shadowCaster != null && rt.IsChildOf(owner.shadowCaster.transform))
                                        || (owner != null && owner.shadowCasterHat != null && rt.IsChildOf(owner.shadowCasterHat.transform));
-            if (!belongsToShadowBelt)
+            if (!underShadowCaster)
             {
                 into.Add(r);
             }

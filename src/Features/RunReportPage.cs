@@ -50,7 +50,7 @@ namespace BetterCoop.Features
         /// <summary>
         /// Touches Current first so structure reflects the latest report before it is compared.
         /// </summary>
-        protected override string Shape() { var ignore = Current; return structure; }
+        protected override string Shape() { _ = Current; return structure; }
         protected override string FormNumber() { return Strings.ReportFormTitle; }
 
         protected override string FormNote()
@@ -83,20 +83,18 @@ namespace BetterCoop.Features
 
             list.Header(() => Strings.MenuMeritBadges);
             if (cards.Count == 0) list.Note(() => Strings.NoBadges);
-            else list.Badges(() => { var v = Current; return cards; });
+            else list.Badges(() => { _ = Current; return cards; });
 
             list.Header(() => Strings.ReportBySegment);
             if (segments.Count == 0) list.Note(() => Strings.CarryRecordEmpty);
-            foreach (var pointer in segments)
+            foreach (var entry in segments)
             {
-                int segment = pointer.Segment;
-                string title = pointer.Title;
-                string heading = SegmentName(title);
-                int whichSegment = segment;
+                int segment = entry.Segment;
+                string heading = SegmentName(entry.Title);
                 list.Subheading(() => heading);
                 list.Table(
                     () => new[] { Strings.HeadPair, Strings.HeadTogether },
-                    () => { var ignore = Current; return segmentEntries.TryGetValue(whichSegment, out var cached) ? cached : Array.Empty<TableEntry>(); },
+                    () => { _ = Current; return segmentEntries.TryGetValue(segment, out var cached) ? cached : Array.Empty<TableEntry>(); },
                     null);
             }
 

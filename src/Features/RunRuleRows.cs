@@ -23,7 +23,7 @@ namespace BetterCoop.Features
         {
             // Returns null while leading, so rows stay editable. Otherwise it returns the reason
             // text for the lock.
-            System.Func<string> locked = () => leads ? null : Strings.RuleLeaderOnly;
+            Func<string> locked = () => leads ? null : Strings.RuleLeaderOnly;
             list.Header(() => Strings.MenuRunRules);
             if (!leads) list.Note(() => Strings.MenuRulesRead);
 
@@ -58,7 +58,7 @@ namespace BetterCoop.Features
         /// One checkbox bound to a single RunRule. Reads and writes go through the room, which
         /// decides whose value counts.
         /// </summary>
-        private static void Rule(ICoopRoom room, PaperList list, RunRule rule, System.Func<string> label, System.Func<string> about, System.Func<string> locked = null)
+        private static void Rule(ICoopRoom room, PaperList list, RunRule rule, Func<string> label, Func<string> about, Func<string> locked = null)
         {
             list.Check(label, () => room.Rule(rule), on => room.SetRule(rule, on), about, null, locked);
         }

@@ -136,8 +136,7 @@ internal static class SharedLife
         if (PairRoster.RoleOf(local) != PairRole.Rider
             || !PairRoster.TryGetPartner(local, out var carrier) || carrier != target) return false;
         if (sender.IsLocal || sender.IsMasterClient) return false;
-        int actor = sender.ActorNumber;
-        if (actor == target.photonView.Owner?.ActorNumber) return false;
+        if (sender.ActorNumber == target.photonView.Owner?.ActorNumber) return false;
         if (canEat && CouldEat(sender, target)) return false;
         Plugin.Log.LogWarning(
             $"Refused a {what} of Carrier {target.characterName} from player {sender.ActorNumber}, who may not send it.");

@@ -51,7 +51,7 @@ internal static class SharedViewHud
         // The reticle is an index into the Carrier's own GUIManager list, and the
         // Rider's client has no lastReticle to say which entry is down. The index's
         // meaning belongs to the Carrier's client.
-        int reticle = gui.lastReticle == null ? -1 : gui.reticleList.IndexOf(gui.lastReticle);
+        int reticle = gui.lastReticle == null ? CarrierHud.NoReticle : gui.reticleList.IndexOf(gui.lastReticle);
         bool highlighted = gui.reticleDefaultImage.color == gui.reticleColorHighlight;
         float charge = carrier.refs.items.throwChargeLevel;
         // -1 unless the held item is a rope spool that has a rope.
@@ -61,11 +61,9 @@ internal static class SharedViewHud
         var snapshot = new CarrierHud((sbyte)reticle, highlighted, charge, segments);
         if (!Feed.ShouldSend(snapshot, Time.unscaledTime, out bool changed)) return;
 
-        byte code = 188;
-        object[] data = snapshot.Encode();
         var options = new RaiseEventOptions { TargetActors = new[] { PairRoster.ActorOf(rider) } };
         // A changed snapshot goes reliably; an unchanged resend may be lost.
-        PhotonNetwork.RaiseEvent(code, data, options,
+        PhotonNetwork.RaiseEvent(188, snapshot.Encode(), options,
             changed ? SendOptions.SendReliable : SendOptions.SendUnreliable);
     }
 
@@ -96,23 +94,21 @@ internal static class SharedViewHud
     private static float UsesOf(ItemSlot slot) =>
         slot != null && !slot.IsEmpty() && slot.data is { } data
             && data.TryGetDataEntry(DataEntryKey.Fuel, out FloatItemData fuel) && !float.IsNaN(fuel.Value)
-            ? Mathf.Clamp01(fuel.Value) : -1f;
+            ? Mathf.Clamp01(fuel.Value) : SlotUses.NoFigure;
 
     private static void SendSlotUses(Player player, int riderActor)
     {
         if (player == null) return;
         // All five slots are read each frame, and UsesOut decides whether anything goes out.
-        for (int slot = 0; slot < 5; slot++) UsesNow[slot] = UsesOf(SlotAt(player, slot));
+        for (int slot = 0; slot < SlotUses.Slots; slot++) UsesNow[slot] = UsesOf(SlotAt(player, slot));
         if (!UsesOut.ShouldSend(UsesNow, Time.unscaledTime, out var uses)) return;
         if (!usesSentNoted)
         {
             usesSentNoted = true;
             Plugin.Verbose($"First slot uses sent to the Rider: {Describe(uses)}.");
         }
-        byte code = 191;
-        object[] data = uses.Encode();
         var options = new RaiseEventOptions { TargetActors = new[] { riderActor } };
-        PhotonNetwork.RaiseEvent(code, data, options, SendOptions.SendReliable);
+        PhotonNetwork.RaiseEvent(191, uses.Encode(), options, SendOptions.SendReliable);
     }
 
     internal static void ReceiveSlotUses(EventData photonEvent)
@@ -127,7 +123,7 @@ internal static class SharedViewHud
             // fires again for it.
             usesFrom = carrier;
             usesReceivedNoted = false;
-            for (int slot = 0; slot < 5; slot++)
+            for (int slot = 0; slot < SlotUses.Slots; slot++)
             {
                 UsesIn[slot].Reset();
                 UsesShownFor[slot] = Guid.Empty;
@@ -140,11 +136,11 @@ internal static class SharedViewHud
             Plugin.Verbose($"First slot uses received from the Carrier: {Describe(decoded.Value)}.");
         }
         float now = Time.unscaledTime;
-        for (int slot = 0; slot < 5; slot++)
+        for (int slot = 0; slot < SlotUses.Slots; slot++)
         {
             float value = decoded.Value.Values[slot];
             // -1 is the sender's marker for no figure and reaches the smoother as null.
-            UsesIn[slot].Receive(value == -1f ? null : value, decoded.Value.Rates[slot], now);
+            UsesIn[slot].Receive(value == SlotUses.NoFigure ? null : value, decoded.Value.Rates[slot], now);
             // The first figures after an item change snap into place rather than ease from the old
             // item's.
             if (UsesAwaitItem[slot]) { UsesAwaitItem[slot] = false; UsesIn[slot].Snap(now); }
@@ -152,22 +148,22 @@ internal static class SharedViewHud
     }
 
     private static string Describe(SlotUses uses) => string.Join(", ",
-        uses.Values.Select(value => value == -1f ? "-" : value.ToString("0.00")));
+        uses.Values.Select(value => value == SlotUses.NoFigure ? "-" : value.ToString("0.00")));
 
     // ---- Slot uses --------------------------------------------------------
 
     private static readonly UsesFeed UsesOut = new();
-    private static readonly float[] UsesNow = new float[5];
+    private static readonly float[] UsesNow = new float[SlotUses.Slots];
 
     private static readonly UsesSmoother[] UsesIn =
     {
         new(), new(), new(), new(), new(),
     };
-    private static readonly Guid[] UsesShownFor = new Guid[5];
+    private static readonly Guid[] UsesShownFor = new Guid[SlotUses.Slots];
 
     // A slot whose item has changed shows nothing until the next figures
     // arrive, which then snap into place.
-    private static readonly bool[] UsesAwaitItem = new bool[5];
+    private static readonly bool[] UsesAwaitItem = new bool[SlotUses.Slots];
     private static int HudSlotOf(InventoryItemUI ui)
     {
         var gui = GUIManager.instance;

@@ -175,11 +175,11 @@ static class SharedViewSounds
         if (photonEvent.Code != SoundEvent) return;
         // Malformed payloads are dropped. Non-finite coordinates never reach Play.
         if (photonEvent.CustomData is not object[] data || data.Length != 2) return;
-        if (data[0] is not string name || !BetterCoop.Core.WireLimits.IsText(name)) return;
+        if (data[0] is not string name || !WireLimits.IsText(name)) return;
         if (data[1] is not Vector3 pos) return;
-        if (!BetterCoop.Core.WireLimits.IsFinite(pos.x) ||
-            !BetterCoop.Core.WireLimits.IsFinite(pos.y) ||
-            !BetterCoop.Core.WireLimits.IsFinite(pos.z)) return;
+        if (!WireLimits.IsFinite(pos.x) ||
+            !WireLimits.IsFinite(pos.y) ||
+            !WireLimits.IsFinite(pos.z)) return;
 
         Character observed = RiderHud.ObservedCarrier();
         // Only the carrier this rider is observing now may make sounds play here.

@@ -15,7 +15,7 @@ sealed class UnmoddedPlayers : MonoBehaviourPunCallbacks
     /// <summary>
     /// Only the number shown in messages; Seats.Overfull decides whether the room is overfull.
     /// </summary>
-    const int MaxPairs = 64;
+    const int MaxSeats = 64;
 
     readonly Dictionary<int, float> firstSeen = new();
     readonly HashSet<int> told = new();
@@ -101,8 +101,8 @@ sealed class UnmoddedPlayers : MonoBehaviourPunCallbacks
             toldOverfull = !toldOverfull;
             if (toldOverfull)
             {
-                Plugin.Log.LogInfo($"More than {MaxPairs} players who can pair are in the room; the first {MaxPairs} to join are paired.");
-                Ui.CoopNotice.Warning(Ui.Strings.Overfull(MaxPairs));
+                Plugin.Log.LogInfo($"More than {MaxSeats} players who can pair are in the room; the first {MaxSeats} to join are paired.");
+                Ui.CoopNotice.Warning(Ui.Strings.Overfull(MaxSeats));
             }
         }
 
