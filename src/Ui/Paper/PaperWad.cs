@@ -56,8 +56,8 @@ internal sealed class PaperWad : MaskableGraphic
         SetMaterialDirty();
 
         Vector2 size = rectTransform.rect.size;
-        int texture = UnityEngine.Random.Range(1, int.MaxValue);
-        crumple = new PaperCrumple(size.x, size.y, Columns, Rows, texture);
+        int seed = UnityEngine.Random.Range(1, int.MaxValue);
+        crumple = new PaperCrumple(size.x, size.y, Columns, Rows, seed);
         points = new N.Vector3[crumple.Count];
         shown = new float[crumple.Count];
         uvs = new Vector2[crumple.Count];
@@ -166,9 +166,9 @@ internal sealed class PaperWad : MaskableGraphic
             float light = facet.Light;
             var colour = new Color(light, light, facet.Back ? light * 0.97f : light, alpha);
             int first = mesh.currentVertCount;
-            mesh.AddVert(new Vector3(facet.SeenA.X, facet.SeenA.Y), (Color32)colour, uvs[facet.A]);
-            mesh.AddVert(new Vector3(facet.SeenB.X, facet.SeenB.Y), (Color32)colour, uvs[facet.B]);
-            mesh.AddVert(new Vector3(facet.SeenC.X, facet.SeenC.Y), (Color32)colour, uvs[facet.C]);
+            mesh.AddVert(new Vector3(facet.SeenA.X, facet.SeenA.Y), colour, uvs[facet.A]);
+            mesh.AddVert(new Vector3(facet.SeenB.X, facet.SeenB.Y), colour, uvs[facet.B]);
+            mesh.AddVert(new Vector3(facet.SeenC.X, facet.SeenC.Y), colour, uvs[facet.C]);
             mesh.AddTriangle(first, first + 1, first + 2);
         }
     }

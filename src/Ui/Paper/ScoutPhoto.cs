@@ -28,14 +28,14 @@ namespace BetterCoop.Ui.Paper
         public static void Add(RectTransform parent, TMP_Text template, IPortraits portraits,
             int actor, string name, string role, Mount mount = Mount.Loose)
         {
-            var corner = PhotoArea(parent);
+            var photo = PhotoArea(parent);
             // Photographs are never hung perfectly straight.
-            corner.localRotation = Quaternion.Euler(0, 0, Tilt(actor));
+            photo.localRotation = Quaternion.Euler(0, 0, Tilt(actor));
             // The print is drawn on the area itself, under its children. The picture is inset 5
             // all round, leaving a border.
-            VectorView.Add(corner, space => FormDrawing.Print(space.x, space.y), Color.clear);
+            VectorView.Add(photo, space => FormDrawing.Print(space.x, space.y), Color.clear);
 
-            var picture = PaperList.NewRect("Picture", corner);
+            var picture = PaperList.NewRect("Picture", photo);
             picture.anchorMin = Vector2.zero;
             picture.anchorMax = Vector2.one;
             picture.offsetMin = new Vector2(5, 5);
@@ -51,10 +51,10 @@ namespace BetterCoop.Ui.Paper
 
             if (mount == Mount.Clip)
             {
-                var grip = PaperList.NewRect("Clip", corner);
+                var grip = PaperList.NewRect("Clip", photo);
                 grip.anchorMax = grip.anchorMin = new Vector2(0, 1);
                 grip.pivot = new Vector2(0.5f, .5f);
-                grip.sizeDelta = new Vector2(ClipSize.x, ClipSize.y);
+                grip.sizeDelta = ClipSize;
                 // The clip is centred 24 right of and 4 below the top-left corner, and turned 7°
                 // clockwise on top of the photograph's tilt.
                 grip.anchoredPosition = new Vector2(24, -4);
@@ -64,13 +64,13 @@ namespace BetterCoop.Ui.Paper
 
             // The caption below the frame.
             var caption = Caption(parent);
-            var text = caption.gameObject.AddComponent<VerticalLayoutGroup>();
-            text.childControlWidth = text.childControlHeight = true;
-            text.childForceExpandWidth = true;
-            text.childForceExpandHeight = false;
-            text.childAlignment = TextAnchor.UpperCenter;
+            var layout = caption.gameObject.AddComponent<VerticalLayoutGroup>();
+            layout.childControlWidth = layout.childControlHeight = true;
+            layout.childForceExpandWidth = true;
+            layout.childForceExpandHeight = false;
+            layout.childAlignment = TextAnchor.UpperCenter;
             // The two lines sit a little tighter than stacked.
-            text.spacing = -2;
+            layout.spacing = -2;
 
             // The name first.
             var who = PaperText.Make(PaperList.NewRect("Name", caption).gameObject, template,
@@ -124,13 +124,13 @@ namespace BetterCoop.Ui.Paper
         /// A full-size empty area at the back of the photograph.
         internal static RectTransform Layer(string name, RectTransform photo)
         {
-            var above = PaperList.NewRect(name, photo);
-            above.anchorMin = Vector2.zero;
-            above.anchorMax = Vector2.one;
-            above.offsetMin = above.offsetMax = Vector2.zero;
+            var layer = PaperList.NewRect(name, photo);
+            layer.anchorMin = Vector2.zero;
+            layer.anchorMax = Vector2.one;
+            layer.offsetMin = layer.offsetMax = Vector2.zero;
             // First sibling, so it draws beneath everything already on the photograph.
-            above.SetAsFirstSibling();
-            return above;
+            layer.SetAsFirstSibling();
+            return layer;
         }
 
         // Pinned by the top.

@@ -73,13 +73,13 @@ namespace BetterCoop.Ui.Paper
                 Vector3 up = model.transform.up;
                 Vector3 front = model.transform.forward;
                 // up × forward is the figure's right. It is flipped when the right arm bone lies
-                // on the other side, so `west` points out from the arm.
-                Vector3 way = Vector3.Cross(up, front).normalized;
-                bool lost = Vector3.Dot(arm.position - model.transform.position, way) < 0;
-                Vector3 west = way * (lost ? -1 : 1);
-                // 0.436 rad is about 25°. The direction is 0.906 of `west` and 0.423 of down, so
+                // on the other side, so `outward` points out from the arm.
+                Vector3 right = Vector3.Cross(up, front).normalized;
+                bool flipped = Vector3.Dot(arm.position - model.transform.position, right) < 0;
+                Vector3 outward = right * (flipped ? -1 : 1);
+                // 0.436 rad is about 25°. The direction is 0.906 of `outward` and 0.423 of down, so
                 // the arm points out and a little below level.
-                Vector3 palm = (west * Mathf.Cos(HandCurve) - up * Mathf.Sin(HandCurve)).normalized;
+                Vector3 palm = (outward * Mathf.Cos(HandCurve) - up * Mathf.Sin(HandCurve)).normalized;
 
                 // The arm goes first. Moving it moves the elbow and wrist, and the elbow is then
                 // aimed from their new positions.
@@ -87,7 +87,7 @@ namespace BetterCoop.Ui.Paper
                 elbow.rotation = Quaternion.FromToRotation(wrist.position - elbow.position, palm) * elbow.rotation;
 
                 Vector3 above = -palm;
-                Vector3 toward = (-front - 0.6f * above - 0.3f * west).normalized;
+                Vector3 toward = (-front - 0.6f * above - 0.3f * outward).normalized;
 
                 // Tried again larger when a picture comes out cut at an edge.
                 for (float scale = 1; scale <= 2.3f && picture == null; scale *= 1.5f)
@@ -105,17 +105,17 @@ namespace BetterCoop.Ui.Paper
                     var aim = wrist.position - above * back + above * (across / 2);
                     // The width covers `depth`, and the height keeps the pixels square. At scale 1
                     // that is 1024 × 1.45 / 1.2 ≈ 1237 rows, at about 853 pixels per forearm.
-                    int picked = Mathf.RoundToInt(Width * across / depth);
+                    int rows = Mathf.RoundToInt(Width * across / depth);
                     var hand = new ModelStage.Shot(aim + front * 3 * forearm,
                         Quaternion.LookRotation(-front, above), across / 2,
                         0.01f, 6 * forearm, Key, toward);
-                    var whole = ModelStage.Read(model, hand, Width, picked);
+                    var whole = ModelStage.Read(model, hand, Width, rows);
                     DevHooks.HandPictured(whole, "hand-raw");
-                    float out2 = picked * back / across;
+                    float wristRow = rows * back / across;
                     bool again;
-                    float above2;
-                    picture = Crop(whole, out2, (float)Width / depth * forearm,
-                        out again, out above2);
+                    float wristTop;
+                    picture = Crop(whole, wristRow, Width / depth * forearm,
+                        out again, out wristTop);
                     // Crop copies what it keeps, so the raw render can go at once.
                     UnityEngine.Object.Destroy(whole);
                     // A picture cut at an edge is dropped while a larger try
@@ -127,7 +127,7 @@ namespace BetterCoop.Ui.Paper
                         picture = null;
                     }
                     // Set on every try; the loop ends on the try whose picture is kept.
-                    HandPixels = Mathf.Max(1, above2);
+                    HandPixels = Mathf.Max(1, wristTop);
                 }
                 if (picture == null)
                     Plugin.Log.LogWarning("The Scoutmaster's hand was not in its picture; his hand is drawn by hand instead.");
@@ -182,8 +182,8 @@ namespace BetterCoop.Ui.Paper
             foreach (var sound in model.GetComponentsInChildren<AudioSource>(true))
                 UnityEngine.Object.DestroyImmediate(sound);
             // Skinned meshes keep updating even when off-screen.
-            foreach (var shows in model.GetComponentsInChildren<SkinnedMeshRenderer>(true))
-                shows.updateWhenOffscreen = true;
+            foreach (var skinned in model.GetComponentsInChildren<SkinnedMeshRenderer>(true))
+                skinned.updateWhenOffscreen = true;
 
             // Deactivated before leaving the holder, so moving under the stage does not wake it.
             // The holder is then destroyed empty.
@@ -244,19 +244,19 @@ namespace BetterCoop.Ui.Paper
 
             // Faded out from a little past the wrist to the far edge.
             float softTop = wristRow + 0.08f * forearmPixels;
-            var cut2 = new Color32[cwide * cheight];
+            var croppedPixels = new Color32[cwide * cheight];
             for (int r = 0; r < cheight; r++)
             {
                 int y = r + low;
-                // `hidden` is the factor alpha is kept by: 1 up to softTop and 0 at the top row.
+                // `kept` is the factor alpha is kept by: 1 up to softTop and 0 at the top row.
                 // At 853 pixels per forearm, the fade starts 68 rows past the wrist.
-                float hidden = 1 - Mathf.SmoothStep(0, 1, Mathf.InverseLerp(softTop, height - 1, y));
-                Array.Copy(pixels, y * width + left, cut2, r * cwide, cwide);
-                if (hidden < 1)
+                float kept = 1 - Mathf.SmoothStep(0, 1, Mathf.InverseLerp(softTop, height - 1, y));
+                Array.Copy(pixels, y * width + left, croppedPixels, r * cwide, cwide);
+                if (kept < 1)
                     for (int x = 0; x < cwide; x++)
                     {
                         int i = r * cwide + x;
-                        cut2[i].a = (byte)(cut2[i].a * hidden);
+                        croppedPixels[i].a = (byte)(croppedPixels[i].a * kept);
                     }
             }
 
@@ -269,7 +269,7 @@ namespace BetterCoop.Ui.Paper
             cropped.filterMode = FilterMode.Trilinear;
             // Hidden and not unloaded with the scene, so it lives until destroyed explicitly.
             cropped.hideFlags = HideFlags.HideAndDontSave;
-            cropped.SetPixels32(cut2);
+            cropped.SetPixels32(croppedPixels);
             cropped.Apply(true);
             return cropped;
         }
@@ -280,17 +280,17 @@ namespace BetterCoop.Ui.Paper
         private static bool KeyOut(Texture2D whole)
         {
             var pixels = whole.GetPixels32();
-            int peak = 0;
+            int mostlyKept = 0;
             for (int i = 0; i < pixels.Length; i++)
             {
                 var c = (Color)pixels[i];
                 // How magenta rather than which magenta, so a lit or
                 // shadowed part of the backdrop keys away like the rest.
-                float less = Mathf.Clamp01(Mathf.Min(c.r, c.b) - c.g);
-                // `less` is 1 for pure magenta and 0 for greys and whites. Wrist (0.35) doubles as
+                float magenta = Mathf.Clamp01(Mathf.Min(c.r, c.b) - c.g);
+                // `magenta` is 1 for pure magenta and 0 for greys and whites. Wrist (0.35) doubles as
                 // the key's lower bound: at or below it a pixel is kept whole, at 0.8 or more it
                 // is dropped, and it blends smoothly in between.
-                float keep = 1 - Mathf.SmoothStep(0, 1, Mathf.InverseLerp(Wrist, 0.8f, less));
+                float keep = 1 - Mathf.SmoothStep(0, 1, Mathf.InverseLerp(Wrist, 0.8f, magenta));
                 if (keep <= 0.01f)
                 {
                     pixels[i] = new Color32(0, 0, 0, 0);
@@ -299,19 +299,19 @@ namespace BetterCoop.Ui.Paper
                 float gone = 1 - keep;
                 // Undoes the blend with the key, where seen = keep·own + gone·key. For example,
                 // keep 0.5 and red 0.9 give (0.9 − 0.5) / 0.5 = 0.8.
-                pixels[i] = (Color32)new Color(
+                pixels[i] = new Color(
                     Mathf.Clamp01((c.r - gone * Key.r) / keep),
                     Mathf.Clamp01((c.g - gone * Key.g) / keep),
                     Mathf.Clamp01((c.b - gone * Key.b) / keep),
                     keep);
                 if (keep > .5f)
-                    peak++;
+                    mostlyKept++;
             }
             whole.SetPixels32(pixels);
             whole.Apply(false);
             // More than 0.5% of pixels must be over half kept, which is about 6,333 of 1024 ×
             // 1237.
-            return peak > pixels.Length / 200;
+            return mostlyKept > pixels.Length / 200;
         }
     }
 }

@@ -310,7 +310,7 @@ internal sealed class PostmarkFace : StampFace {
         timeRect.anchoredPosition = new Vector2(0f, -15f);
         time = PaperText.Make(timeRect.gameObject, template, LetterSize, TextAlignmentOptions.Center);
         time.characterSpacing = 2f;
-        dater = NumberWheels.Add(time, 0.5f);
+        dater = NumberWheels.Add(time, ClockAdvance);
 
         Words.Add(text);
         Words.Add(time);

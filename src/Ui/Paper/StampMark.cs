@@ -4,7 +4,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using UCanvasGroup = UnityEngine.CanvasGroup;
 
 namespace BetterCoop.Ui.Paper;
 
@@ -22,7 +21,7 @@ internal sealed class StampMark
     private readonly Func<bool> stamped;
     private readonly Func<float?>? pose;
     private readonly Func<string> word;
-    private readonly UCanvasGroup ink;
+    private readonly CanvasGroup dimming;
     private readonly StampFace face;
     private readonly Action press;
     private readonly bool confirm;
@@ -52,7 +51,7 @@ internal sealed class StampMark
         this.face = face ?? new RubberFace();
 
         RectTransform rect = PaperList.NewRect("Stamp", parent);
-        ink = rect.gameObject.AddComponent<UCanvasGroup>();
+        dimming = rect.gameObject.AddComponent<CanvasGroup>();
         this.face.Build(rect, template);
         // The clear image gives the stamp a raycast target across its whole rect, including where
         // the face draws nothing.
@@ -145,7 +144,7 @@ internal sealed class StampMark
         // Unavailable stamps fade to 0.35 at 5 per second, so a full change from 1 takes about
         // 0.13 s.
         float target = available ? 1 : 0.35f;
-        if (!Mathf.Approximately(ink.alpha, target))
-            ink.alpha = Mathf.MoveTowards(ink.alpha, target, Time.unscaledDeltaTime / 0.2f);
+        if (!Mathf.Approximately(dimming.alpha, target))
+            dimming.alpha = Mathf.MoveTowards(dimming.alpha, target, Time.unscaledDeltaTime / 0.2f);
     }
 }

@@ -234,7 +234,7 @@ internal sealed class VectorView : MonoBehaviour
 
         // In a linear project the target is sRGB and converts on write, so colours go in as linear
         // to come out as written in the drawing.
-        bool gamma = QualitySettings.activeColorSpace == ColorSpace.Linear;
+        bool linear = QualitySettings.activeColorSpace == ColorSpace.Linear;
         RenderTexture? previous = RenderTexture.active;
         RenderTexture.active = target;
         try
@@ -246,7 +246,7 @@ internal sealed class VectorView : MonoBehaviour
             GL.Begin(GL.TRIANGLES);
             foreach (VectorUtils.Geometry shape in geometry)
             {
-                GL.Color(gamma ? shape.Color.linear : shape.Color);
+                GL.Color(linear ? shape.Color.linear : shape.Color);
                 foreach (UInt16 index in shape.Indices)
                 {
                     // Dividing by the layout size, not the pixel size, fits the drawing to the
