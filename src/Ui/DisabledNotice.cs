@@ -21,8 +21,8 @@ internal sealed class DisabledNotice : MonoBehaviour
         // One notice per log instance. A new log after a scene change gets it again.
         if (current == null || current == shownOn) return;
         shownOn = current;
-        string _disabled = Message();
-        Plugin.Log.LogInfo($"[Notice] {_disabled}");
-        CoopNotice.InGameLog(Strings.Prefixed(_disabled), warning: true);
+        string message = Message();
+        Plugin.Log.LogInfo($"[Notice] {message}");
+        CoopNotice.InGameLog(Strings.Prefixed(message), warning: true);
     }
 }

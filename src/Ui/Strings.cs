@@ -198,15 +198,14 @@ internal static class Strings
             : string.Format("{0}:{1:00}", whole / 60, whole % 60);
     }
 
-    /// <summary>A gone-up height, in metres.</summary>
+    /// <summary>
+    /// A gone-up height, in metres. Floor plus the invariant "0" format show 12.9 as "12", with no
+    /// decimal separator, whatever the player's culture.
+    /// </summary>
     public static string Metres(double metres) => T(
         "unit.metres",
         ("metres", Math.Floor(metres).ToString("0", CultureInfo.InvariantCulture)));
 
-    /// <summary>
-    /// Metres uses Floor plus the invariant "0" format, so 12.9 shows as "12" with no decimal
-    /// separator, whatever the player's culture.
-    /// </summary>
     public static string MenuCarryRecord => T("roster.carryRecord");
 
     public static string AboutCarryRecord => T("roster.aboutCarryRecord");

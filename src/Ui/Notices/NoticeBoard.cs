@@ -155,10 +155,9 @@ internal sealed class NoticeBoard : MonoBehaviour
 
     private TMP_FontAsset? FindFont()
     {
-        TMP_FontAsset? font = this.Log()?.text?.font;
         // The connection log's font first. Failing that, any font in the scene that has this
         // character, looking through its fallbacks too.
-        return font ?? FindObjectsByType<TextMeshProUGUI>(FindObjectsSortMode.None).Select(text => text.font)
+        return this.Log()?.text?.font ?? FindObjectsByType<TextMeshProUGUI>(FindObjectsSortMode.None).Select(text => text.font)
             .FirstOrDefault(asset => asset != null && asset.HasCharacter('짝', true));
     }
 

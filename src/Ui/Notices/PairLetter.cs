@@ -61,17 +61,17 @@ internal sealed class PairLetter : MonoBehaviour {
         // from fully closed.
         rect.localRotation = Quaternion.Euler(0f, 0f, 1.5f);
 
-        var open = rect.gameObject.AddComponent<PairLetter>();
-        open.rect = rect;
-        open.template = template;
+        var letter = rect.gameObject.AddComponent<PairLetter>();
+        letter.rect = rect;
+        letter.template = template;
         // Raycasts off: the letter only shows, it takes no clicks.
-        open.group = rect.gameObject.AddComponent<CanvasGroup>();
-        open.group.blocksRaycasts = false;
+        letter.group = rect.gameObject.AddComponent<CanvasGroup>();
+        letter.group.blocksRaycasts = false;
         // Build must come first, since Pose shows or hides the photo row; Pose then puts the new
         // letter closed, off the left edge.
-        open.Build();
-        open.Pose();
-        return open;
+        letter.Build();
+        letter.Pose();
+        return letter;
     }
 
     /// <summary>
@@ -131,7 +131,7 @@ internal sealed class PairLetter : MonoBehaviour {
     private const float Recipient = 26f;
 
     private const float PhotoTop = 112f;                       // the photo row's top
-    private const float PhotoH = 211f;                         // the photo row's height
+    private const float PhotoH = ScoutPhoto.Height;            // the photo row's height
     private const float Below = PhotoTop + PhotoH + 6f;        // the status line, under the photos
     private const float Line = 40f;                            // its height
     private const float Strip = 12f;                           // the airmail strip's height
@@ -210,16 +210,16 @@ internal sealed class PairLetter : MonoBehaviour {
         }
 
         // The local player's 124-wide photo at 60, the arrows 12 past it, then the partner's.
-        var a = 60f;
+        var left = 60f;
         // When it is known there is no partner the caption reads unpaired; otherwise it gives this
         // player's role, or the unknown-role text.
-        ScoutPhoto.Add(Cell(a), template, portraits, me, Strings.LetterYou,
+        ScoutPhoto.Add(Cell(left), template, portraits, me, Strings.LetterYou,
                        known && partner is null ? Strings.MenuUnpaired : Role(carries),
                        ScoutPhoto.Mount.Clip);
 
         // Two arrows between the photos, one pointing each way.
         var arrows = PaperList.NewRect("Arrows", photos);
-        NoticeSlip.Place(arrows, a + 124f + 12f, 43.5f, 28f, 68f);
+        NoticeSlip.Place(arrows, left + ScoutPhoto.Width + 12f, 43.5f, 28f, 68f);
 
         var there = PaperList.NewRect("There", arrows);
         NoticeSlip.Place(there, 0f, 0f, 28f, 32f);
@@ -231,7 +231,7 @@ internal sealed class PairLetter : MonoBehaviour {
 
         // The partner, with their portrait and the other role, or a placeholder when there
         // is none.
-        var partnerCell = Cell(a + 124f + Between);
+        var partnerCell = Cell(left + ScoutPhoto.Width + Between);
         if (partner is int claimed) {
             ScoutPhoto.Add(partnerCell, template, portraits, claimed, nameOf(claimed),
                            carries is bool what ? Strings.RoleOf(!what) : Strings.LetterRoleUnknown,
@@ -280,7 +280,7 @@ internal sealed class PairLetter : MonoBehaviour {
     /// </summary>
     private RectTransform Cell(float left) {
         var cell = PaperList.NewRect("Cell", photos);
-        NoticeSlip.Place(cell, left, 0f, 124f, PhotoH);
+        NoticeSlip.Place(cell, left, 0f, ScoutPhoto.Width, PhotoH);
         return cell;
     }
 

@@ -130,7 +130,7 @@ internal sealed class CorrectionTape : MonoBehaviour
         // Once the stroke is down, everything under it but the ruling is hidden.
         if (t >= DrawSeconds && covered.Count == 0)
         {
-            foreach (Transform r in (Transform)line)
+            foreach (Transform r in line)
             {
                 // Children already inactive are skipped so Lift does not switch them on.
                 if (r != drawn && r.name != "Ruled" && r.gameObject.activeSelf)

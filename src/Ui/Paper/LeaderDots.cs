@@ -87,9 +87,9 @@ internal sealed class LeaderDots : MonoBehaviour
         {
             for (int x = 0; x < TileWidth; x++)
             {
-                float centre = Mathf.Sqrt((x + 0.5f - DotX) * (x + 0.5f - DotX) + (y + 0.5f - DotY) * (y + 0.5f - DotY));
+                float distance = Mathf.Sqrt((x + 0.5f - DotX) * (x + 0.5f - DotX) + (y + 0.5f - DotY) * (y + 0.5f - DotY));
                 // Full within 1.9 pixels of the centre, fading to none at 2.9.
-                float covered = Mathf.Clamp01(Radius - centre);
+                float covered = Mathf.Clamp01(Radius - distance);
                 pixels[y * TileWidth + x] = new Color(dot.R * covered, dot.G * covered, dot.B * covered, covered);
             }
         }

@@ -18,7 +18,7 @@ namespace BetterCoop.Ui.Paper
         public Color Skin(int actor) => PhotoStudio.SkinColour(Data(actor)?.currentSkin ?? 0);
 
         // The look last painted for each passenger, and when.
-        private static readonly System.Collections.Generic.Dictionary<int, (string look, float until)> Taken = new();
+        private static readonly System.Collections.Generic.Dictionary<int, (string look, float paintedAt)> Taken = new();
         private const float RetakeSeconds = 2f;
 
         /// Forgets every photograph taken for a passenger.
@@ -77,14 +77,14 @@ namespace BetterCoop.Ui.Paper
                     : null;
             }
             float now = Time.unscaledTime;
-            // `until` is when that look was painted. For example, if it was painted at 10.0 s and
+            // `paintedAt` is when that look was painted. For example, if it was painted at 10.0 s and
             // changed at 11.0 s, the old photo is still shown; from 12.0 s on, the new look is
             // painted. Taken is not touched meanwhile.
             if (Taken.TryGetValue(actor, out var given) && given.look != look)
             {
                 // Changed soon after the last look was painted: the last
                 // look's photograph, while it is still here.
-                if (now - given.until < RetakeSeconds && PhotoStudio.Has(given.look))
+                if (now - given.paintedAt < RetakeSeconds && PhotoStudio.Has(given.look))
                     return PhotoStudio.Take(given.look, _ => { });
                 // The old look's photograph is given up before the new one is painted.
                 PhotoStudio.Forget(given.look);

@@ -51,10 +51,10 @@ internal sealed class NumberWheels : MonoBehaviour
             return;
         }
 
-        bool armed = to.Length == 0 && !rollNext;
+        bool first = to.Length == 0 && !rollNext;
         // Starts from noughts on a pending roll, from the figures themselves the first time, else
         // from what is shown mid-roll.
-        Turn(rollNext ? NumberingMachine.Noughts(figures) : armed ? figures : Now(), figures, rollNext, rollNext ? rollDelay : 0);
+        Turn(rollNext ? NumberingMachine.Noughts(figures) : first ? figures : Now(), figures, rollNext, rollNext ? rollDelay : 0);
         rollNext = false;
     }
 

@@ -51,7 +51,7 @@ internal sealed class PageShooter : MonoBehaviour
                     1, frame.width - left);
                 int height = Mathf.Clamp(Mathf.RoundToInt(highest.y - lowest.y),
                     1, frame.height - bottom);
-                Color32[] rest = frame.GetPixels32();
+                Color32[] framePixels = frame.GetPixels32();
                 var pixels = new Color32[width * height];
                 for (var row = 0; row < height; row++)
                     for (var column = 0; column < width; column++)
@@ -59,20 +59,19 @@ internal sealed class PageShooter : MonoBehaviour
                         // The screen and GetPixels32 both count rows from the bottom, so no flip
                         // is needed. With a 1920-wide frame, left 100 and bottom 50, the first
                         // pixel read is 50 * 1920 + 100 = 96100.
-                        Color32 colour = rest[(bottom + row) * frame.width + left + column];
+                        Color32 colour = framePixels[(bottom + row) * frame.width + left + column];
                         // The grab leaves its alpha open; the print is solid.
                         colour.a = 255;
                         pixels[row * width + column] = colour;
                     }
 
-                var print = new Texture2D(width, height, TextureFormat.RGBA32, false)
+                shot = new Texture2D(width, height, TextureFormat.RGBA32, false)
                 {
                     name = "BetterCoop.PageShot",
                     wrapMode = TextureWrapMode.Clamp,
                     // Not saved with the scene.
                     hideFlags = HideFlags.HideAndDontSave,
                 };
-                shot = print;
                 shot.SetPixels32(pixels);
                 shot.Apply(false);
             }

@@ -27,9 +27,9 @@ internal sealed class PairBoard : MonoBehaviour
     /// <summary>
     /// A pair row is 124 + 8 + 124 = 256 wide, and a photo cell is 155 + 56 = 211 tall.
     /// </summary>
-    public const float PhotoWidth = 124;
-    public const float PhotoHeight = 155;
-    private const float CaptionHeight = 56;
+    public const float PhotoWidth = ScoutPhoto.Width;
+    public const float PhotoHeight = ScoutPhoto.PhotoHeight;
+    private const float CaptionHeight = ScoutPhoto.CaptionHeight;
     private const float CellHeight = PhotoHeight + CaptionHeight;
     private const float PairLabelHeight = 40;
     private const float PartnerGap = 8;
@@ -266,10 +266,10 @@ internal sealed class PairBoard : MonoBehaviour
         photo.offsetMax = new Vector2(-10, -4);
         Portrait(photo, draft.At(view.Slot)!.Value, view.Slot.Kind);
 
-        var cast = ghost.gameObject.AddComponent<CanvasGroup>();
+        var group = ghost.gameObject.AddComponent<CanvasGroup>();
         // The end-of-drag raycast must hit the seat under the ghost, not the ghost itself.
-        cast.blocksRaycasts = false;
-        cast.interactable = false;
+        group.blocksRaycasts = false;
+        group.interactable = false;
         // Drawn over every row.
         ghost.SetAsLastSibling();
         VectorView.DrawAll(ghost);
@@ -487,8 +487,7 @@ internal sealed class PairBoard : MonoBehaviour
         }
 
         // Drawn over the photo area while the held photo is over this seat.
-        var mark = ScoutPhoto.PhotoArea(rect);
-        view.Mark = VectorView.Add(mark, s => FormDrawing.Slot(s.x, s.y, true), Color.clear)
+        view.Mark = VectorView.Add(ScoutPhoto.PhotoArea(rect), s => FormDrawing.Slot(s.x, s.y, true), Color.clear)
             .GetComponent<RawImage>();
         // Shown only while the held photo is over this seat.
         view.Mark.enabled = false;

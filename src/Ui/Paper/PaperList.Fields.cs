@@ -270,7 +270,7 @@ internal sealed partial class PaperList
     public void Signature(Func<string> label, Func<string> signer, Func<bool> visible = null)
     {
         var row = NewRow("Signature", 0f, visible);
-        ((VerticalLayoutGroup)row.Root.GetComponent<VerticalLayoutGroup>()).padding =
+        row.Root.GetComponent<VerticalLayoutGroup>().padding =
             new RectOffset(12, 12, 96, 10);
         var line = Line(row.Root.transform);
         // Flexible spacer that pushes the label and blank to the right edge.
@@ -326,7 +326,7 @@ internal sealed partial class PaperList
     public void Credits(IReadOnlyList<ValueTuple<string, Action>> makers)
     {
         var row = NewRow("Credits", 0f, null);
-        ((VerticalLayoutGroup)row.Root.GetComponent<VerticalLayoutGroup>()).padding =
+        row.Root.GetComponent<VerticalLayoutGroup>().padding =
             new RectOffset(2, 12, 0, 0);
         var line = Line(row.Root.transform);
         var scrawl = Fixed(line, "Scrawl", CreditsSize.x, CreditsSize.y);
@@ -334,7 +334,7 @@ internal sealed partial class PaperList
             size => FormDrawing.Anemone(size.x, size.y, Boil.Frame));
         Scribble(scrawl, "Pony", new Vector2(80f, 62f), new Vector2(168f, 42f), 9f,
             size => FormDrawing.Pony(size.x, size.y, Boil.Frame));
-        var name = ToColor(FormDrawing.Lead);
+        var nameColour = ToColor(FormDrawing.Lead);
         for (int j = 0; j < makers.Count; j++)
         {
             // Each name drifts a little around its own spot, off the other names' phase.
@@ -347,7 +347,7 @@ internal sealed partial class PaperList
             holder.anchoredPosition = spot + new Vector2(0f, CreditsSize.y * (j / CreditSpots.Length));
             var label = PaperText.Make(holder.gameObject, Template, SignatureInset, TextAlignmentOptions.Center);
             label.fontStyle = FontStyles.Italic;
-            label.color = name;
+            label.color = nameColour;
             // The label must take raycasts for the link to answer clicks.
             label.raycastTarget = true;
             PaperText.Set(label, makers[j].Item1);
@@ -363,7 +363,7 @@ internal sealed partial class PaperList
             row.Refreshers.Add(() =>
             {
                 // Adding the index puts neighbouring names in different poses on the same frame.
-                int phase = (Boil.Frame + offset) % 4;
+                int phase = (Boil.Frame + offset) % Boil.Frames;
                 holder.localRotation = Quaternion.Euler(0f, 0f, slant + NameWobble[phase].z);
                 holder.anchoredPosition = anchor + new Vector2(NameWobble[phase].x, NameWobble[phase].y);
             });

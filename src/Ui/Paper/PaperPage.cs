@@ -385,9 +385,9 @@ internal abstract class PaperPage : UIPage, IHaveParentPage, INavigationPage
             PaperText.Set(titleText, title());
             PaperText.Set(formText, FormNumber());
             PaperText.Set(noteText, FormNote());
-            string spec = FormSerial();
-            serialWheels?.Set(spec);
-            PlaceNote(spec.Length > 0);
+            string serial = FormSerial();
+            serialWheels?.Set(serial);
+            PlaceNote(serial.Length > 0);
             List.Refresh();
             KeepSelectionInView();
             // The limit is recomputed every frame, because rows can grow or shrink after a
@@ -411,9 +411,9 @@ internal abstract class PaperPage : UIPage, IHaveParentPage, INavigationPage
         motionSeconds += Time.unscaledDeltaTime;
         // The rise lasts 0.57 s and the sink 0.3 s. Both use unscaled time, so they play while
         // paused.
-        if (motion == Motion.Rising && motionSeconds >= 0.57f)
+        if (motion == Motion.Rising && motionSeconds >= TicketMotion.RiseSeconds)
             motion = Motion.Resting;
-        else if (motion == Motion.Sinking && motionSeconds >= 0.3f)
+        else if (motion == Motion.Sinking && motionSeconds >= TicketMotion.SinkSeconds)
         {
             motion = Motion.Resting;
             // Deactivating here also runs OnDisable, which finds the motion already Resting.
@@ -494,7 +494,7 @@ internal abstract class PaperPage : UIPage, IHaveParentPage, INavigationPage
             Vector2 inside = PaperSheet.Inside(size);
             return PaperDrawing.Shadow(inside.x, inside.y, TitleHeight, FooterHeight);
         }, PaperText.Paper);
-        ((RawImage)sheet.GetComponent<UnityEngine.UI.RawImage>()).raycastTarget = true;
+        sheet.GetComponent<RawImage>().raycastTarget = true;
 
         TMP_Text template = buttonTemplate.GetComponentInChildren<TMP_Text>(true);
         RectTransform head = NewRect("Title", panel);

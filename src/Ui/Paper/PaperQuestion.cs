@@ -88,20 +88,20 @@ internal sealed class PaperQuestion : MonoBehaviour
         // The copy's MenuWindow opens and closes it; its buttons are rewired to this question.
         MenuWindow? menuWindow = copy.GetComponent<MenuWindow>();
         // An empty path stands for the window itself, for when the button is the window's root.
-        Button ok3 = Find(copy.transform, ok).GetComponent<Button>();
-        Button cancel3 = Find(copy.transform, cancel).GetComponent<Button>();
+        Button okButton = Find(copy.transform, ok).GetComponent<Button>();
+        Button cancelButton = Find(copy.transform, cancel).GetComponent<Button>();
 
         PaperQuestion window = copy.AddComponent<PaperQuestion>();
         window.window = menuWindow;
         window.onGo = onGo;
 
-        ok3.onClick.RemoveAllListeners();
+        okButton.onClick.RemoveAllListeners();
         // Go clears onGo before invoking it, so repeated clicks run the action at most once.
-        ok3.onClick.AddListener(window.Go);
-        cancel3.onClick.RemoveAllListeners();
-        cancel3.onClick.AddListener(window.Stay);
-        Label(ok3, go);
-        Label(cancel3, stay);
+        okButton.onClick.AddListener(window.Go);
+        cancelButton.onClick.RemoveAllListeners();
+        cancelButton.onClick.AddListener(window.Stay);
+        Label(okButton, go);
+        Label(cancelButton, stay);
 
         // The question and its note, in the window's own text.
         if (text != null)
@@ -127,7 +127,7 @@ internal sealed class PaperQuestion : MonoBehaviour
         menuWindow.Open();
         // Cancel starts selected, so a submit from keyboard or gamepad with no other input answers
         // Stay.
-        cancel3.Select();
+        cancelButton.Select();
         return window;
     }
 
@@ -163,9 +163,9 @@ internal sealed class PaperQuestion : MonoBehaviour
         // The current largest size is kept: fontSizeMax when auto sizing is already on, fontSize
         // otherwise. A second call therefore gives the same range, e.g. 36 with share 0.55 gives
         // 19.8 to 36.
-        float global = text.enableAutoSizing ? text.fontSizeMax : text.fontSize;
-        text.fontSizeMax = global;
-        text.fontSizeMin = global * share;
+        float largest = text.enableAutoSizing ? text.fontSizeMax : text.fontSize;
+        text.fontSizeMax = largest;
+        text.fontSizeMin = largest * share;
         text.enableAutoSizing = true;
     }
 
@@ -226,10 +226,10 @@ internal sealed class PaperQuestion : MonoBehaviour
         row.childAlignment = TextAnchor.MiddleCenter;
         row.childControlWidth = row.childControlHeight = true;
         row.childForceExpandWidth = row.childForceExpandHeight = false;
-        StampMark passport = new StampMark(stamps, template, () => go, view.Go);
+        StampMark goStamp = new StampMark(stamps, template, () => go, view.Go);
         StampMark cancel = new StampMark(stamps, template, () => stay, view.Stay);
         cancel.Recolour(PaperList.Pen);
-        passport.Refresh(true);
+        goStamp.Refresh(true);
         cancel.Refresh(true);
 
         // Heights are measured at the content width, so wrapped lines count.
