@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using BetterCoop.Core;
-using UCanvasGroup = UnityEngine.CanvasGroup;
 
 namespace BetterCoop.Ui.Paper;
 
@@ -11,7 +10,7 @@ namespace BetterCoop.Ui.Paper;
 internal sealed class PaperRow
 {
     private readonly Func<bool> visible;
-    private UnityEngine.CanvasGroup? fade;
+    private CanvasGroup? fade;
     private float appear = 1;
 
     public PaperRow(GameObject root, Func<bool> visible)
@@ -41,7 +40,7 @@ internal sealed class PaperRow
                 // The canvas group is added only the first time the row appears and then reused.
                 // Each later reappearance restarts the fade from zero.
                 if (fade is null)
-                    fade = Root.AddComponent<UCanvasGroup>();
+                    fade = Root.AddComponent<CanvasGroup>();
                 appear = 0;
             }
         }
