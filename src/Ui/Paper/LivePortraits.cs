@@ -77,8 +77,8 @@ namespace BetterCoop.Ui.Paper
                     : null;
             }
             float now = Time.unscaledTime;
-            // `paintedAt` is when that look was painted. For example, if it was painted at 10.0 s and
-            // changed at 11.0 s, the old photo is still shown; from 12.0 s on, the new look is
+            // `paintedAt` is when that look was painted. For example, if it was painted at 10.0 s
+            // and changed at 11.0 s, the old photo is still shown; from 12.0 s on, the new look is
             // painted. Taken is not touched meanwhile.
             if (Taken.TryGetValue(actor, out var given) && given.look != look)
             {

@@ -189,8 +189,7 @@ internal sealed class VectorView : MonoBehaviour
                 entry = new Shared(NewTexture(width, height));
                 Textures[textureKey] = entry;
                 // Held before painting, so a drawing that throws is released with this view's.
-                this.held.Add(textureKey);
-                entry.Users++;
+                if (this.held.Add(textureKey)) entry.Users++;
                 Paint(entry.Texture, svg, size);
             }
             // Counted once per view, however often the view comes back to the same key.
